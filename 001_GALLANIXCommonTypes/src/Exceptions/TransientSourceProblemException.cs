@@ -1,0 +1,15 @@
+using System;
+
+namespace GALLANIX.Common.Types.Exceptions
+{
+    /// <summary>
+    /// Only constructor requires a message and inner exception.
+    /// </summary>
+    public class TransientSourceProblemException : Exception
+    {
+        public TransientSourceProblemException(string p, Exception inner)
+            : base(p, inner)
+        {
+        }
+    }
+}

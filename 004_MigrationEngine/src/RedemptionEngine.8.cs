@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Globalization;
+using System.Xml.Serialization;
+
+using Domain.Model;
+using GALLANIX.Common;
+using GALLANIX.Common.FileSystem;
+using GALLANIX.Common.Net;
+using GALLANIX.Common.Types;
+using GALLANIX.Common.Settings;
+using GALLANIX.Common.Security;
+using CV.GLL.Common.Net;
+using BravoTro.GarleRix.ClientFramework.GraphControllers;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Notes;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Contacts;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Journal;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Calendar;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.PersonalFolder;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Shortcuts;
+using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Tasks;
+
+using Redemption;
+using Common;
+using Domain.Helpers;
+using BravoTro.GarleRix.ClientFramework;
+using Microsoft.Win32;
+
+using NetEvt = CV.GLL.Common.NetEvt;
+
+namespace MigrationEngine
+{
+    public partial class RedemptionEngine : IMigrationEngine, IProgressReporter
+    {
+        #region SortFolderMigrationOrder
+
+        /// <summary>
+        /// Example: classes [Mail, Contacts, Other, Calendar, Contacts] give folders in positions
+        /// 1, 4, 3, 0, 2. Each class pass rescans the list, so the cost grows with folder count
+        /// times the number of classes.
+        /// </summary>
+        private List<RDOFolder> SortFolderMigrationOrder(
+            Configuration configuration,
+            List<RDOFolder> defaultOrder)
+        {
+            List<RDOFolder> sortedFolders = new List<RDOFolder>(defaultOrder.Count);
+            // Kept index-aligned with defaultOrder, so a position found here selects the folder at
+            // the same position there.
+            List<string> sortedRootFolderNames = new List<string>(defaultOrder.Count);
+
+            foreach (RDOFolder folder in defaultOrder)
+            {
+                string containerClass = "";
+                // Only the out container class is used here, and it drives the whole ordering; the
+                // match against the names below is exact and case-sensitive.
+                FolderInAllowedScope(configuration, folder, out containerClass);
+                sortedRootFolderNames.Add(containerClass);
+            }
+            int index;
+            while ((index = sortedRootFolderNames.IndexOf("Contacts")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                // Blanking the matched slot lets the next IndexOf find the following folder of the
+                // same class, so folders within one class keep their original relative order, and
+                // the slot is skipped by every later pass.
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Calendar")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Notes")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Tasks")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Journal Items")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Mail")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Sent Items")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+            while ((index = sortedRootFolderNames.IndexOf("Deleted Items")) >= 0)
+            {
+                sortedFolders.Add(defaultOrder[index]);
+                sortedRootFolderNames[index] = string.Empty;
+            }
+
+            //For any Others, add anything left over
+            for (int i = 0; i < sortedRootFolderNames.Count; i++)
+            {
+                // A folder whose container class came back null or empty is never added, so the
+                // result can be shorter than defaultOrder; "Sent Items" and "Deleted Items" are
+                // also never picked up here, having already been blanked above.
+                if (!string.IsNullOrEmpty(sortedRootFolderNames[i]))
+                {
+                    sortedFolders.Add(defaultOrder[i]);
+                    sortedRootFolderNames[i] = string.Empty;
+                }
+            }
+
+            return sortedFolders;
+        }
+
+        #endregion
+    }
+}
