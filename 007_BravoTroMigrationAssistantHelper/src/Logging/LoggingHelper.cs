@@ -18,7 +18,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
     public class LoggingHelper
     {
         public static TraceSource LoggingTS;
-        public static string LogglyInputUrl = "https://logs-01.loggly.com/inputs/<LOGGLY_CUSTOMER_TOKEN>/tag/GarleRix";
+        public static string LogglyInputUrl = System.Configuration.ConfigurationManager.AppSettings["LogglyInputUrl"] ?? "https://logs-01.loggly.com/inputs/<LOGGLY_CUSTOMER_TOKEN>/tag/GarleRix";
         private static readonly ILogger LogSK;
         private static CircularTraceListener _serviceTraceListener;
 

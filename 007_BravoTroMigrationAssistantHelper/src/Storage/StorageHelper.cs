@@ -320,7 +320,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
 
 			try
 			{
-				return Encoding.UTF8.GetString(ProtectedData.Unprotect(encryptedBytes, null, DataProtectionScope.LocalMachine));
+				return Encoding.UTF8.GetString(ProtectedData.Unprotect(encryptedBytes, null, scope));
 			}
 			catch (Exception e)
 			{
