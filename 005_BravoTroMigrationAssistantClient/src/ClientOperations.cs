@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Diagnostics;
 using System.Reflection;
-using GALLANIX.Common.Error;
+using CV.GLL.Common;
 using GALLANIX.Common.Types;
 using Microsoft.Win32;
 using System.IO;
@@ -377,7 +377,11 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             return false;
         }
 
-        public static void RegisterDLL(string dllPath, bool unregister = false)
+        /// <summary>
+        /// Registers (or unregisters) the COM DLL with regsvr32 and waits for it; true when
+        /// regsvr32 succeeded.
+        /// </summary>
+        public static bool RegisterDLL(string dllPath, bool unregister = false)
         {
             Process proc = new Process();
             string cmd = "regsvr32";
@@ -405,6 +409,9 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                 UseShellExecute = false,
                 Arguments = args
             };
+            proc.Start();
+            proc.WaitForExit();
+            return proc.ExitCode == 0;
         }
 
         /// <summary>
@@ -1085,14 +1092,35 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         public static void SendIssueReport(IssueReport issueReport)
         {
+            SendReport("Issue report", issueReport, ApplicationConstants.ZentaFenAPIEndPoints.PostIssueReport);
         }
 
         public static void SendNoteOnIssueReport(string title, string note)
         {
+            SendReport("Note on issue report", new { title, note }, ApplicationConstants.ZentaFenAPIEndPoints.PostIssueReportNote);
         }
 
         public static void SendMigrationUpdate(MigrationUpdate migrationUpdate)
         {
+            SendReport("Migration update", migrationUpdate, ApplicationConstants.ZentaFenAPIEndPoints.PostMigrationUpdate);
+        }
+
+        /// <summary>
+        /// Writes the report as JSON into the client log and posts it to the service's endpoint.
+        /// A failure is logged, never thrown.
+        /// </summary>
+        private static void SendReport(string kind, object report, string endpoint)
+        {
+            try
+            {
+                string json = report.ToJson();
+                ClientAppLogging.Log(string.Format("{0}: {1}", kind, json), TraceEventType.Information);
+                PostJsonHelper.CallPostMethod(json, endpoint);
+            }
+            catch (Exception ex)
+            {
+                ClientAppLogging.Log(string.Format("Exception sending the {0} to '{1}'", kind, endpoint), ex, TraceEventType.Error, OutlookResults.HttpServerError);
+            }
         }
 
         public static void ReportProfileAndStoreSelections(string profileName, string storeName, string storeType, int? selectedStoreSizeInKB, int? selectedStoreRulesCount, int? selectedProfileAdditionalConnectionsCount, int MaxRetriesToReportSelection)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 
 using BravoTro.MigrationAssistant.Common.Constants;
 
@@ -49,7 +50,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         /// </summary>
         private static string PCDataFilePath
         {
-            get { return string.Format("{0}\\{1}", StorageHelper.GetSystemAppDataFolder, ApplicationConstants.LocalFiles.PCDataXMLFile.FileName); }
+            get { return Path.Combine(StorageHelper.GetSystemAppDataFolder, ApplicationConstants.LocalFiles.PCDataXMLFile.FileName); }
         }
 
         public static bool PCDataFileExists()
@@ -89,7 +90,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         private static string EmailDataFilePath
         {
-            get { return string.Format("{0}\\{1}", StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.EmailProfilesDataXMLFile.FileName); }
+            get { return Path.Combine(StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.EmailProfilesDataXMLFile.FileName); }
         }
 
         public static bool EmailDataFileExists()
@@ -119,7 +120,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         private static string UserDataFilePath
         {
-            get { return string.Format("{0}\\{1}", StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.SKUserDataXMLFile.FileName); }
+            get { return Path.Combine(StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.SKUserDataXMLFile.FileName); }
         }
 
         public static bool UserDataFileExists()
@@ -150,7 +151,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
 
         private static string ClientMigrationDataFilePath
         {
-            get { return string.Format("{0}\\{1}", StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.ClientMigrationDataXMLFile.FileName); }
+            get { return Path.Combine(StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.ClientMigrationDataXMLFile.FileName); }
         }
 
         public static bool ClientMigrationDataFileExists()
@@ -182,7 +183,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         #region Client State Data
         private static string ClientStateDataFilePath
         {
-            get { return string.Format("{0}\\{1}", StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.ClientStateDataXMLFile.FileName); }
+            get { return Path.Combine(StorageHelper.GetUserAppDataFolder, ApplicationConstants.LocalFiles.ClientStateDataXMLFile.FileName); }
         }
 
         public static bool ClientStateDataFileExists()

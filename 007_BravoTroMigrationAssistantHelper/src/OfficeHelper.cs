@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -20,6 +21,13 @@ namespace BravoTro.MigrationAssistant.Helpers
     {
         private const string ClickToRunConfigurationKey = @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration";
         private const string OutlookAppPathKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE";
+        private const string MailClientKey = @"SOFTWARE\Clients\Mail\Microsoft Outlook";
+
+        /// <summary>
+        /// The lowest build of Outlook 2007 (12) and 2010 (14) that connects to Office 365; later
+        /// versions need no update.
+        /// </summary>
+        private static readonly Dictionary<int, int> RequiredBuilds = new Dictionary<int, int> { { 12, 6607 }, { 14, 6025 } };
 
         public static string OfficeVersion
         {
@@ -129,6 +137,62 @@ namespace BravoTro.MigrationAssistant.Helpers
         }
 
         /// <summary>
+        /// True when Outlook is installed at a supported version (2007 or later).
+        /// </summary>
+        public static bool IsOutlookVersionUpToDate()
+        {
+            return IsOutlookPathPresent() && IsOutlookVersionAt2007OrHigher();
+        }
+
+        /// <summary>
+        /// True when the version (e.g. "14.0.6023.1000", or "12.0.6600.1000 MSO") is below the build
+        /// its Outlook needs to connect to Office 365; patch then names the update. A version that
+        /// can't be read counts as not missing a patch.
+        /// </summary>
+        public static bool IsPatchMissing(string version, ref string patch)
+        {
+            Version parsed;
+            int requiredBuild;
+            if (!Version.TryParse((version ?? string.Empty).Split(' ')[0], out parsed)
+                || !RequiredBuilds.TryGetValue(parsed.Major, out requiredBuild) || parsed.Build >= requiredBuild)
+                return false;
+            patch = string.Format("Outlook {0} update to build {1}.0.{2} or later", OutlookYearString(version), parsed.Major, requiredBuild);
+            return true;
+        }
+
+        /// <summary>
+        /// Outlook 2013 Click-to-Run registers its MAPI in its own virtual registry only, where
+        /// other programs can't load it ("interface not supported"). Copies that registration, the
+        /// values of the mail client key, to the machine's mail client key. Failures are logged.
+        /// </summary>
+        public static void AddOffice2013RegistrySettings()
+        {
+            try
+            {
+                using (var source = RegistryHelper.LocalMachineMain.OpenSubKey(@"SOFTWARE\Microsoft\Office\15.0\ClickToRun\REGISTRY\MACHINE\" + MailClientKey))
+                {
+                    if (source == null)
+                    {
+                        ClientAppLogging.Log("No Office 2013 Click-to-Run mail client registration to copy", TraceEventType.Warning);
+                        return;
+                    }
+                    using (var target = RegistryHelper.LocalMachineMain.CreateSubKey(MailClientKey))
+                    {
+                        foreach (var name in source.GetValueNames())
+                        {
+                            target.SetValue(name, source.GetValue(name), source.GetValueKind(name));
+                        }
+                    }
+                }
+                ClientAppLogging.Log("Office 2013 Click-to-Run mail client registration copied", TraceEventType.Verbose);
+            }
+            catch (Exception ex)
+            {
+                ClientAppLogging.Log("Exception adding the Office 2013 registry settings", ex, TraceEventType.Error);
+            }
+        }
+
+        /// <summary>
         /// True when Outlook is set to ask which profile to use at start.
         /// </summary>
         public static bool IsPickLogonProfile()
@@ -174,6 +238,16 @@ namespace BravoTro.MigrationAssistant.Helpers
         public static void ReadOutlookPolicyKeys(RegistryKey userKey, StringBuilder sb, string indent)
         {
             ListKey(userKey, string.Format(@"Software\Policies\Microsoft\Office\{0}.0\Outlook", OutlookMajorVersion()), sb, indent);
+        }
+
+        /// <summary>
+        /// Lists the user's other settings that Outlook's start depends on: the Exchange client
+        /// options (PickLogonProfile) and Office's display language.
+        /// </summary>
+        public static void ReadOtherRegistryEntries(RegistryKey userKey, StringBuilder sb, string indent)
+        {
+            ListKey(userKey, @"Software\Microsoft\Exchange\Client\Options", sb, indent);
+            ListKey(userKey, string.Format(@"Software\Microsoft\Office\{0}.0\Common\LanguageResources", OutlookMajorVersion()), sb, indent);
         }
 
         public static void ReadAutodiscoverRegistryKeys(RegistryKey userKey, StringBuilder sb, string indent)

@@ -1,9 +1,13 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Diagnostics;
 using System.Threading;
 
+using AsyncPipes;
 using BravoTro.MigrationAssistant.Common.Constants;
+using BravoTro.MigrationAssistant.Helpers.Logging;
+using CV.GLL.Common;
 
 namespace BravoTro.MigrationAssistant.Helpers
 {
@@ -29,6 +33,18 @@ namespace BravoTro.MigrationAssistant.Helpers
         public static EventWaitHandle actionWaitHandle
         {
             get { return _actionWaitHandle; }
+        }
+
+        /// <summary>
+        /// Sends action and data from one end of the pipe (Pipe.Targets) to the other as an
+        /// ActionMessage and returns the message's id, which the reply carries back.
+        /// </summary>
+        public static Guid SendPipeMessage(NamedPipeStreamBase pipe, string from, string to, string action, string data, object result = null)
+        {
+            var message = new ActionMessage { Action = action, Data = data, MessageId = Guid.NewGuid() };
+            pipe.SendMessage(MessageSerializers.SerializeMessage(message));
+            ClientAppLogging.Log(string.Format("Pipe message {0} '{1}' sent from {2} to {3}", message.MessageId, action, from, to), TraceEventType.Verbose);
+            return message.MessageId;
         }
 
         /// <summary>

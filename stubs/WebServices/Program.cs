@@ -2,7 +2,11 @@
 //   POST /autodiscover/autodiscover.xml  Exchange autodiscover (Outlook schema), answered from the
 //                                        request: the signed-in user must be the address asked for.
 //   POST /inputs/...                     the log collector: each posted entry is kept.
-//   GET  /inputs                         the kept entries, as a JSON array.
+//   POST /zentafen/activation            the activation (licence) service: refuses every request,
+//                                        with an "error" reply that names the reason.
+//   POST /zentafen/...                   the report service (issue reports, notes, migration
+//                                        updates): each posted report is kept.
+//   GET  /inputs/..., /zentafen/...      the entries kept under that path, as a JSON array.
 // Usage: WebServices.exe http://127.0.0.1:PORT/   (runs until it is stopped)
 using System;
 using System.Collections.Generic;
@@ -17,7 +21,7 @@ namespace WebServices
 {
     public static class Program
     {
-        private static readonly List<string> LogEntries = new List<string>();
+        private static readonly List<KeyValuePair<string, string>> Received = new List<KeyValuePair<string, string>>();
 
         public static void Main(string[] args)
         {
@@ -53,16 +57,24 @@ namespace WebServices
                     Autodiscover(request, response, body);
                     break;
                 case "inputs":
-                    lock (LogEntries)
+                case "zentafen":
+                    if (path == "/zentafen/activation")
+                    {
+                        Answer(response, 200, "application/json", "{\"type\":\"error\",\"status\":403,\"message\":\"Forbidden\","
+                            + "\"error\":\"This address is not licensed to use the Outlook Setup Assistant.\"}");
+                        break;
+                    }
+                    lock (Received)
                     {
                         if (request.HttpMethod == "POST")
                         {
-                            LogEntries.Add(body);
+                            Received.Add(new KeyValuePair<string, string>(path, body));
                             Answer(response, 200, "application/json", "{\"response\":\"ok\"}");
                         }
                         else
                         {
-                            Answer(response, 200, "application/json", "[" + string.Join(",", LogEntries) + "]");
+                            var kept = Received.Where(r => r.Key == path || r.Key.StartsWith(path + "/")).Select(r => r.Value);
+                            Answer(response, 200, "application/json", "[" + string.Join(",", kept) + "]");
                         }
                     }
                     break;

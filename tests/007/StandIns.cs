@@ -2,7 +2,10 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
+using System.Xml.Linq;
+using BravoTro.MigrationAssistant.Helpers.Storage;
 using Microsoft.Win32;
 using Xunit;
 
@@ -43,6 +46,34 @@ namespace MigrationAssistant.Tests.Helpers
 
             for (int i = 0; i < 100 && !(Listening(web.Port) && Listening(10000)); i++)
                 System.Threading.Thread.Sleep(100);
+
+            // Mono gives named mutexes no access rules, so the storage lock fails its first use in
+            // a process (Windows sets the rule); that first use is made here.
+            try { StorageHelper.DeleteDataFile(Path.GetTempPath(), "none"); } catch (ApplicationException) { }
+        }
+
+        /// <summary>
+        /// Runs call in a new application domain whose config file is the tests' with one setting
+        /// changed, as the program runs with its own settings; returns what the call put in the
+        /// domain's data under "result".
+        /// </summary>
+        public static object WithSetting(string key, string value, CrossAppDomainDelegate call)
+        {
+            var config = XDocument.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            config.Descendants("add").Single(e => (string)e.Attribute("key") == key).SetAttributeValue("value", value);
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".config");
+            config.Save(file);
+            var domain = AppDomain.CreateDomain(key, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = file });
+            try
+            {
+                domain.DoCallBack(call);
+                return domain.GetData("result");
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                File.Delete(file);
+            }
         }
 
         public void Dispose()

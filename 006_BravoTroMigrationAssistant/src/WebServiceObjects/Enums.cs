@@ -14,7 +14,15 @@ namespace BravoTro.MigrationAssistant.WebServiceObjects
         [EnumMember]
         initial,
         [EnumMember]
-        final
+        final,
+        [EnumMember]
+        normal,
+        [EnumMember]
+        None,
+        [EnumMember]
+        RedemptionInitial,
+        [EnumMember]
+        RedemptionFinal
     };
 
     /// <summary>
@@ -25,10 +33,32 @@ namespace BravoTro.MigrationAssistant.WebServiceObjects
     public enum InterventionLevelEnum
     {
         [EnumMember]
+        None,
+        [EnumMember]
+        NoIssue,
+        [EnumMember]
         none,
+        [EnumMember]
+        ReportOnly,
         [EnumMember]
         recommended,
         [EnumMember]
-        required
+        Warning,
+        [EnumMember]
+        PartnerLevel,
+        [EnumMember]
+        IssuePostRedemption,
+        [EnumMember]
+        IssuePostRedemptionUrgent,
+        [EnumMember]
+        IssuePostRedemptionCritical,
+        [EnumMember]
+        required,
+        [EnumMember]
+        Required,
+        [EnumMember]
+        HardStop,
+        [EnumMember]
+        Engineer_Attention_Required_Immediately
     };
 }

@@ -33,6 +33,30 @@ namespace BravoTro.MigrationAssistant.Common.Constants
             {
                 get { return ConfigurationManager.AppSettings["PostSKOAActivation"]; }
             }
+
+            /// <summary>
+            /// Where issue reports are posted.
+            /// </summary>
+            public static string PostIssueReport
+            {
+                get { return ConfigurationManager.AppSettings["PostIssueReport"]; }
+            }
+
+            /// <summary>
+            /// Where notes on issue reports are posted.
+            /// </summary>
+            public static string PostIssueReportNote
+            {
+                get { return ConfigurationManager.AppSettings["PostIssueReportNote"]; }
+            }
+
+            /// <summary>
+            /// Where migration updates are posted.
+            /// </summary>
+            public static string PostMigrationUpdate
+            {
+                get { return ConfigurationManager.AppSettings["PostMigrationUpdate"]; }
+            }
         }
 
         public static class SystemFolders
