@@ -6,17 +6,7 @@ using System.Collections.Concurrent;
 using ProfMan;
 
 using Common;
-using Common.Errors;
 
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.GarleRix.ClientFramework.Exchange;
-using BravoTro.GarleRix.ClientFramework.Exchange.AccountModifiers;
-using BravoTro.GarleRix.ClientFramework.Exchange.AccountModifiers.Items;
-using BravoTro.GarleRix.ClientFramework.Exchange.FullSynchronizer;
-using BravoTro.GarleRix.ClientFramework.Exchange.XmlDto;
-using BravoTro.GarleRix.Common;
-using BravoTro.GarleRix.Helpers;
-using BravoTro.GarleRix.Synchronizer;
 
 using Redemption;
 

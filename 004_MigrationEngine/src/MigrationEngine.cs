@@ -1,10 +1,4 @@
-using MigrationEngine.Model;
 using MigrationEngine.Properties;
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.GarleRix.Common;
-using BravoTro.GarleRix.Common.Exceptions;
-using BravoTro.GarleRix.Domain;
-using BravoTro.GarleRix.Helpers;
 using BravoTro.MigrationAssistant;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
@@ -22,6 +16,8 @@ namespace MigrationEngine
 {
     #region Interfaces
 
+    // IMigrationEngine.cs holds the full contract; this four-event copy stays out of the build.
+#if false
     public interface IMigrationEngine
     {
         #region Events
@@ -31,6 +27,7 @@ namespace MigrationEngine
         event EventHandler OnMigrationComplete;
         #endregion
     }
+#endif
 
     #endregion
 

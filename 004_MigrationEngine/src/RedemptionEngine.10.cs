@@ -3,10 +3,8 @@ using BravoTro.MigrationAssistant.Helpers;
 using System.Diagnostics;
 using System.Text;
 using System.Collections.Generic;
-using BravoTro.MigrationAssistant.Helpers.Configuration;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.ClientFramework;
-using ClientConstants = BravoTro.MigrationAssistant.ClientFramework.Constants;
 #if !OutlookAnywhereOnly
 using Redemption;
 #endif

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 
-using BravoTro.MigrationAssistant.RestfulAPI;
 
-using BravoTro.MigrationAssistant.Helpers.ErrorReporting;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 
 using Microsoft.Win32;
@@ -17,7 +15,6 @@ using BravoTro.MigrationAssistant.Helpers;
 
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using BravoTro.GarleRix.Common;
 
 using ProfMan;
 using BravoTro.MigrationAssistant.ClientFramework;

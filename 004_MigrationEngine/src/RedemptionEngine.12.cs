@@ -5,16 +5,9 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
 using Common.Constants;
-using GALLANIX.Common.Net4._0;
-using GALLANIX.GLL.Common.Net4._0;
-using Domain.Customer;
 using MigrationEngine.Properties;
 using Redemption;
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.GarleRix.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using LogLevel = GALLANIX.Common.Net4._0.LogLevel;
-using EventArgs = BravoTro.GarleRix.ClientFramework.EventArgs;
 using Type = System.Type;
 using Thread = System.Threading.Thread;
 

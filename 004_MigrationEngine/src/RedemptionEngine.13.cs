@@ -1,12 +1,5 @@
-using Autodiscover;
-using GALLANIX.Common.Types.Execution.ExecutionLogging;
-using MigrationEngine.ExceptionTypes;
-using MigrationEngine.Utilities;
 using ProfMan;
 using Redemption;
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.MigrationAssistant.Helpers.Logging.Events;
-using BravoTro.MigrationAssistant.Machines;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,30 +8,14 @@ using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Xml.Schema;
 using System.Xml.Serialization;
-using CSLogLevel = GALLANIX.Common.Types.Execution.ExecutionLogging.LogLevel;
-using Utilities = Domain.UserProfileVerification.Utilities;
 using Domain;
-using MigrationEngine.ExceptionTypes.ProfileTypes;
-using MigrationEngine.ExceptionTypes.ProfileTypes.ConfigurationProfileTypes;
 using System.Runtime.InteropServices.ComTypes;
-using RedemptionService;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.NetworkTools;
-using BravoTro.MigrationAssistant.Helpers.Protection;
-using BravoTro.MigrationAssistant.OfficeClientUtilities;
-using BravoTro.MigrationAssistant.OnPremisesScanner;
 using Common.Constants;
-using MigrationEngine.HelperClasses;
 using Common;
 using Microsoft.VisualBasic.FileIO;
-using MigrationEngine.RedemptionClasses;
-using MigrationEngine.ProfilePersistentHelpers;
-using MigrationEngine.ProfilePersistentHelpers.ProfilePersistentTypes;
-using MigrationEngine.Models;
-using Microsoft.Isam.Esent.Collections.Generic;
 using System.Web;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.Extensions.Win32.OfficeClientUtilities;
 namespace MigrationEngine
 {
     public partial class RedemptionEngine : IMigrationEngine, IProgressReporter

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using Redemption;
-using RDOPlus;
 using ProfMan;
-using BravoTro.MigrationAssistant.Helpers.OutlookProfileAccessor;
 using BravoTro.MigrationAssistant.Helpers;
 using System.Threading;
 using System.Diagnostics;
@@ -13,18 +11,10 @@ using System.Reflection;
 using System.ServiceProcess;
 using System.Security.Principal;
 using Microsoft.Win32;
-using RDOPlus.CDO;
-using BravoTro.MessengerFramework;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common;
-using BravoTro.MigrationAssistant.Common.VersionHelpers;
 using System.Security.Cryptography;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using CV.GLL.Common.Utilities;
-using BravoTro.MigrationAssistant.DomainERPExtensions;
-using Microsoft.Office.Core;
-using static BravoTro.MigrationAssistant.Helpers.OutlookAccountHelper;
-using TransientCacheSupport;
 
 namespace MigrationEngine
 {

@@ -9,20 +9,12 @@ using Microsoft.Win32;
 using Common;
 using Domain.Model;
 using System.Threading;
-using Domain.Model.TypeConversion;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using BravoTro.MigrationAssistant.ClientFramework;
-using BravoTro.MigrationAssistant.ClientFramework.MigrationModels;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Settings;
-using BravoTro.MigrationAssistant.Settings.MigrationAssistantSettings;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using Domain.Model.Types.Common;
 using BravoTro.MigrationAssistant.Helpers;
-using BravoTro.MigrationAssistant.Helpers.ItemIdentification;
-using Domain.Model.Types.CrossVault;
-using Domain.Model.Types.PersAssistant;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 
@@ -500,7 +492,7 @@ namespace MigrationEngine
                         }
                         else
                         {
-                            ClientAppLogging.Log($"Profile '{destProfileName}' CacheMode is currently: {cachedMD.NullableValueString()}, but will be reconfigured to be: {(beginCachModeOn ? "On" : "Off")}");
+                            ClientAppLogging.Log($"Profile '{destProfileName}' CacheMode is currently: {LoggingHelper.NullableValueString(cachedMD)}, but will be reconfigured to be: {(beginCachModeOn ? "On" : "Off")}");
                         }
                     }
 

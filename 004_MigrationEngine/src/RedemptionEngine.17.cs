@@ -652,5 +652,22 @@ namespace MigrationEngine
             return success;
         }
 		#endregion
+
+        /// <summary>
+        /// Returns null when reading the members throws, like the other SafeGet methods; an entry
+        /// that is not a group has no members either.
+        /// </summary>
+        private static Redemption.RDOAddressEntries SafeGetMembers(Redemption.RDOAddressEntry entry)
+        {
+            try
+            {
+                return entry.Members;
+            }
+            catch (Exception ex)
+            {
+                ClientAppLogging.Log(String.Format("Can't read the members of address entry '{0}'", entry.Name), ex, TraceEventType.Verbose);
+            }
+            return null;
+        }
     }
 }

@@ -6,44 +6,13 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Threading;
 using GALLANIX.Common.Types;
-using CV.Services.NET.Core;
-using Domain.Enums;
 using Redemption;
-using BravoTro.GarleRix.Helpers;
-using BravoTro.MigrationAssistant.Clients.BravoTroOutlookPlugin.Constants;
 using BravoTro.MigrationAssistant.ClientFramework;
-using BravoTro.MigrationAssistant.ClientFramework.ClientOperations;
-using BravoTro.MigrationAssistant.ClientFramework.ClientOperations.ClientMigrationTasks;
-using BravoTro.MigrationAssistant.ClientFramework.Common;
-using BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants;
-using BravoTro.MigrationAssistant.DataProviders.CommonClientIdTranslationProvider;
-using BravoTro.MigrationAssistant.Domain;
-using BravoTro.MigrationAssistant.Domain.Helper;
+using static BravoTro.MigrationAssistant.ClientFramework.ClientOperations;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Automation;
-using BravoTro.MigrationAssistant.Helpers.ClientOperations;
-using BravoTro.MigrationAssistant.Helpers.Collections;
-using BravoTro.MigrationAssistant.Helpers.Common;
-using BravoTro.MigrationAssistant.Helpers.Extensions;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Utils;
-using BravoTro.MigrationAssistant.RDOHelpers;
-using BravoTro.MigrationAssistant.RDOHelpers.Constants;
-using BravoTro.MigrationAssistant.RDOHelpers.Exceptions;
-using BravoTro.MigrationAssistant.RDOHelpers.MapiHelpers;
-using BravoTro.MigrationAssistant.RDOHelpers.OutlookAccounts;
-using BravoTro.MigrationAssistant.RDOHelpers.ProfilesRDO;
-using BravoTro.MigrationAssistant.RDOHelpers.RDOAbstracter;
-using BravoTro.MigrationAssistant.RDOHelpers.RDOExtensions;
-using BravoTro.MigrationAssistant.RDOHelpers.Settings;
-using BravoTro.MigrationAssistant.SerializedDataObjects.V2.OutlookProfiles;
-using BravoTro.MigrationAssistant.WebService.Proxy.Types;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.WebServiceObjects.Rules;
-using BravoTro.PassPoint.Contracts.Migrations.MigrationType;
-using BravoTro.PassPoint.Contracts.Migrations.Status;
-using BravoTro.PassPoint.Helpers;
-using BravoTro.PassPoint.Helpers.Constants;
 using ActionStatus = BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus;
 
 namespace MigrationEngine
@@ -1016,7 +985,12 @@ namespace MigrationEngine
         /// <param name="totalNumberOfTasks"></param>
         /// <param name="currentTask"></param>
         /// <param name="currentPercent"></param>
-        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNamber = 1, int totalNumberOfTasks = 8, bool bringToFront = false, bool nolog = false)
+        /// <param name="needsAttention">Callers mark the steps that need the user; no listener reads it.</param>
+        /// <param name="apply2012Fix">Callers' flag; no listener reads it.</param>
+        /// <param name="hasError">Callers' flag; no listener reads it.</param>
+        /// <param name="force">Callers' flag; no listener reads it.</param>
+        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNamber = 1, int totalNumberOfTasks = 8, bool bringToFront = false, bool nolog = false,
+            bool needsAttention = false, bool apply2012Fix = false, bool hasError = false, bool force = false)
         {
             // Progress is raised only when there is a subscriber. Logging below happens either way
             // unless nolog is set.

@@ -14,16 +14,8 @@ using MigrationEngine.Arguments;
 using Redemption;
 using ProfMan;
 
-using BravoTro.MigrationAssistant.Helpers.GlobalExceptionHandling;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.GarleRix.ClientFramework.Events;
-using BravoTro.GarleRix.Common.WsiMigrationService;
-using BravoTro.GarleRix.Helpers;
-using BravoTro.GarleRix.Helpers.Redemption;
-using BravoTro.GarleRix.Helpers.Redemption.ReorderEntryIDs;
-using PubToSky;
 
 namespace MigrationEngine
 {
@@ -63,7 +55,7 @@ namespace MigrationEngine
             TxStoreKind storeKind = TxStoreKind.skUnknown;
             // The store kind decides which RDO subtype the store is cast to. An unknown kind, or
             // an exception during the cast, leaves the path empty.
-            SafeGetStoreNameAndKind(store, out storeKind);
+            SafeGetStoreNameAndKind(store, ref storeKind);
             try {//if store is PST
                 if (storeKind == TxStoreKind.skPstAnsi || storeKind == TxStoreKind.skPstUnicode) {
 					filepath = ((RDOPstStore)store).PstPath;
@@ -135,7 +127,7 @@ namespace MigrationEngine
         private static void LogStoreIssue(RDOStore store, string prefixMessage, TraceEventType eventType = TraceEventType.Verbose) {
             try {
                 TxStoreKind storeKind = TxStoreKind.skUnknown;
-                string storeName = SafeGetStoreNameAndKind(store, out storeKind);
+                string storeName = SafeGetStoreNameAndKind(store, ref storeKind);
                 RDOAccount storeAccount = SafeGetStoreAccount(store, storeName);
                 // This line is always logged at the default level. Only the PST line below uses
                 // the eventType passed in.
@@ -385,7 +377,7 @@ namespace MigrationEngine
                 ClientAppLogging.Log(string.Format("GetProfileStoreCollection evaluating store {0}", storeIndex),TraceEventType.Verbose);
                 RDOStore store = session.Stores[storeIndex];
                 TxStoreKind storeKind = TxStoreKind.skUnknown;
-                string storeName = SafeGetStoreNameAndKind(store, out storeKind);
+                string storeName = SafeGetStoreNameAndKind(store, ref storeKind);
 
                 // Stores are matched to the account by StoreAccount.ID. Stores with no account,
                 // such as extra PSTs not tied to an account, are left out of every account's list.

@@ -1,12 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using BravoTro.GarleRix.ClientFramework;
-using BravoTro.GarleRix.Helpers;
 using BravoTro.MigrationAssistant.Helpers;
 using Domain;
-using errf = ErrorCodes.ErrorCodesDataFile;
-using errx = ErrorCodes.ErrorCodesExceptionCodes;
 using Log = BravoTro.MigrationAssistant.Helpers.Logging.ClientAppLogging;
 using LogHelper = BravoTro.MigrationAssistant.Helpers.Logging.LoggingHelper;
 

@@ -1,14 +1,11 @@
 using System;
 using System.Diagnostics;
 using GALLANIX.Common.Types;
-using Domain.Helpers;
 using Domain.Model;
 using Microsoft.Win32;
 using Redemption;
 using BravoTro.MigrationAssistant.ClientFramework;
-using BravoTro.MigrationAssistant.Helpers.Configuration;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Logging.PerfBench;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using MigrationEngine.Properties;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using CV.GLL.Common;
-using Domain.Entities;
 using Domain.Model;
 using MigrationEngine.Properties;
 using Redemption;

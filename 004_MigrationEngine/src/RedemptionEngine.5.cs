@@ -7,6 +7,7 @@ using Microsoft.Win32;
 using Redemption;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
+using Logging = BravoTro.MigrationAssistant.Helpers.Logging;
 
 namespace MigrationEngine
 {

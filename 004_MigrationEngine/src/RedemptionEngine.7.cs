@@ -8,15 +8,10 @@ using System.Web;
 using System.Xml.Serialization;
 using Domain.Model;
 using Redemption;
-using Redemption.CommandLines;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers.Logging;
-using BravoTro.MigrationAssistant.Helpers.Utilities;
-using BravoTro.MigrationAssistant.Library.Exceptions;
-using BravoTro.MigrationAssistant.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using MigrationEngineExtensions;
 using GALLANIX.Common.Types;
 
 namespace MigrationEngine

@@ -6,29 +6,13 @@ using System.Xml.Serialization;
 
 using Domain.Model;
 using GALLANIX.Common;
-using GALLANIX.Common.FileSystem;
-using GALLANIX.Common.Net;
 using GALLANIX.Common.Types;
-using GALLANIX.Common.Settings;
-using GALLANIX.Common.Security;
 using CV.GLL.Common.Net;
-using BravoTro.GarleRix.ClientFramework.GraphControllers;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Notes;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Contacts;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Journal;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Calendar;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.PersonalFolder;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Shortcuts;
-using BravoTro.GarleRix.ClientFramework.RedemptionControllers.Tasks;
 
 using Redemption;
 using Common;
-using Domain.Helpers;
-using BravoTro.GarleRix.ClientFramework;
 using Microsoft.Win32;
 
-using NetEvt = CV.GLL.Common.NetEvt;
 
 namespace MigrationEngine
 {

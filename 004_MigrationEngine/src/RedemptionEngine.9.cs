@@ -7,21 +7,20 @@ using GALLANIX.Common.Types;
 using MigrationEngine.Properties;
 using Redemption;
 
-using BravoTro.MigrationAssistant.CoreEngine;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.WebServiceObjects;
-using BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions;
+using static BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions;
 
 
 namespace MigrationEngine
 {
-    using Domain = global::Domain.Model;
+    using DomainModel = global::Domain.Model;
 
     public partial class RedemptionEngine :
-        BravoTro.MigrationAssistant.CoreEngine.IMigrationEngine,
-        BravoTro.MigrationAssistant.Helpers.IProgressReporter
+        IMigrationEngine,
+        IProgressReporter
     {
 
         private int CountFolderItems(ClientMigrationStatistics statistics, RDOFolder folder, string sFolderType, ref int folderCount)
@@ -219,7 +218,7 @@ namespace MigrationEngine
         /// <summary>
         /// Relies on Redemption .DefaultMessageClass string value: "IPM.Note", "IPM.Appointment", "IPM.Task", "IPM.Contact", "IPM.JOURNAL", "IPM.STICKYNOTE", "IPM.ACTIVITY", or "IPM.IMAP"
         /// </summary>
-        private bool FolderInAllowedScope(Domain.Configuration configuration, RDOFolder folder, out string sFolderType)
+        private bool FolderInAllowedScope(DomainModel.Configuration configuration, RDOFolder folder, out string sFolderType)
         {
             sFolderType = "Unknown";
             string folderName = folder != null ? folder.Name : null;
@@ -320,17 +319,17 @@ namespace MigrationEngine
             return false;
         }
 
-        private bool AreCategoriesInScope(Domain.Configuration configuration)
+        private bool AreCategoriesInScope(DomainModel.Configuration configuration)
         {
             return configuration.Scopes.Contains("Categories");
         }
 
-        private bool AreRulesInScope(Domain.Configuration configuration)
+        private bool AreRulesInScope(DomainModel.Configuration configuration)
         {
             return configuration.Scopes.Contains("Rules");
         }
 
-        private bool IsAnyDataInScope(Domain.Configuration configuration)
+        private bool IsAnyDataInScope(DomainModel.Configuration configuration)
         {
             // "Journal Items" is checked here, but FolderInAllowedScope never returns that type.
             return configuration.Scopes.Contains("Mail") || configuration.Scopes.Contains("Deleted Items") ||
@@ -343,7 +342,7 @@ namespace MigrationEngine
         /// This method and AddResultForDataItemsInScope make the same calls for the same eight data
         /// scopes.
         /// </summary>
-        private void UpdateResultForDataItemsInScope(Domain.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
+        private void UpdateResultForDataItemsInScope(DomainModel.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
         {
             //<tasks>
             //<task name="Update Results for Data Items In Scope">
@@ -389,7 +388,7 @@ namespace MigrationEngine
             //</tasks>
         }
 
-        private void AddResultForDataItemsInScope(Domain.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
+        private void AddResultForDataItemsInScope(DomainModel.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
         {
             //<tasks>
             //<task name="Add Results for Data Items In Scope">
@@ -438,7 +437,7 @@ namespace MigrationEngine
         /// <summary>
         /// Covers the settings scopes. The data scopes are handled by the two methods above.
         /// </summary>
-        private void AddResultForSettingItemsInScope(Domain.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
+        private void AddResultForSettingItemsInScope(DomainModel.Configuration configuration, DetailedResults detailedMigrationResults, string newSetting)
         {
             //<tasks>
             //<task name="Add Results for Setting Items In Scope">
@@ -503,7 +502,7 @@ namespace MigrationEngine
         /// </summary>
         /// <param name="configuration"></param>
         /// <param name="detailedMigrationResults"></param>
-        private void AddFailedResultForItemsInScopeNotCompleted(Domain.Configuration configuration, DetailedResults detailedMigrationResults)
+        private void AddFailedResultForItemsInScopeNotCompleted(DomainModel.Configuration configuration, DetailedResults detailedMigrationResults)
         {
             //<tasks>
             //<task name="Abort Processing" />
