@@ -253,7 +253,7 @@ namespace MigrationEngine
                             }
                             else
                             {
-                                if ((resourceFlags | RedemptionPropertyTags.STATUS_DEFAULT_STORE) > 0) // Archive - primary
+                                if ((resourceFlags & RedemptionPropertyTags.STATUS_DEFAULT_STORE) > 0) // Archive - primary
                                 {
                                     providerTypesFound += resourceType.ToString() + ", ";
                                     targetProvider_ProfSect[805371935] = "Private Folders for " + emailAddress;
@@ -269,7 +269,7 @@ namespace MigrationEngine
                                 {
                                     providerTypesFound += resourceType.ToString() + ", ";
                                 }
-                                else if ((resourceFlags | RedemptionPropertyTags.STATUS_NO_DEFAULT_STORE) > 0) // Archive - secondary
+                                else if ((resourceFlags & RedemptionPropertyTags.STATUS_NO_DEFAULT_STORE) > 0) // Archive - secondary
                                 {
                                     providerTypesFound += resourceType.ToString() + ", ";
                                 }

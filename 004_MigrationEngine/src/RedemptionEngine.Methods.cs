@@ -332,11 +332,8 @@ namespace MigrationEngine
                                         incrementalItems.Sort("Start");
                                         if (archiveTopFolder != null)
                                         {
-                                            // This filter is not the complement of the one above.
-                                            // A non-recurring item that ends after the threshold
-                                            // matches both, so it is copied to the mailbox and to
-                                            // the archive.
-                                            string archiveFilter = String.Format("[End] <= '{0:yyyy'-'MM'-'dd}' OR [IsRecurring] = 'False'", historicDate);
+                                            // The complement of the filter above: single items that ended by the threshold.
+                                            string archiveFilter = String.Format("[End] <= '{0:yyyy'-'MM'-'dd}' AND [IsRecurring] = 'False'", historicDate);
                                             archivedItems = sourceFolder.Items.Restrict(archiveFilter);
                                         }
                                     }

@@ -3,6 +3,7 @@ using GALLANIX.Common.Types;
 using CV.GLL.Common;
 using MigrationEngine;
 using MigrationEngine.Arguments;
+using BravoTro.MigrationAssistant;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers;

@@ -364,11 +364,14 @@ namespace MAPIHelper
                                         configurationSettings.ServerURL,
                                         configurationSettings.ProxyServer,
                                         ClientAutodiscover.ServerIsConnectionPoint(configurationSettings.ServerURL),
-                                        configurationSettings.CacheModeOff,
+                                        !configurationSettings.CacheModeOff,
                                         out  helperActionResultData.reason,
                                         false,
                                         true);
                                 }
+                                break;
+                            case "ValidateDestinationProfile":
+                                helperActionResultData.success = MigrationEngine.ValidateDestinationProfile(ref helperActionResultData.reason);
                                 break;
                             default:
                                 var reason = "Unrecognized action received from client - " + action;

@@ -1,5 +1,4 @@
-using GarleRix;
-using GarleRix.ClientActions;
+using static GarleRix.ClientActions;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.Logging;
