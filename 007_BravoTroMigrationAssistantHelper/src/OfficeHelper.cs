@@ -298,7 +298,7 @@ namespace BravoTro.MigrationAssistant.Helpers
         }
 
         /// <summary>
-        /// Appends the key's values and, indented further, those of its subkeys.
+        /// Appends the key's values and those of its subkeys (RegistryHelper's listing).
         /// </summary>
         private static void ListKey(RegistryKey root, string path, StringBuilder sb, string indent)
         {
@@ -309,15 +309,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                     sb.AppendLine(string.Format(@"{0}{1}\{2} is not present", indent, root.Name, path));
                     return;
                 }
-                sb.AppendLine(indent + key.Name);
-                foreach (var name in key.GetValueNames())
-                {
-                    sb.AppendLine(string.Format("{0}  {1} = {2}", indent, name, key.GetValue(name)));
-                }
-                foreach (var name in key.GetSubKeyNames())
-                {
-                    ListKey(key, name, sb, indent + "  ");
-                }
+                RegistryHelper.ListRegistryValuesUnderThisKey(key, sb);
             }
         }
     }

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
@@ -22,7 +21,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
     {
         private static readonly DataContractJsonSerializer Serializer = new DataContractJsonSerializer(
             typeof(Dictionary<string, string>), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-        private static readonly BlockingCollection<KeyValuePair<string, byte[]>> Outbox = StartPosting();
+        private static readonly BlockingCollection<KeyValuePair<string, string>> Outbox = StartPosting();
         private readonly string _url;
 
         public JsonTraceListener(string logglyUrl)
@@ -62,35 +61,31 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
             entry["eventId"] = id.ToString();
             entry["message"] = message;
 
-            byte[] json;
+            string json;
             using (var stream = new MemoryStream())
             {
                 Serializer.WriteObject(stream, entry);
-                json = stream.ToArray();
+                json = Encoding.UTF8.GetString(stream.ToArray());
             }
 
             // While the collector is slow and a thousand entries wait, new ones are dropped.
-            Outbox.TryAdd(new KeyValuePair<string, byte[]>(_url, json));
+            Outbox.TryAdd(new KeyValuePair<string, string>(_url, json));
         }
 
-        private static BlockingCollection<KeyValuePair<string, byte[]>> StartPosting()
+        private static BlockingCollection<KeyValuePair<string, string>> StartPosting()
         {
-            var outbox = new BlockingCollection<KeyValuePair<string, byte[]>>(1000);
+            var outbox = new BlockingCollection<KeyValuePair<string, string>>(1000);
             new Thread(() =>
             {
-                using (var client = new WebClient())
+                foreach (var entry in outbox.GetConsumingEnumerable())
                 {
-                    foreach (var entry in outbox.GetConsumingEnumerable())
+                    try
                     {
-                        try
-                        {
-                            client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                            client.UploadData(entry.Key, "POST", entry.Value);
-                        }
-                        catch (Exception)
-                        {
-                            // The collector being away must not disturb the program.
-                        }
+                        PostJsonHelper.CallPostMethod(entry.Value, entry.Key);
+                    }
+                    catch (Exception)
+                    {
+                        // The collector being away must not disturb the program.
                     }
                 }
             }) { IsBackground = true, Name = "JsonTraceListener" }.Start();

@@ -89,7 +89,7 @@ namespace BravoTro.MigrationAssistant.Helpers.IO.BlobStorage
 
         public ICollection<TValue> Values
         {
-            get { return this.Keys.Select(this.Get).ToArray(); }
+            get { throw new NotImplementedException(); }
         }
 
         public TValue this[string key]
@@ -110,29 +110,27 @@ namespace BravoTro.MigrationAssistant.Helpers.IO.BlobStorage
 
         public void Add(KeyValuePair<string, TValue> item)
         {
-            this.Add(item.Key, item.Value);
+            throw new NotImplementedException();
         }
 
         public void Clear()
         {
-            foreach (var key in this.Keys)
-                this.Remove(key);
+            throw new NotImplementedException();
         }
 
         public bool Contains(KeyValuePair<string, TValue> item)
         {
-            return this.ContainsKey(item.Key);
+            throw new NotImplementedException();
         }
 
         public void CopyTo(KeyValuePair<string, TValue>[] array, int arrayIndex)
         {
-            foreach (var item in this)
-                array[arrayIndex++] = item;
+            throw new NotImplementedException();
         }
 
         public int Count
         {
-            get { return this.Keys.Count; }
+            get { throw new NotImplementedException(); }
         }
 
         public bool IsReadOnly
@@ -142,17 +140,17 @@ namespace BravoTro.MigrationAssistant.Helpers.IO.BlobStorage
 
         public bool Remove(KeyValuePair<string, TValue> item)
         {
-            return this.Remove(item.Key);
+            throw new NotImplementedException();
         }
 
         public IEnumerator<KeyValuePair<string, TValue>> GetEnumerator()
         {
-            return this.Keys.Select(k => new KeyValuePair<string, TValue>(k, this.Get(k))).GetEnumerator();
+            throw new NotImplementedException();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
         {
-            return this.GetEnumerator();
+            throw new NotImplementedException();
         }
         #endregion
     }
