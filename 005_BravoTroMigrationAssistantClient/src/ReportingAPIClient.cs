@@ -88,9 +88,9 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                         {
                             ClientAppLogging.Log("Exceptionin ReportingAPIClient.CallWebService", TraceEventType.Error, LoggingEvents.ReportingAPI_CallWebServiceGeneralException);
                             lastWebServiceFailureMessage = response.message;
-
-                            throw newEx;
                         }
+
+                        throw newEx;
                     }
                     else if (failedWebServiceCalls > 0)
                     {

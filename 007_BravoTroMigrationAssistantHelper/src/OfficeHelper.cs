@@ -12,8 +12,9 @@ namespace BravoTro.MigrationAssistant.Helpers
 {
     /// <summary>
     /// Office and Outlook facts, read from the registry keys where Office keeps them: the version
-    /// in the Click-to-Run configuration, the path of OUTLOOK.EXE in App Paths, the bitness under
-    /// Office\&lt;major&gt;.0\Outlook, and the user's settings under HKEY_CURRENT_USER.
+    /// in the Click-to-Run configuration (else OUTLOOK.EXE's file version), the path of
+    /// OUTLOOK.EXE in App Paths, the bitness under Office\&lt;major&gt;.0\Outlook, and the
+    /// user's settings under HKEY_CURRENT_USER.
     /// OutlookVersion gives "0.0" when Outlook has no version (not configured), "0.1" for a
     /// version older than 2007 (not compatible) and "1.1" when the version can't be read.
     /// </summary>
@@ -42,7 +43,15 @@ namespace BravoTro.MigrationAssistant.Helpers
                 {
                     string version = OfficeVersion;
                     if (string.IsNullOrEmpty(version))
-                        return IsOutlookInstalled ? "0.0" : string.Empty;
+                    {
+                        // Without Click-to-Run: the file version of the installed OUTLOOK.EXE.
+                        string path = PathToOutlook();
+                        if (string.IsNullOrEmpty(path))
+                            return string.Empty;
+                        version = File.Exists(path) ? FileVersionInfo.GetVersionInfo(path).FileVersion : null;
+                        if (string.IsNullOrEmpty(version))
+                            return "0.0";
+                    }
                     Version parsed;
                     if (!Version.TryParse(version, out parsed))
                         return "1.1";

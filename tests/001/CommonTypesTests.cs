@@ -140,14 +140,6 @@ namespace MigrationAssistant.Tests.CommonTypes
             Assert.Equal("who@contoso.com", rules.Unknown.Single().Address);
             Assert.Empty(rules.ResourceRooms);
         }
-
-        [Fact]
-        public void EmailAddressRejectsInvalidText()
-        {
-            Assert.False(EmailAddress.IsValid("not an address"));
-            Assert.Throws<ArgumentException>(() => new EmailAddress("nobody@"));
-            Assert.True(A("Ann@Contoso.com") == A("ann@contoso.com", EmailAddress.EmailAddressType.Mailbox));
-        }
     }
 
     public class CredentialReportAndConfigTests

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.CodeDom.Compiler;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using BravoTro.MigrationAssistant.ClientFramework;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers;
@@ -11,6 +13,7 @@ using BravoTro.MigrationAssistant.Helpers.Storage;
 using BravoTro.MigrationAssistant.WebServiceObjects;
 using GALLANIX.Common.Types;
 using MigrationAssistant.Tests.Helpers;
+using Microsoft.CSharp;
 using Microsoft.Win32;
 using Xunit;
 
@@ -26,13 +29,42 @@ namespace MigrationAssistant.Tests.ClientFramework
             Assert.False(ClientOperations.IsAuthorizedForOutlookSetupAssistant("ann@contoso.com", "secret", ref reason));
             Assert.Equal("This address is not licensed to use the Outlook Setup Assistant.", reason);
 
-            reason = (string)StandIns.WithSetting("PostSKOAActivation", "http://127.0.0.1:1/zentafen/activation", () =>
-            {
-                string noService = null;
-                ClientOperations.IsAuthorizedForOutlookSetupAssistant("ann@contoso.com", "secret", ref noService);
-                AppDomain.CurrentDomain.SetData("result", noService);
-            });
+            reason = (string)StandIns.WithSetting("PostSKOAActivation", "http://127.0.0.1:1/zentafen/activation", AuthorizationReason);
             Assert.Equal("Outlook Setup Assistant is unable to obtain authorization for use of this application.", reason);
+        }
+
+        [Fact]
+        public void AReplyOfAnUnknownTypeIsRefused()
+        {
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add("http://127.0.0.1:18081/");
+                listener.Start();
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            var context = listener.GetContext();
+                            byte[] reply = Encoding.UTF8.GetBytes("{\"type\":\"maintenance\",\"message\":\"down\"}");
+                            context.Response.OutputStream.Write(reply, 0, reply.Length);
+                            context.Response.Close();
+                        }
+                    }
+                    catch (Exception) { }   // the listener was closed
+                });
+
+                string reason = (string)StandIns.WithSetting("PostSKOAActivation", "http://127.0.0.1:18081/activation", AuthorizationReason);
+                Assert.Equal("Outlook Setup Assistant is unable to obtain authorization for use of this application.", reason);
+            }
+        }
+
+        private static void AuthorizationReason()
+        {
+            string reason = null;
+            ClientOperations.IsAuthorizedForOutlookSetupAssistant("ann@contoso.com", "secret", ref reason);
+            AppDomain.CurrentDomain.SetData("result", reason);
         }
 
         [Fact]
@@ -70,6 +102,7 @@ namespace MigrationAssistant.Tests.ClientFramework
 
             Assert.True(ClientOperations.ValidateCredentialsByAutodiscovery(settings, ref reason));
             Assert.EndsWith("@contoso.com", settings.ServerURL);
+            Assert.True(ClientAutodiscover.ServerIsConnectionPoint(settings.ServerURL));
             Assert.Equal("127.0.0.1", settings.ProxyServer);
             Assert.True(ClientOperations.ValidateCredentialsByAutodiscovery(settings, ref reason));
 
@@ -107,6 +140,22 @@ namespace MigrationAssistant.Tests.ClientFramework
                 Assert.Equal(MachineHelper.CurrentOSBitness, inventory.SystemType);
                 Assert.True(inventory.DriveSpaceKB > 0);
             });
+
+            // Installed without Click-to-Run: the version is the file version of OUTLOOK.EXE.
+            string exe = Path.Combine(Path.GetTempPath(), "OUTLOOK-" + Guid.NewGuid() + ".exe");
+            new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = exe },
+                "[assembly: System.Reflection.AssemblyFileVersion(\"14.0.6023.1000\")]");
+            WithOutlookVersion("14.0.6023.1000", "x86", () =>
+            {
+                bool patch = false, servicePack = false, noOutlook = false;
+                PCInventory inventory = ClientOperations.CompileInventory(ref patch, ref servicePack, ref noOutlook);
+
+                Assert.Equal("14.0.6023.1000", inventory.OutlookVersion);
+                Assert.StartsWith("14.0.6023.1000 (32-bit)", inventory.OfficeVersion);
+                Assert.Contains("patch is missing: Outlook 2010 update to build 14.0.6025", inventory.Notes);
+                Assert.True(ClientOperations.IsSupportedOutlookInstalled(true));
+            }, exe);
+            File.Delete(exe);
         }
 
         [Fact]
@@ -130,15 +179,24 @@ namespace MigrationAssistant.Tests.ClientFramework
         }
 
         /// <summary>
-        /// Runs check with the Outlook version and bitness written where Office keeps them, then
-        /// puts the version back.
+        /// Runs check with the Outlook version and bitness written where Office keeps them, or
+        /// with no Click-to-Run version and outlookExe registered as OUTLOOK.EXE, then puts the
+        /// version and path back.
         /// </summary>
-        private static void WithOutlookVersion(string version, string bitness, Action check)
+        private static void WithOutlookVersion(string version, string bitness, Action check, string outlookExe = null)
         {
             using (var configuration = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Office\ClickToRun\Configuration"))
+            using (var appPath = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE"))
             {
                 object previous = configuration.GetValue("VersionToReport");
-                configuration.SetValue("VersionToReport", version);
+                object previousPath = appPath.GetValue("");
+                if (outlookExe == null)
+                    configuration.SetValue("VersionToReport", version);
+                else
+                {
+                    configuration.DeleteValue("VersionToReport", false);
+                    appPath.SetValue("", outlookExe);
+                }
                 using (var outlook = Registry.LocalMachine.CreateSubKey(string.Format(@"SOFTWARE\Microsoft\Office\{0}.0\Outlook", version.Split('.')[0])))
                     outlook.SetValue("Bitness", bitness);
                 try
@@ -148,9 +206,10 @@ namespace MigrationAssistant.Tests.ClientFramework
                 finally
                 {
                     if (previous == null)
-                        configuration.DeleteValue("VersionToReport");
+                        configuration.DeleteValue("VersionToReport", false);
                     else
                         configuration.SetValue("VersionToReport", previous);
+                    appPath.SetValue("", previousPath);
                 }
             }
         }

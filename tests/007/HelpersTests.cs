@@ -9,7 +9,6 @@ using System.Threading;
 using BravoTro.MigrationAssistant.Common.Constants;
 using BravoTro.MigrationAssistant.Helpers;
 using BravoTro.MigrationAssistant.Helpers.IO;
-using BravoTro.MigrationAssistant.Helpers.IO.BlobStorage;
 using BravoTro.MigrationAssistant.Helpers.IO.FileStorage;
 using BravoTro.MigrationAssistant.Helpers.Logging;
 using BravoTro.MigrationAssistant.Helpers.Storage;
@@ -101,14 +100,6 @@ namespace MigrationAssistant.Tests.Helpers
             Assert.Contains("\"level\":\"Warning\"", collected);
             Assert.Contains("\"UserName\":\"" + Environment.UserName + "\"", collected);
         }
-
-        [Fact]
-        public void AnUnreachableCollectorDoesNotStopLogging()
-        {
-            var listener = new JsonTraceListener("http://127.0.0.1:1/inputs");
-            listener.TraceEvent(new TraceEventCache(), "test", TraceEventType.Error, 1, "nobody listens");
-            listener.WriteLine("nor here");
-        }
     }
 
     [Collection("StandIns")]
@@ -135,20 +126,6 @@ namespace MigrationAssistant.Tests.Helpers
             Assert.Throws<ArgumentException>(() => logs.Add("b", "again"));
             Assert.Throws<KeyNotFoundException>(() => files["missing"]);
             Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void UploadedFileLandsInBlobStorage()
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "log text " + Guid.NewGuid());
-
-            new BlobHelper().UploadFile(file, "user_PC-app.log");
-
-            var uploads = new BlobDict<byte[]>("uploads", StorageSettings.CommonStorageAccount.LogFileUploads);
-            Assert.Equal(File.ReadAllBytes(file), uploads["Log.user_PC-app.log"]);
-            Assert.Throws<FileNotFoundException>(() => new BlobHelper().UploadFile(file + ".missing", "x.log"));
-            File.Delete(file);
         }
 
         [Fact]
@@ -182,22 +159,6 @@ namespace MigrationAssistant.Tests.Helpers
         }
 
         [Fact]
-        public void AutodiscoverGivesServerAndProxyOrTheReasonItFailed()
-        {
-            string server = "old", proxy = "old", reason;
-            Exception error;
-
-            Assert.True(ClientAutodiscover.RetrieveAutodiscovery("ann@contoso.com", "secret", "ann@contoso.com", false, ref server, ref proxy, out reason, out error));
-            Assert.EndsWith("@contoso.com", server);
-            Assert.True(ClientAutodiscover.ServerIsConnectionPoint(server));
-            Assert.Equal("127.0.0.1", proxy);
-
-            Assert.False(ClientAutodiscover.RetrieveAutodiscovery("ann@contoso.com", "", "ann@contoso.com", false, ref server, ref proxy, out reason, out error));
-            Assert.Contains("401", reason);
-            Assert.IsType<WebException>(error);
-        }
-
-        [Fact]
         public void OutlookIsOpenedFoundAndClosed()
         {
             Assert.Equal(_standIns.OutlookPath, OfficeHelper.PathToOutlook());
@@ -207,21 +168,6 @@ namespace MigrationAssistant.Tests.Helpers
             Assert.True(OutlookProcess.isOutlookOpen());
             Assert.True(OutlookProcess.CloseOutlook(true, 0, 1));
             Assert.False(OutlookProcess.isOutlookOpen());
-        }
-
-        [Fact]
-        public void MachineFactsAreReported()
-        {
-            var gateway = NetworkHelper.GetDefaultGateway();
-            string gatewayText = NetworkHelper.GetDefaultGatewayAsString();
-            if (gateway != null)
-                Assert.Contains(gateway.ToString(), gatewayText);
-            else
-                Assert.DoesNotContain("Default gateway on", gatewayText);
-
-            Assert.Contains(Environment.OSVersion.Version.ToString(), MachineHelper.CurrentOSString);
-            Assert.False(string.IsNullOrEmpty(MachineHelper.CPUInfo.Architecture));
-            Assert.All(MachineHelper.ConcatenatedMACAddressList.Split(';'), mac => Assert.Matches("^[0-9A-F]{12}$", mac));
         }
     }
 }

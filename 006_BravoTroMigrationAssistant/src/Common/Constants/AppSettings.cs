@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using System.Reflection;
 
 namespace BravoTro.MigrationAssistant.Common.Constants
@@ -22,20 +21,18 @@ namespace BravoTro.MigrationAssistant.Common.Constants
         }
 
         /// <summary>
-        /// When the program was built (the time its assembly file was written), in UTC.
+        /// When the program was built, in UTC, fixed in its version "1.0.*": the compiler makes the
+        /// build number the days since 1 January 2000 and the revision half the seconds since
+        /// midnight, local time. Null for a program without such a version.
         /// </summary>
         public static DateTime? AppVersionDate
         {
             get
             {
-                try
-                {
-                    return File.GetLastWriteTimeUtc(Program.Location);
-                }
-                catch (Exception)
-                {
+                Version version = Program.GetName().Version;
+                if (version.Build <= 0)
                     return null;
-                }
+                return new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Local).AddDays(version.Build).AddSeconds(version.Revision * 2).ToUniversalTime();
             }
         }
 
