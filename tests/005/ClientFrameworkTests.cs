@@ -1,6 +1,6 @@
 using System;
-using System.IO;
 using System.CodeDom.Compiler;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
