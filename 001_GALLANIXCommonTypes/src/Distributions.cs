@@ -78,7 +78,7 @@ namespace GALLANIX.Common.Types
 
         public int CompareTo(Distributions myD2)
         {
-            return this.email.CompareTo(myD2.email);
+            return myD2 == null ? 1 : String.Compare(this.email, myD2.email);
         }
 
         /// <summary>
