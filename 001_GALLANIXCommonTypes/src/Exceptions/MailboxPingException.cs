@@ -49,11 +49,10 @@ namespace GALLANIX.Common.Types.Exceptions {
         }
 
         /// <summary>
-        /// innerEx is passed as a format argument with no placeholder, so it is not in the message
-        /// and is not set as InnerException; the status stays Unknown.
+        /// innerEx is set as InnerException and the status is derived from it.
         /// </summary>
         public MailboxPingException(EmailAddress addr, Exception innerEx)
-            : this(string.Format("{0}\nAddress: {1}", BaseErrorMessage, addr, innerEx)) {
+            : this(string.Format("{0}\nAddress: {1}", BaseErrorMessage, addr), innerEx) {
         }
 
         public MailboxPingException(EmailAddress addr, Uri uri, Exception innerEx)
