@@ -19,9 +19,14 @@ namespace GALLANIX.Common.Types
         [DataMember]
         public ICollection<EmailAddress> FoundAddresses { get; protected set; }
         /// <summary>
-        /// Guards writes to _rules only. The grouping getters read _rules without taking this lock.
+        /// Guards writes to _rules and the grouping getters that read _rules.
         /// </summary>
-        private readonly object sLock = new object();
+        private object sLock = new object();
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            sLock = new object();
+        }
         [DataMember]
         private Dictionary<string, List<string>> _rules = new Dictionary<string, List<string>>();
 
@@ -79,16 +84,16 @@ namespace GALLANIX.Common.Types
         public override ICollection<EmailAddress> PublicFolders { get { return FoundAddresses.Where(a => a.AddressType == EmailAddress.EmailAddressType.PublicFolder).ToArray(); } }
 
         // Filters for records with key value in specified domain, and the list count == 1
-        public override ICollection<Association<EmailAddress, EmailAddress>> Aliases { get { return _rules.Where(kv => !Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && FindOrCreateEmailAddress(kv.Key).InDomain(Domain) && kv.Value.Count == 1)
-                                                                                                               .Select(kv => new Association<EmailAddress, EmailAddress>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.Alias), FindOrCreateEmailAddress(kv.Value[0]))).ToArray(); } }
+        public override ICollection<Association<EmailAddress, EmailAddress>> Aliases { get { lock (sLock) { return _rules.Where(kv => !Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && FindOrCreateEmailAddress(kv.Key).InDomain(Domain) && kv.Value.Count == 1)
+                                                                                                               .Select(kv => new Association<EmailAddress, EmailAddress>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.Alias), FindOrCreateEmailAddress(kv.Value[0]))).ToArray(); } } }
 
         // Filters for records with list count == 1
-        public override ICollection<Association<EmailAddress, EmailAddress>> Forwards { get { return _rules.Where(kv => Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && kv.Value.Count == 1)
-                                                                                                               .Select(kv => new Association<EmailAddress, EmailAddress>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.Mailbox), FindOrCreateEmailAddress(kv.Value[0]))).ToArray(); } }
+        public override ICollection<Association<EmailAddress, EmailAddress>> Forwards { get { lock (sLock) { return _rules.Where(kv => Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && kv.Value.Count == 1)
+                                                                                                               .Select(kv => new Association<EmailAddress, EmailAddress>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.Mailbox), FindOrCreateEmailAddress(kv.Value[0]))).ToArray(); } } }
 
         // Filters for records with key value in specified domain, and the list count > 1
-        public override ICollection<Association<EmailAddress, IList<EmailAddress>>> DistributionGroups { get { return _rules.Where(kv => !Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && FindOrCreateEmailAddress(kv.Key).InDomain(Domain) && kv.Value.Count > 1)
-                                                                                                               .Select(kv => new Association<EmailAddress, IList<EmailAddress>>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.DistributionList), kv.Value.Select(a => FindOrCreateEmailAddress(a)).ToList())).ToArray(); } }
+        public override ICollection<Association<EmailAddress, IList<EmailAddress>>> DistributionGroups { get { lock (sLock) { return _rules.Where(kv => !Mailboxes.Contains(FindOrCreateEmailAddress(kv.Key)) && FindOrCreateEmailAddress(kv.Key).InDomain(Domain) && kv.Value.Count > 1)
+                                                                                                               .Select(kv => new Association<EmailAddress, IList<EmailAddress>>(FindOrCreateEmailAddress(kv.Key, EmailAddress.EmailAddressType.DistributionList), kv.Value.Select(a => FindOrCreateEmailAddress(a)).ToList())).ToArray(); } } }
         /// <summary>
         /// Found addresses whose type is still Unknown. Rule targets are never included here.
         /// </summary>
