@@ -253,7 +253,7 @@ namespace GALLANIX.Common.Types
             {
                 // Second try on regex group 2 only: the core date and numeric zone, without a
                 // leading day name or a trailing comment.
-                MatchCollection matches = _DateExtractionRegex.Matches(attempt);
+                MatchCollection matches = _DateExtractionRegex.Matches(Regex.Replace(s.Trim(), @"[\s]+", " "));
                 if (matches.Count > 0)
                 {
                     attempt = matches[0].Groups[2].Value;
