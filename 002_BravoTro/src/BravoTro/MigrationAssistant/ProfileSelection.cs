@@ -346,7 +346,7 @@ namespace BravoTro.MigrationAssistant
                                         // list and may select a store. It selects the saved store,
                                         // the "N/A" entry when the profile has no stores, or the
                                         // first store that matches an email address.
-                                        if (LoadStores(selectedProfile, settings.SourceEmailAddress, settings.EmailAddress365, 
+                                        if (LoadStores(selectedProfile, sourceEmailAddress, destEmailAddress, 
                                                        aliases,
                                                        out profileDefaultStoreName,
                                                        out defaultProfilesFound,
@@ -415,8 +415,8 @@ namespace BravoTro.MigrationAssistant
                                                        // Only the two Exchange source protocols prefer a
                                                        // store whose lowercased name contains "exchange".
                                                        // The first such store is taken.
-                                                       if (settings.MigrationSourceProtocol == "ExchangeWebDav" ||
-                                                            settings.MigrationSourceProtocol == "ExchangeWebServices_EWS")
+                                                       if (settings != null && (settings.MigrationSourceProtocol == "ExchangeWebDav" ||
+                                                            settings.MigrationSourceProtocol == "ExchangeWebServices_EWS"))
                                                        {
                                                             for (int i = 0; i < stores.Count; i++)
                                                             {
