@@ -583,9 +583,14 @@ namespace GarleRix
 						signaled = false;
 						ProcessHelper.HelperWaitHandle.Reset();
 					}
-					// The queue is read here without the lock, while helperToApp_MessageReceived
+					// A copy of the queue is taken under the lock, since helperToApp_MessageReceived
 					// may add to it from the pipe thread under the lock.
-					foreach (var helperResultData in helperResponseDataQueue)
+					List<HelperActionResultData> queueSnapshot;
+					lock (lockHelperResponseQueueChange)
+					{
+						queueSnapshot = new List<HelperActionResultData>(helperResponseDataQueue);
+					}
+					foreach (var helperResultData in queueSnapshot)
 					{
 						// Search the helper response queue for a result matching the current request id
 						//   and return it to the caller. If result isn't in queue, the queue will be 
@@ -614,8 +619,7 @@ namespace GarleRix
 								{
 									helperResponseDataQueue.Remove(helperResultData);
 								}
-								// Removing an item from the list during foreach would make the
-								// enumerator throw, so the loop stops here and the queue is read
+								// After removing an item the loop stops here and the queue is read
 								// again on the next pass.
 								break; // break out of foreach and allow outer loop to continue to next available signal
 							}
