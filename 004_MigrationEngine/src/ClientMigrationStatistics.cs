@@ -107,7 +107,7 @@ namespace MigrationEngine
             var stringBuilder = new StringBuilder();
             foreach (var err in Errors)
             {
-                stringBuilder.AppendLine(String.Format("{0}: {1}", err.Key, string.Join("; ", err.Value)));
+                stringBuilder.AppendLine(String.Format("{0}: {1}", err.Key, string.Join("; ", err.Value.Select(e => string.Join(", ", e)))));
             }
             return stringBuilder.ToString();
         }
