@@ -80,6 +80,7 @@ namespace MigrationEngine
                                 catch (Exception ex5)
                                 {
                                     serverValue = ex5.Message;
+                                    profileSettingsAre_OK = false;
                                 }
 
                                 sb.AppendLine(@"GlobalProfSect INTERNET_CONTENT_ID: " + serverValue);
