@@ -398,6 +398,12 @@ namespace MigrationEngine
                             {
                                 ClientAppLogging.Log(String.Format("Exception when copying source profile '{0}' to new profile '{1}'", sourceProfileName, newProfileName),
                                     e, TraceEventType.Error, 7575757);
+
+                                if (newProfile != null)
+                                {
+                                    DeleteExistingProfile(newProfile);
+                                    newProfile = null;
+                                }
                             }
                         }
                         else
