@@ -84,13 +84,14 @@ namespace MigrationEngine
                 {
                     try
                     {
-                        newService = profileServices[index];
-                        if (newService.ServiceName == "MSEMS")
+                        ProfMan.Service foundService = profileServices[index];
+                        if (foundService.ServiceName == "MSEMS")
                         {
+                            newService = foundService;
                             ClientAppLogging.Log(string.Format("Default Exchange Service found on new profile: '{0}' = '{1}'", newService.ServiceName, newService.DisplayName), TraceEventType.Verbose);
                             break;
                         }
-                        ClientAppLogging.Log(string.Format("Other Service found on new profile: '{0}' = '{1}'", newService.ServiceName, newService.DisplayName), TraceEventType.Verbose);
+                        ClientAppLogging.Log(string.Format("Other Service found on new profile: '{0}' = '{1}'", foundService.ServiceName, foundService.DisplayName), TraceEventType.Verbose);
                     }
                     catch (Exception ex)
                     {
