@@ -227,8 +227,8 @@ namespace MigrationEngine
                                             string dgsmtp = entry.SMTPAddress.ToLower();
                                             Redemption.RDOAddressEntry newmember = getmembers.GetFirst();
                                             // The member cursor is advanced by GetNext inside the
-                                            // try, so a member that throws before that call is
-                                            // re-read on the next pass instead of being skipped.
+                                            // try, and again in the catch, so a member that throws
+                                            // is skipped rather than re-read on the next pass.
                                             for (int imbrcounter = 1; imbrcounter <= getmembers.Count; imbrcounter++)
                                             {
                                                 try
@@ -250,6 +250,14 @@ namespace MigrationEngine
                                                 catch (Exception exsubmember)
                                                 {
                                                     ClientAppLogging.Log(String.Format("Skipping error on dg #{0} '{2}' item {3} with exception: {1}", i, exsubmember.ToString(), dgsmtp, imbrcounter), TraceEventType.Warning);
+                                                    try
+                                                    {
+                                                        newmember = getmembers.GetNext();
+                                                    }
+                                                    catch (Exception)
+                                                    {
+                                                        newmember = null;
+                                                    }
                                                 }
                                             }
                                         }
