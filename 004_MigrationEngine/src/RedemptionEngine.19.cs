@@ -341,10 +341,6 @@ namespace MigrationEngine
             {
                 return;
             }
-            if (item != null)
-            {
-                return;
-            }
             try
             {
                 // Counting and the periodic collection run under one lock because the counter is
