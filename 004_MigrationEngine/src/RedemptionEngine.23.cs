@@ -18,7 +18,7 @@ namespace MigrationEngine
         {
             PR_PROFILE_USER_SMTP_EMAIL_ADDRESS = 0x6641001F,
             PR_EMSMDB_SECTION_UID = 0x3D150102,
-            PR_STORE_PROVIDERS = 0x3D1500ED
+            PR_STORE_PROVIDERS = 0x3D000102
         }
     }
     
