@@ -73,9 +73,11 @@ namespace MigrationEngine
                         Logging.ClientAppLogging.Log("Existing session for StartMigration is with profile '" + session.ProfileName + "' - which is not the destination profile '" + configuration.DestinationProfile + "'", TraceEventType.Verbose, 0);
 
                         // A fresh, unattached session is used here, so the logon block below runs
-                        // for it. The credentials added above stay on the discarded object, so the
-                        // destination logon in this case goes ahead without them.
+                        // for it. The credentials are added to it again, so the destination logon
+                        // in this case uses them.
                         session = RedemptionLoader.new_RDOSession();
+                        session.Credentials.Add("*.onmicrosoft.com", userName, password);
+                        session.Credentials.Add("*.outlook.com", userName, password);
                     }
                     else
                     {
@@ -90,6 +92,8 @@ namespace MigrationEngine
                     // Session being unavailable, falls back to a fresh session. The method then
                     // signs in itself instead of aborting.
                     session = RedemptionLoader.new_RDOSession();
+                    session.Credentials.Add("*.onmicrosoft.com", userName, password);
+                    session.Credentials.Add("*.outlook.com", userName, password);
                 }
 
                 // This is only a log point. A non-null MAPIOBJECT here means the attached client
