@@ -124,12 +124,11 @@ namespace MigrationEngine
                             break;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    // This log reads DefaultMessageClass a second time; if that read throws again,
-                    // the exception leaves this method.
+                    // The log uses the exception message and does not read DefaultMessageClass again.
                     ClientAppLogging.Log(
-                        string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folderName, folder.DefaultMessageClass),
+                        string.Format("DefaultMessageClass: Mailbox folder {0} read failed: '{1}'", folderName, ex.Message),
                     TraceEventType.Error);
                 }
             }
@@ -199,10 +198,10 @@ namespace MigrationEngine
                             break;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     ClientAppLogging.Log(
-                        string.Format("DefaultMessageClass: Mailbox folder {0} type is '{1}'", folderName, folder.DefaultMessageClass),
+                        string.Format("DefaultMessageClass: Mailbox folder {0} read failed: '{1}'", folderName, ex.Message),
                     TraceEventType.Error);
                 }
             }
@@ -296,10 +295,10 @@ namespace MigrationEngine
                             break;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     ClientAppLogging.Log(
-                        string.Format("Exception on Mailbox folder '{0}'. Type is '{1}'", folderName, folder.DefaultMessageClass),
+                        string.Format("Exception on Mailbox folder '{0}'. Error is '{1}'", folderName, ex.Message),
                     TraceEventType.Error);
                 }
 
