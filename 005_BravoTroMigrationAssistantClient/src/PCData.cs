@@ -69,7 +69,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             get { return PCData.Encrypted; }
         }
 
-        public virtual bool IsSystemFile
+        public override bool IsSystemFile
         {
             get { return true; }
         }

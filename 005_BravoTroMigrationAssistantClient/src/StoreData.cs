@@ -19,7 +19,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         public abstract string Folder { get; }//appdata location 
         public abstract bool IsEncrypted { get; }//does the file content need to be decrypted when retrieved?
 
-        public bool IsSystemFile
+        public virtual bool IsSystemFile
         {
             get { return false; }
         }
