@@ -238,7 +238,12 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             // Splits the command at " /uninstall". Everything before it is the executable; the
             // rest, without the leading space, becomes the arguments. So "C:\x\setup.exe
             // /uninstall /quiet" gives "C:\x\setup.exe" and "/uninstall /quiet".
-            int indexUninstall = uninstallString.IndexOf(" /uninstall");
+            int indexUninstall = uninstallString == null ? -1 : uninstallString.IndexOf(" /uninstall");
+            if (indexUninstall < 0)
+            {
+                ClientAppLogging.Log("No usable uninstall command found for the bundle.", TraceEventType.Verbose, 0);
+                return answer;
+            }
             string executable = uninstallString.Substring(0, indexUninstall);
             string arguments = uninstallString.Substring(indexUninstall + 1);
 
