@@ -41,10 +41,11 @@ namespace BravoTro.MigrationAssistant.Helpers.IO
         public ICollection<string> Keys
         {
             get {
-                // The template is turned into a regex by replacing {0} with a named group; other
-                // regex characters in the template stay active, so the "." in "Log.{0}" matches
-                // any character.
-                string valuesPattern = this.Template.Replace("{0}", "(?<KEY>.*)");
+                // The template is turned into a regex by replacing {0} with a named group; the rest
+                // of the template is matched literally, from the start of the key or of a file name
+                // in it (FileDict's keys are full paths) to the end of the key.
+                string valuesPattern = @"(?<![^\\/])" + string.Join("(?<KEY>.*)",
+                    this.Template.Split(new[] { "{0}" }, StringSplitOptions.None).Select(Regex.Escape)) + @"\z";
                 return this._InnerDict.Keys
                     .Select(
                         k => Regex.Match(k, valuesPattern))
