@@ -154,7 +154,14 @@ namespace BravoTro.MigrationAssistant.Helpers.Logging
             catch (Exception exp)
             {
                 // in case the file updating has failed...
-                Log(string.Format("Log exception on event #{0}. {1}", eventId, exp), TraceEventType.Error, 0);
+                try
+                {
+                    Log(string.Format("Log exception on event #{0}. {1}", eventId, exp), TraceEventType.Error, 0);
+                }
+                catch (Exception)
+                {
+                    // the message-only attempt below still runs
+                }
                 // The fallback logs only the message with a "###" marker, dropping the exception
                 // text that may have caused the first failure.
                 try
