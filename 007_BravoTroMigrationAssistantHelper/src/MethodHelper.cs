@@ -52,9 +52,17 @@ namespace BravoTro.MigrationAssistant.Helpers
 		public static T TryExecute<T>(Func<T> func, int timeout, out bool completed)
 		{
 			T toReturn = default(T);
+			Exception error = null;
 			System.Threading.Thread thread = new System.Threading.Thread(delegate()
 			{
-				toReturn = func();
+				try
+				{
+					toReturn = func();
+				}
+				catch (Exception e)
+				{
+					error = e;
+				}
 			});
 			thread.Start();
 			// Join returns false once timeout milliseconds pass; with -1 it waits indefinitely.
@@ -63,6 +71,10 @@ namespace BravoTro.MigrationAssistant.Helpers
 			{
 				// Abort raises ThreadAbortException in func, which may stop it midway.
 				thread.Abort();
+			}
+			else if (error != null)
+			{
+				throw new Exception(string.Format("{0} failed to run.", func.Method.Name), error);
 			}
 			return toReturn;
 		}
