@@ -15,11 +15,11 @@ namespace BravoTro.MigrationAssistant.Helpers
 			IPAddress result = null;
 			try
 			{
-				// Only the first interface that is up is checked; if it has no gateway or none is
-				// up, the null dereference is caught and null is returned.
+				// Only the first interface that is up and has a gateway is used; if none is
+				// found, the null dereference is caught and null is returned.
 				result = NetworkInterface.GetAllNetworkInterfaces().Where(delegate(NetworkInterface o)
 				{
-					return o.OperationalStatus == OperationalStatus.Up;
+					return o.OperationalStatus == OperationalStatus.Up && o.GetIPProperties().GatewayAddresses.Count > 0;
 				}).FirstOrDefault<NetworkInterface>().GetIPProperties().GatewayAddresses.FirstOrDefault<GatewayIPAddressInformation>()
 					.Address;
 			}
