@@ -431,7 +431,10 @@ namespace BravoTro.MigrationAssistant.Helpers
                         else
                         {
                             // make sure we save the backup data if needed
-                            entry.key.SetValue(backupRegistryEntryName, currentValue);
+                            if (entry.key.GetValue(backupRegistryEntryName) == null)
+                            {
+                                entry.key.SetValue(backupRegistryEntryName, currentValue);
+                            }
 
                             var msg1 = string.Format("Key {0} value {1} is already {2}",
                                 entry.key, entry.valueName, currentValue);
