@@ -98,12 +98,12 @@ namespace GALLANIX.Common.Types
         }
 
         /// <summary>
-        /// Orders by email with a culture-sensitive string comparison, so email must not be null on
-        /// either side.
+        /// Orders by email with a culture-sensitive string comparison; a null email sorts first, and
+        /// any instance after null.
         /// </summary>
         public int CompareTo(Mailboxes myM2)
         {
-            return this.email.CompareTo(myM2.email);
+            return myM2 == null ? 1 : String.Compare(this.email, myM2.email);
         }
 
         /// <summary>

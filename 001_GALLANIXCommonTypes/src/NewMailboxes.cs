@@ -56,7 +56,7 @@ namespace GALLANIX.Common.Types
 
         public int CompareTo(NewMailboxes myNM)
         {
-            return this.EmailAddress.CompareTo(myNM.EmailAddress);
+            return myNM == null ? 1 : String.Compare(this.EmailAddress, myNM.EmailAddress);
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace GALLANIX.Common.Types
 
         public int CompareTo(PublicFolders myD2)
         {
-            return this.email.CompareTo(myD2.email);
+            return myD2 == null ? 1 : String.Compare(this.email, myD2.email);
         }
     }
 }

@@ -98,7 +98,7 @@ namespace GALLANIX.Common.Types
 
         public int CompareTo(SharedMailboxes myD2)
         {
-            return this.email.CompareTo(myD2.email);
+            return myD2 == null ? 1 : String.Compare(this.email, myD2.email);
         }
 
         /// <summary>
