@@ -64,6 +64,11 @@ namespace MigrationAssistant.Tests.Helpers
             Assert.True(RegistryHelper.SetRegistryKeysAndBackupCurrentValues(list, sb));
             Assert.Contains("Exception setting", sb.ToString());
             Assert.Equal("new", key.GetValue("Existing"));
+
+            // A second run finds the new value in place and keeps the original in the backup.
+            Assert.True(RegistryHelper.SetRegistryKeysAndBackupCurrentValues(list, sb));
+            Assert.True(RegistryHelper.ResetRegistryKeysFromBackupEntries(list, sb));
+            Assert.Equal("old", key.GetValue("Existing"));
             Registry.CurrentUser.DeleteSubKeyTree(path);
         }
     }
