@@ -7,8 +7,8 @@ namespace GALLANIX.Common.Types.Exceptions
     /// </summary>
     public class CantFindSMTPAdressException : Exception
     {
-        public CantFindSMTPAdressException(string p, Exception inner)
-            : base(p, inner)
+        public CantFindSMTPAdressException(string message, Exception inner)
+            : base(message, inner)
         {
         }
     }

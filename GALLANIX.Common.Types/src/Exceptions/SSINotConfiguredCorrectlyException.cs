@@ -7,8 +7,8 @@ namespace GALLANIX.Common.Types.Exceptions
     /// </summary>
     public class SSINotConfiguredCorrectlyException : Exception
     {
-        public SSINotConfiguredCorrectlyException(string p, Exception inner)
-            : base(p, inner)
+        public SSINotConfiguredCorrectlyException(string message, Exception inner)
+            : base(message, inner)
         {
         }
 

@@ -7,8 +7,8 @@ namespace GALLANIX.Common.Types.Exceptions
     /// </summary>
     public class SourceDownProblemException : Exception
     {
-        public SourceDownProblemException(string p, Exception inner)
-            : base(p, inner)
+        public SourceDownProblemException(string message, Exception inner)
+            : base(message, inner)
         {
         }
     }

@@ -7,8 +7,8 @@ namespace GALLANIX.Common.Types.Exceptions
     /// </summary>
     public class TransientSourceProblemException : Exception
     {
-        public TransientSourceProblemException(string p, Exception inner)
-            : base(p, inner)
+        public TransientSourceProblemException(string message, Exception inner)
+            : base(message, inner)
         {
         }
     }

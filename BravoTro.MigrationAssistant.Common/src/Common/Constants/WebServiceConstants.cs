@@ -348,7 +348,7 @@ namespace BravoTro.MigrationAssistant.Common.Constants
             /// The wording of this value is carried as it stands. Editing it changes the text any
             /// receiver matches on.
             /// </summary>
-            public const string UnknowError = "Unknow Error";
+            public const string UnknownError = "Unknow Error";
             /// <summary>
             /// A numeric code for a failed authentication, kept separate from the string error
             /// above.
