@@ -127,8 +127,7 @@ namespace GALLANIX.Common.Types
                  {
                       XmlSerializer  dictSerializer = new XmlSerializer(typeof(SerializableDictionary<string, string>));
                       MemoryStream  sr =  new MemoryStream(serializedDictionary, 0, serializedDictionary.Length);
-                      SerializableDictionary<string, string> SD = (SerializableDictionary<string, string>)dictSerializer.Deserialize(sr);
-                      return SD;
+                      return (SerializableDictionary<string, string>)dictSerializer.Deserialize(sr);
                  }
                  catch(Exception e)
                  {
@@ -139,8 +138,7 @@ namespace GALLANIX.Common.Types
                          // Try Again with alternate namespace qualifier GALLANIX.Common.Types, not Common.Types
                          XmlSerializer dictSerializer = new XmlSerializer(typeof(SerializableDictionary<string, string>), "GALLANIX.Common.Types");
                          MemoryStream sr = new MemoryStream(serializedDictionary, 0, serializedDictionary.Length);
-                         SerializableDictionary<string, string> SD = (SerializableDictionary<string, string>)dictSerializer.Deserialize(sr);
-                         return SD;
+                         return (SerializableDictionary<string, string>)dictSerializer.Deserialize(sr);
                      }
                      catch
                      {

@@ -46,9 +46,9 @@ namespace GALLANIX.Common.Types
         /// </summary>
         public override string ToString()
         {
-            return ((string)String.Join("\t", Details)) + "\t" +
-                   ((string)String.Join("\t", new object[] { this.ErrorName, this.ErrType, this.Level, this.Reason, this.ReasonGroup, this.Source, this.SourceProtocol, this.SourceAddress, this.SourceUserId, this.SourcePath,
-                this.DestinationAddress, this.DestinationUserId, this.DestinationPath, this.ObjectType, this.ErrorProfile, this.TimeStamp, this.RemedialAction }));
+            return String.Join("\t", Details) + "\t" +
+                   String.Join("\t", new object[] { this.ErrorName, this.ErrType, this.Level, this.Reason, this.ReasonGroup, this.Source, this.SourceProtocol, this.SourceAddress, this.SourceUserId, this.SourcePath,
+                this.DestinationAddress, this.DestinationUserId, this.DestinationPath, this.ObjectType, this.ErrorProfile, this.TimeStamp, this.RemedialAction });
         } //ToString()
 
     }

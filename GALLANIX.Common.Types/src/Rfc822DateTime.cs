@@ -201,8 +201,7 @@ namespace GALLANIX.Common.Types
 
             // Any token equal to an earlier one is dropped, not only zone tokens. A named zone
             // that maps to an offset already present therefore appears once.
-            var n = string.Join(" ", bits.Distinct());
-            return n;
+            return string.Join(" ", bits.Distinct());
         }
 
         /// <summary>
