@@ -780,7 +780,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         /// </summary>
         public static bool AreSCPChangesRequired(ref string reason)
         {
-            bool SomethingWasChanged = false;
+            bool changesRequired = false;
 
             string domainName = "";
             reason = "";
@@ -792,11 +792,11 @@ namespace BravoTro.MigrationAssistant.ClientFramework
                 {
                     StringBuilder details = ActiveDirectoryHelper.ListSCPUrls(SCPUrls, isSCPadded);
                     reason = details.ToString();
-                    SomethingWasChanged = true;
+                    changesRequired = true;
                 }
             }
 
-            return SomethingWasChanged;
+            return changesRequired;
         }
         /// <summary>
         /// Returns a comprehensive hardware and software inventory
@@ -1183,16 +1183,16 @@ namespace BravoTro.MigrationAssistant.ClientFramework
             {
                 try
                 {
-                    StringBuilder processList = new StringBuilder();
+                    StringBuilder uninstallKeyList = new StringBuilder();
 
-                    processList.AppendLine();
-                    processList.AppendLine("----------------------------------------------------------------------");
-                    processList.AppendLine("Uninstall keys:");
-                    processList.AppendLine("----------------------------------------------------------------------");
-                    OfficeHelper.GetUninstallKeyList(processList);
-                    processList.AppendLine("----------------------------------------------------------------------");
+                    uninstallKeyList.AppendLine();
+                    uninstallKeyList.AppendLine("----------------------------------------------------------------------");
+                    uninstallKeyList.AppendLine("Uninstall keys:");
+                    uninstallKeyList.AppendLine("----------------------------------------------------------------------");
+                    OfficeHelper.GetUninstallKeyList(uninstallKeyList);
+                    uninstallKeyList.AppendLine("----------------------------------------------------------------------");
 
-                    ClientAppLogging.Log(processList.ToString(), TraceEventType.Verbose);
+                    ClientAppLogging.Log(uninstallKeyList.ToString(), TraceEventType.Verbose);
                 }
                 catch (Exception ex)
                 {

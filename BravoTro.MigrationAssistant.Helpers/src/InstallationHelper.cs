@@ -29,14 +29,14 @@ namespace BravoTro.MigrationAssistant.Helpers
                     catch (Exception) { }
                 }
 
-                var registry64Mash = RegistryHelper.LocalMachine64Registry;
-                var registry32Mash = RegistryHelper.LocalMachine32Registry;
+                var localMachine64 = RegistryHelper.LocalMachine64Registry;
+                var localMachine32 = RegistryHelper.LocalMachine32Registry;
 
-                if (string.IsNullOrEmpty(_OrganizationKey) && registry32Mash != null)
+                if (string.IsNullOrEmpty(_OrganizationKey) && localMachine32 != null)
                 {
                     try
                     {
-                        var softwareRegistryKey = registry32Mash.OpenSubKey(@"SOFTWARE\BravoTro");
+                        var softwareRegistryKey = localMachine32.OpenSubKey(@"SOFTWARE\BravoTro");
                         if (softwareRegistryKey != null)
                         {
                             _OrganizationKey = softwareRegistryKey.GetValue("OrganizationKey") as string;
@@ -46,11 +46,11 @@ namespace BravoTro.MigrationAssistant.Helpers
                 }
                 // Reference comparison; two handles from OpenBaseKey are separate objects, so this
                 // does not catch the case where both views are the same.
-                if (string.IsNullOrEmpty(_OrganizationKey) && registry64Mash != null && registry64Mash != registry32Mash)
+                if (string.IsNullOrEmpty(_OrganizationKey) && localMachine64 != null && localMachine64 != localMachine32)
                 {
                     try
                     {
-                        var softwareRegistryKey = registry64Mash.OpenSubKey(@"SOFTWARE\BravoTro");
+                        var softwareRegistryKey = localMachine64.OpenSubKey(@"SOFTWARE\BravoTro");
                         if (softwareRegistryKey != null)
                         {
                             _OrganizationKey = softwareRegistryKey.GetValue("OrganizationKey") as string;

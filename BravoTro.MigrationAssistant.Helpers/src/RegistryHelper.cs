@@ -148,10 +148,10 @@ namespace BravoTro.MigrationAssistant.Helpers
 
             try
             {
-                SecurityIdentifier ntaccount = SafeGetSecurityIdentifier(user);
-                if (ntaccount != null)
+                SecurityIdentifier userSid = SafeGetSecurityIdentifier(user);
+                if (userSid != null)
                 {
-                    sid = ntaccount.Value;
+                    sid = userSid.Value;
                     try
                     {
                         rk = Registry.Users.OpenSubKey(sid, writable);
@@ -159,7 +159,7 @@ namespace BravoTro.MigrationAssistant.Helpers
                         {
                             try
                             {
-                                var username = ((NTAccount)ntaccount.Translate(typeof(NTAccount))).Value;
+                                var username = ((NTAccount)userSid.Translate(typeof(NTAccount))).Value;
                             }
                             catch (Exception)
                             {

@@ -38,7 +38,7 @@ namespace BravoTro.MigrationAssistant.Helpers
             LASTINPUTINFO lis = new LASTINPUTINFO();
             // GetLastInputInfo fails unless cbSize is set to the size of the struct before the
             // call.
-            lis.cbSize = (int)Marshal.SizeOf(lis);
+            lis.cbSize = Marshal.SizeOf(lis);
             lis.dwTime = 0;
 
             int envTicks = Environment.TickCount;

@@ -19,7 +19,7 @@ namespace BravoTro.MigrationAssistant.Helpers.IO
             // Each call builds a new blob dictionary for the "uploads" container and wraps it so
             // stored names become preface plus the given name, e.g. "Log.app.txt".
             var list = new BlobDict<byte[]>("uploads", StorageSettings.CommonStorageAccount.LogFileUploads);
-            var azureFilter = new DictFilter<Byte[]>(preface + "{0}", list as IDictionary<string, byte[]>);
+            var azureFilter = new DictFilter<Byte[]>(preface + "{0}", list);
 
             // Get file contents
             Byte[] bytes = null;
@@ -27,12 +27,12 @@ namespace BravoTro.MigrationAssistant.Helpers.IO
             {
                 // FileShare.ReadWrite lets the file be read while a trace listener still has it
                 // open for writing.
-                FileStream sourc = File.Open(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                bytes = new byte[sourc.Length];
+                FileStream sourceStream = File.Open(sourceFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                bytes = new byte[sourceStream.Length];
                 // The whole file is read in one call and cast to int, so files over 2 GB cannot be
                 // read this way.
-                sourc.Read(bytes, 0, (int)sourc.Length);
-                sourc.Close();
+                sourceStream.Read(bytes, 0, (int)sourceStream.Length);
+                sourceStream.Close();
             }
             this.UploadFile(azureFilter, destFileName, bytes);
         }

@@ -34,9 +34,9 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
                     // access rule lets every account open it. That way the service and
                     // user-session processes share the same lock whoever created it.
                     _mutexLock = new Mutex(false, "Global\\BravoTro.Storage", out createdNew);
-                    MutexAccessRule mutex = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
+                    MutexAccessRule accessRule = new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.FullControl, AccessControlType.Allow);
                     MutexSecurity security = new MutexSecurity();
-                    security.AddAccessRule(mutex);
+                    security.AddAccessRule(accessRule);
                     _mutexLock.SetAccessControl(security);
                 }
                 return _mutexLock;
@@ -133,8 +133,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
         /// </summary>
         private static bool fileContentsAreAllZero(string info)
         {
-            string s = info;
-            for (int i = 0; i < s.Length; i++) if (s[i] != 0) return false;
+            for (int i = 0; i < info.Length; i++) if (info[i] != 0) return false;
             return true;
         }
 
