@@ -46,9 +46,9 @@ namespace GarleRix
 		/// Subscribing reads the MigrationEngine property, so the in-process engine is created even
 		/// when all calls go to the helper.
 		/// </summary>
-		public MigrationEngineProxy(CultureInfo lcid)
+		public MigrationEngineProxy(CultureInfo culture)
 		{
-			migrationCulture = lcid;
+			migrationCulture = culture;
 
 			MigrationEngine.OnUpdate += _migrationEngineProxy_OnUpdate;
 			MigrationEngine.OnMilestone += _migrationEngineProxy_OnMilestone;

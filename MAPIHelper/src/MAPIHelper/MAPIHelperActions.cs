@@ -207,13 +207,13 @@ namespace MAPIHelper
                                     string profileNameForCache = actionMessage.Data.Substring(index1, length1);
                                     string storeNameForCache = actionMessage.Data.Substring(index2, length2);
 
-                                    int? count;
-                                    int? mbCount;
-                                    helperActionResultData.doubleValue1 = MigrationEngine.CalculateStoreSize(profileNameForCache, storeNameForCache, out count, out mbCount);
+                                    int? rulesCount;
+                                    int? additionalConnectionsCount;
+                                    helperActionResultData.doubleValue1 = MigrationEngine.CalculateStoreSize(profileNameForCache, storeNameForCache, out rulesCount, out additionalConnectionsCount);
                                     // The counts are passed back as the engine set them, null
                                     // included.
-                                    helperActionResultData.intValue1 = count;
-                                    helperActionResultData.intValue2 = mbCount;
+                                    helperActionResultData.intValue1 = rulesCount;
+                                    helperActionResultData.intValue2 = additionalConnectionsCount;
 
                                     helperActionResultData.success = true;
                                     helperActionResultData.reason = "";
@@ -221,9 +221,9 @@ namespace MAPIHelper
                                 break;
                             case "CaptureEmailData":
                                 {
-                                    string bravotroEmailData = actionMessage.Data;
+                                    string sourceProfileName = actionMessage.Data;
                                     var emailData = PersistedClientData.GetEmailData();
-                                    helperActionResultData.success = MigrationEngine.CaptureEmailData(bravotroEmailData, emailData, ref helperActionResultData.reason, true, true);
+                                    helperActionResultData.success = MigrationEngine.CaptureEmailData(sourceProfileName, emailData, ref helperActionResultData.reason, true, true);
                                     // The email data file is written only when the capture reports
                                     // success.
                                     if (helperActionResultData.success)
@@ -290,18 +290,18 @@ namespace MAPIHelper
                                     // The out value keeps whatever the engine assigned before a
                                     // throw. It stays false if nothing was assigned, and the catch
                                     // reports that value.
-                                    bool allowStoresAlreadyMigrated = false;
+                                    bool isCurrentProfileInOutlook = false;
                                     string stringdataFromClient = actionMessage.Data;
                                     try
                                     {
-                                        helperActionResultData.stringList = MigrationEngine.GetNamesOfStoresAvailableToMigrateOnProfile(stringdataFromClient, out helperActionResultData.strValue1, out allowStoresAlreadyMigrated);
-                                        helperActionResultData.boolValue1 = allowStoresAlreadyMigrated;
+                                        helperActionResultData.stringList = MigrationEngine.GetNamesOfStoresAvailableToMigrateOnProfile(stringdataFromClient, out helperActionResultData.strValue1, out isCurrentProfileInOutlook);
+                                        helperActionResultData.boolValue1 = isCurrentProfileInOutlook;
                                         helperActionResultData.success = true;
                                         helperActionResultData.reason = "";
                                     }
                                     catch (Exception ex)
                                     {
-                                        helperActionResultData.boolValue1 = allowStoresAlreadyMigrated;
+                                        helperActionResultData.boolValue1 = isCurrentProfileInOutlook;
                                         helperActionResultData.success = false;
                                         // Only the exception message is returned. This failure is
                                         // not logged.
@@ -317,12 +317,12 @@ namespace MAPIHelper
                                 break;
                             case "MakeProfileDefault":
                                 {
-                                    bool rebootNeeded = false;
+                                    bool wasAlreadyDefault = false;
                                     string profileName = actionMessage.Data;
-                                    helperActionResultData.success = MigrationEngine.MakeProfileDefaultByName(profileName, ref helperActionResultData.reason, ref rebootNeeded);
-                                    // Returned so the client can decide whether a reboot is needed
-                                    // after the default changes.
-                                    helperActionResultData.boolValue1 = rebootNeeded;
+                                    helperActionResultData.success = MigrationEngine.MakeProfileDefaultByName(profileName, ref helperActionResultData.reason, ref wasAlreadyDefault);
+                                    // Returned so the client knows whether the profile was already
+                                    // the default.
+                                    helperActionResultData.boolValue1 = wasAlreadyDefault;
                                 }
                                 break;
                             case "PreMigrationCheck":

@@ -595,7 +595,7 @@ namespace BravoTro.MigrationAssistant
                     {
                         configSettings.SourceProfileName = clientStateData.ProfileToMigrate;
                         configSettings.SourceStoreName = clientStateData.StoreToMigrate;
-                        ((StoreData)clientMigrationData).SaveDataToFile();
+                        clientMigrationData.SaveDataToFile();
                         ClientAppLogging.Log(String.Format("Save selected source profile '{0}' store '{1}' to migration settings", configSettings.SourceProfileName, configSettings.SourceStoreName), TraceEventType.Verbose);
                     } 
                     else
@@ -1170,9 +1170,9 @@ namespace BravoTro.MigrationAssistant
             }));
             Thread.Sleep(1500);
 
-            bool foundAndMadeDefault = false;
+            bool wasAlreadyDefault = false;
             string msg = "";
-            bool profileMadeDefault = MigrationEngineProxy.MakeProfileDefaultByName(configSettings.ProfileName, ref msg, ref foundAndMadeDefault);
+            bool profileMadeDefault = MigrationEngineProxy.MakeProfileDefaultByName(configSettings.ProfileName, ref msg, ref wasAlreadyDefault);
 
             this.Dispatcher.Invoke(new MethodInvoker(() =>
             {
@@ -1369,7 +1369,7 @@ namespace BravoTro.MigrationAssistant
                         configSettings.UsePasswordAPI = false;
                         configSettings.UseExistingSessionOnDestination = false;
                         configSettings.SourceEmailAddress = configSettings.EmailAddress365;
-                        ((StoreData)clientMigrationData).SaveDataToFile();
+                        clientMigrationData.SaveDataToFile();
 
                         App.emailAddressForLogging = configSettings.EmailAddress365;
 
@@ -1739,8 +1739,8 @@ namespace BravoTro.MigrationAssistant
 
                 this.Dispatcher.Invoke(new MethodInvoker(() =>
                 {
-                    bool showMigrataionProgress = false;
-                    if (showMigrataionProgress)
+                    bool showMigrationProgress = false;
+                    if (showMigrationProgress)
                     {
                         viewModel.stackPanelMigrationProgressVisible = true;
                     }
@@ -1784,7 +1784,7 @@ namespace BravoTro.MigrationAssistant
 
                 configSettings.StoreSettings.Add(migrationStore);
 
-                ((StoreData)clientMigrationData).SaveDataToFile();
+                clientMigrationData.SaveDataToFile();
 
                 DetailedResults results = MigrationEngineProxy.PerformMigrationScopes(new DetailedResults());
                 ClientAppLogging.Log("bgWorker_Migrate completed migrating scopes", TraceEventType.Verbose);
@@ -1889,13 +1889,13 @@ namespace BravoTro.MigrationAssistant
                         mailbox = configSettings.EmailAddress365;
                         aliases = configSettings.Aliases;
                     }
-                    string error;
-                    string details;
-                    int returnCode = 0;
+                    string defaultStoreName;
+                    string matchedStoreName;
+                    int emailMatchedCount = 0;
                     if (selectedProfile == "N/A")
                     {
                     }
-                    else if (!profileSelection.LoadStores(selectedProfile, userPrincipalName, mailbox, aliases, out error, out returnCode, out details))
+                    else if (!profileSelection.LoadStores(selectedProfile, userPrincipalName, mailbox, aliases, out defaultStoreName, out emailMatchedCount, out matchedStoreName))
                     {
                         failure.Text = Properties.Resources.UserSettings_FailureGeneric;
                         failure.Visibility = Visibility.Visible;
@@ -2087,7 +2087,7 @@ namespace BravoTro.MigrationAssistant
         private void MigrationEnded(bool completionStatus, DetailedResults updatedDetailedResults)
         {
             DetailedResults detailedMigrationResults = (Application.Current as App).DetailedMigrationResults;
-            if ((updatedDetailedResults != null) && ((object)updatedDetailedResults != (object)detailedMigrationResults))
+            if ((updatedDetailedResults != null) && (updatedDetailedResults != detailedMigrationResults))
             {
                 ClientAppLogging.Log("For some reason the detailedMigrationResults object is not the same one passed in", TraceEventType.Warning);
                 detailedMigrationResults = updatedDetailedResults;

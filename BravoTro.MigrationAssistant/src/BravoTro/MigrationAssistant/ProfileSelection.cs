@@ -223,12 +223,11 @@ namespace BravoTro.MigrationAssistant
                                         {
                                              ClientAppLogging.Log(string.Format("See if any of the '{0}' profiles contains source email address '{1}'", profiles.Count, sourceEmailAddress), TraceEventType.Verbose);
 
-                                             // Despite its name, this counter counts profiles that
-                                             // matched by any of three tests: source address,
-                                             // destination address or alias. Auto-selection needs
-                                             // it to be exactly 1.
-                                             int profilesThatContainSourceEmailAddress = 0;
-                                             int profilesThatContainedTheAddress = -1;
+                                             // This counter counts profiles that matched by any of
+                                             // three tests: source address, destination address or
+                                             // alias. Auto-selection needs it to be exactly 1.
+                                             int matchingProfileCount = 0;
+                                             int indexOfProfileThatContainedTheAddress = -1;
                                              string autoSelectStoreReason = "?";
                                              string storeThatContainedTheAddress = string.Empty;
                                              // The stores field is overwritten for each profile in
@@ -244,29 +243,29 @@ namespace BravoTro.MigrationAssistant
                                                   try
                                                   {
                                                        // Find all the stores on the profile
-                                                       stores = MigrationEngineProxy.GetNamesOfStoresAvailableToMigrateOnProfile(profiles[i], out string storeDefaultPath, out isExchange);
+                                                       stores = MigrationEngineProxy.GetNamesOfStoresAvailableToMigrateOnProfile(profiles[i], out string defaultStoreName, out isExchange);
 
                                                        if (FindStoreInProfileThatContainsEmailAddress(profiles[i], sourceEmailAddress, out storeWithEmail, stores))
                                                        {
                                                             ClientAppLogging.Log(string.Format("Profile '{0}' contains source email address '{1}'", profiles[i],sourceEmailAddress), TraceEventType.Verbose);
-                                                            profilesThatContainedTheAddress = i;
-                                                            ++profilesThatContainSourceEmailAddress;
+                                                            indexOfProfileThatContainedTheAddress = i;
+                                                            ++matchingProfileCount;
                                                             autoSelectStoreReason = "source email address";
                                                        }
                                                        else if ((sourceEmailAddress != destEmailAddress) && 
                                                                 FindStoreInProfileThatContainsEmailAddress(profiles[i], destEmailAddress, out storeWithEmail, stores))
                                                        {
                                                             ClientAppLogging.Log(string.Format("Profile '{0}' contains destination email address '{1}'", profiles[i], destEmailAddress), TraceEventType.Verbose);
-                                                            profilesThatContainedTheAddress = i;
-                                                            ++profilesThatContainSourceEmailAddress;
+                                                            indexOfProfileThatContainedTheAddress = i;
+                                                            ++matchingProfileCount;
                                                             autoSelectStoreReason = "destination email address";
                                                        }
                                                        else if ((!String.IsNullOrEmpty(aliases)) &&
                                                                 FindStoreInProfileThatMatchesAnAlias(profiles[i], aliases, out storeWithEmail, stores))
                                                        {
                                                             ClientAppLogging.Log(string.Format("Profile '{0}' matches one of the aliases in '{1}'", profiles[i], aliases), TraceEventType.Verbose);
-                                                            profilesThatContainedTheAddress = i;
-                                                            ++profilesThatContainSourceEmailAddress;
+                                                            indexOfProfileThatContainedTheAddress = i;
+                                                            ++matchingProfileCount;
                                                             autoSelectStoreReason = "alias";
                                                        }
                                                        else
@@ -283,7 +282,7 @@ namespace BravoTro.MigrationAssistant
                                                        if(isExchange)
                                                        {
                                                             // Note that this profile has been seleccted
-                                                            profilesThatContainSourceEmailAddress = 1;
+                                                            matchingProfileCount = 1;
                                                             break;
                                                        }
                                                   }
@@ -297,7 +296,7 @@ namespace BravoTro.MigrationAssistant
                                              // Exactly one matching profile is required. If two
                                              // non-Exchange profiles both match, neither is
                                              // chosen, and the user has to pick.
-                                             if (profilesThatContainSourceEmailAddress == 1)
+                                             if (matchingProfileCount == 1)
                                              {
                                                   storeWithEmail = storeThatContainedTheAddress;
                                                   // Puts back the matched profile's store list,
@@ -307,8 +306,8 @@ namespace BravoTro.MigrationAssistant
 
                                                   // One profile was found that contains the email address
                                                   //... Select it for user convenience.
-                                                  profileSelectedIndex = profilesThatContainedTheAddress;
-                                                  selectedProfile = profiles[profilesThatContainedTheAddress];
+                                                  profileSelectedIndex = indexOfProfileThatContainedTheAddress;
+                                                  selectedProfile = profiles[indexOfProfileThatContainedTheAddress];
                                                   ClientAppLogging.Log(string.Format("Profile '{0}' store '{1}' contains {2}.",
                                                        selectedProfile, storeWithEmail, autoSelectStoreReason), TraceEventType.Verbose);
 
@@ -335,7 +334,7 @@ namespace BravoTro.MigrationAssistant
                                    // Did we autoselect the profile?
                                    if (profileSelectedIndex >= 0 && storeSelectedIndex < 0)
                                    {
-                                        int defaultProfilesFound = 0;
+                                        int emailMatchedCount = 0;
                                         string profileDefaultStoreName = string.Empty;
                                         string matchedStoreName = string.Empty;
 
@@ -349,7 +348,7 @@ namespace BravoTro.MigrationAssistant
                                         if (LoadStores(selectedProfile, sourceEmailAddress, destEmailAddress, 
                                                        aliases,
                                                        out profileDefaultStoreName,
-                                                       out defaultProfilesFound,
+                                                       out emailMatchedCount,
                                                        out matchedStoreName))
                                         {
                                              // Loaded all the profiles (some may have loaded as message only profiles)
@@ -376,7 +375,7 @@ namespace BravoTro.MigrationAssistant
                                                   }
                                              }
                                              // See if there is only one profile and store matching email and could be a store without type :()
-                                             else if (profiles.Count == 1 && defaultProfilesFound == 1)
+                                             else if (profiles.Count == 1 && emailMatchedCount == 1)
                                              {
                                                   // matchedStoreName is the last store matched, which
                                                   // is the only one when the count is 1.
@@ -899,7 +898,7 @@ namespace BravoTro.MigrationAssistant
                          if (refreshStores)
                          {
                               // Load the stores in the profile
-                              stores = MigrationEngineProxy.GetNamesOfStoresAvailableToMigrateOnProfile(profiles[0], out string storeDefaultPath, out bool isExchange);
+                              stores = MigrationEngineProxy.GetNamesOfStoresAvailableToMigrateOnProfile(profiles[0], out string defaultStoreName, out bool isExchange);
                          }
 
                          foreach (string store in stores)
