@@ -33,7 +33,7 @@ namespace MigrationEngine
         public MigrationReport MR = new MigrationReport();
         private Dictionary<string, List<string[]>> _Errors = new Dictionary<string, List<string[]>>();
         public Dictionary<string, List<string[]>> Errors { get { return _Errors; } }
-        public static readonly string[] ExceptedErrors = new[] { "TBD" };
+        public static readonly string[] ExpectedErrors = new[] { "TBD" };
         private static readonly string[] _ReportHeader = new[] { "Error", "Name", "CreatedDate", "Guid", "Retrieved" };
 
         /// <summary>
@@ -42,14 +42,14 @@ namespace MigrationEngine
         /// </summary>
         public void RecordError(string exMessage, string itemString)
         {
-            var foo = new string[] { exMessage, itemString };
+            var errorEntry = new string[] { exMessage, itemString };
             if (Errors.ContainsKey(exMessage))
             {
-                Errors[exMessage].Add(foo);
+                Errors[exMessage].Add(errorEntry);
             }
             else
             {
-                Errors.Add(exMessage, new List<string[]>() { foo });
+                Errors.Add(exMessage, new List<string[]>() { errorEntry });
             }
         }
 
@@ -62,7 +62,7 @@ namespace MigrationEngine
         }
 
         /// <summary>
-        /// Counts occurrences whose message is listed in ExceptedErrors. Together with
+        /// Counts occurrences whose message is listed in ExpectedErrors. Together with
         /// NumUnexpectedErrors this covers every recorded error. For example, 2 entries under "TBD"
         /// and 3 under another message give 2 expected and 3 unexpected.
         /// </summary>
@@ -73,7 +73,7 @@ namespace MigrationEngine
                 var n = 0;
                 foreach (var err in Errors)
                 {
-                    if (ExceptedErrors.Contains(err.Key))
+                    if (ExpectedErrors.Contains(err.Key))
                     {
                         n += err.Value.Count;
                     }
@@ -89,7 +89,7 @@ namespace MigrationEngine
                 var n = 0;
                 foreach (var err in Errors)
                 {
-                    if (!ExceptedErrors.Contains(err.Key))
+                    if (!ExpectedErrors.Contains(err.Key))
                     {
                         n += err.Value.Count;
                     }

@@ -55,7 +55,7 @@ namespace MigrationEngine
         bool DeleteExistingProfileByName(string deleteProfileName, out string reason);
         bool PreMigrationCheck(string destProfileName, string sourceProfileName, string storeToMigrate, string userName, string password, ref string reason);
         bool ValidateDestinationProfile(ref string reason);
-        DetailedResults NullMigration(DetailedResults detaileResults);
+        DetailedResults NullMigration(DetailedResults detailedResults);
         /// <summary>
         /// Takes the results object and returns it, so callers should use the returned instance.
         /// </summary>

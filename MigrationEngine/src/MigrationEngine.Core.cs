@@ -21,7 +21,7 @@ namespace MigrationEngine
         /// into the report as a line instead of being thrown, so the caller always gets a string
         /// back.
         /// </summary>
-        private static string GetProperyListOnProviders(ProfMan.Service service, bool serverIsConnectionPoint)
+        private static string GetPropertyListOnProviders(ProfMan.Service service, bool serverIsConnectionPoint)
         {
             var sb = new StringBuilder();
 
@@ -47,15 +47,15 @@ namespace MigrationEngine
             else {
                 sb.AppendLine(string.Format("List providers for Exchange Service: '{0}' - '{1}'", sname, name));
                 try {
-                    Providers sprovis = service.Providers;
-                    var sp = sprovis.Count;
+                    Providers providers = service.Providers;
+                    var providerCount = providers.Count;
                     // The provider collection is indexed from 1, so j runs 1..Count inclusive; a
                     // count of zero writes only the heading line.
-                    for (var j = 1; j <= sp; j++) {
+                    for (var j = 1; j <= providerCount; j++) {
                         // Failing to fetch provider j is logged by its index and the loop moves on
                         // to the next one.
                         try {
-                            IProvider provider = sprovis[j];
+                            IProvider provider = providers[j];
                             sb.AppendLine(string.Format("Provider {0} ({1})", provider.ResourceType, provider.DisplayName));
                             // A failure while reading properties is logged by the provider's
                             // display name, keeping the provider line already written.
@@ -86,10 +86,8 @@ namespace MigrationEngine
                                         // The label here differs from the tag passed in; the
                                         // report keeps the label as written.
                                         sb.AppendLine(string.Format("PR_ROH_PROXY_SERVER:{0}", GetProviderValue(provider, MAPITags.PR_INTERNET_MIME_HEADERS)));
-                                        object pro_scheme = GetProviderValue(provider, MAPITags.PR_ROH_PROXY_AUTH_SCHEME);
-                                        sb.AppendLine(string.Format("PR_ROH_PROXY_AUTH_SCHEME:{0}", pro_scheme));
-                                        object pro_flags = GetProviderValue(provider, MAPITags.PR_ROH_FLAGS);
-                                        sb.AppendLine(string.Format("PR_ROH_FLAGS:{0}", pro_flags));
+                                        sb.AppendLine(string.Format("PR_ROH_PROXY_AUTH_SCHEME:{0}", GetProviderValue(provider, MAPITags.PR_ROH_PROXY_AUTH_SCHEME)));
+                                        sb.AppendLine(string.Format("PR_ROH_FLAGS:{0}", GetProviderValue(provider, MAPITags.PR_ROH_FLAGS)));
                                         // The label here differs from the tag passed in; the
                                         // report keeps the label as written.
                                         sb.AppendLine(string.Format("PR_PROFILE_CONFIG_FLAGS:{0}", GetProviderValue(provider, MAPITags.PR_INTERNET_CONVERSION_HINTS)));

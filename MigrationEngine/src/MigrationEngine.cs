@@ -108,7 +108,7 @@ namespace MigrationEngine
                 Redemption.RDOSession session = Redemption.RedemptionLoader.new_RDOSession();
                 version = session.OutlookVersion;
                 Marshal.ReleaseComObject(session);
-                Version vvv = new Version(version);
+                _ = new Version(version);
             }
             catch (Exception ex)
             {
@@ -515,7 +515,6 @@ namespace MigrationEngine
                 try
                 {
                     // Only call this if it the object implements RDOAccount
-                    // (email8)
                     var accountAsAObject = store.StoreAccount;
                     if (accountAsAObject != null)
                     {

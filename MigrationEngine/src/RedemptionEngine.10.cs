@@ -123,7 +123,7 @@ namespace MigrationEngine
                                             try
                                             {
                                                 ProfMan.Service service = services[j];
-                                                sb.AppendLine(GetProperyListOnProviders(service, serverIsConnectionPoint));
+                                                sb.AppendLine(GetPropertyListOnProviders(service, serverIsConnectionPoint));
                                             }
                                             catch (Exception ex1)
                                             {

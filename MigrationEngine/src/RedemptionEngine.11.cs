@@ -59,13 +59,13 @@ namespace MigrationEngine
         {
             // Reading the property forces the lazy lookup of the ProfMan type and discards the
             // value. It throws if the ProgID is not registered.
-            var x = ProfManClassType;
+            _ = ProfManClassType;
         }
 
         /// <summary>
         /// This is true only after a ProfManClassType lookup has succeeded.
         /// </summary>
-        private static bool IsInitializeProfManClassType
+        private static bool IsProfManClassTypeInitialized
         {
             get
             {
@@ -156,24 +156,24 @@ namespace MigrationEngine
 
                     // The second argument true pairs with the "Unregister" log lines above. Calls
                     // without it register the DLL.
-                    var ProfMan32 = ClientOperations.RegisterDLL(@"""" + location + @"ProfMan.DLL""", true);
-                    var Redemption32 = ClientOperations.RegisterDLL(@"""" + location + @"Redemption.DLL""", true);
+                    ClientOperations.RegisterDLL(@"""" + location + @"ProfMan.DLL""", true);
+                    ClientOperations.RegisterDLL(@"""" + location + @"Redemption.DLL""", true);
 
                     ClientAppLogging.Log("Register 64-bit DLLs", TraceEventType.Verbose);
 
-                    var ProfMan64 = ClientOperations.RegisterDLL(@"""" + location + @"ProfMan64.DLL""");
-                    var Redemption64 = ClientOperations.RegisterDLL(@"""" + location + @"Redemption64.DLL""");
+                    ClientOperations.RegisterDLL(@"""" + location + @"ProfMan64.DLL""");
+                    ClientOperations.RegisterDLL(@"""" + location + @"Redemption64.DLL""");
                 }
                 else
                 {
                     // 32-bit
                     ClientAppLogging.Log("Unregister 64-bit DLLs", TraceEventType.Verbose);
-                    var ProfMan64 = ClientOperations.RegisterDLL(@"""" + location + @"ProfMan64.DLL""", true);
-                    var Redemption64 = ClientOperations.RegisterDLL(@"""" + location + @"Redemption64.DLL""", true);
+                    ClientOperations.RegisterDLL(@"""" + location + @"ProfMan64.DLL""", true);
+                    ClientOperations.RegisterDLL(@"""" + location + @"Redemption64.DLL""", true);
 
                     ClientAppLogging.Log("Register 32-bit DLLs", TraceEventType.Verbose);
-                    var ProfMan32 = ClientOperations.RegisterDLL(@"""" + location + @"ProfMan.DLL""");
-                    var Redemption32 = ClientOperations.RegisterDLL(@"""" + location + @"Redemption.DLL""");
+                    ClientOperations.RegisterDLL(@"""" + location + @"ProfMan.DLL""");
+                    ClientOperations.RegisterDLL(@"""" + location + @"Redemption.DLL""");
                 }
             }
             catch (Exception ex)
@@ -635,13 +635,13 @@ namespace MigrationEngine
         /// </summary>
         private static Service FindServiceByName(Profile destinationProfile, string serviceName)
         {
-            ProfMan.Service serviceNameMatchedNotConfigured = null;
+            ProfMan.Service fallbackService = null;
 
-            ProfMan.Services services = (ProfMan.Services)destinationProfile.Services;
+            ProfMan.Services services = destinationProfile.Services;
 
             for (int counter = 1; counter <= services.Count; counter++)
             {
-                ProfMan.Service service = (ProfMan.Service)services[counter];
+                ProfMan.Service service = services[counter];
 
                 if (service.ServiceName == serviceName)
                 {
@@ -650,11 +650,11 @@ namespace MigrationEngine
 
                 if (service.Providers.Count > 3)
                 {
-                    serviceNameMatchedNotConfigured = service;
+                    fallbackService = service;
                 }
             }
 
-            return serviceNameMatchedNotConfigured;
+            return fallbackService;
         }
         /// <summary>
         /// Providers that throw on access are skipped. The first provider whose ResourceType
@@ -662,7 +662,7 @@ namespace MigrationEngine
         /// </summary>
         private static ProfMan.Provider FindProviderByResourceType(ProfMan.Service service, int resourceType)
         {
-            ProfMan.Providers objProviders = (ProfMan.Providers)service.Providers;
+            ProfMan.Providers objProviders = service.Providers;
 
             for (int counter = 1; counter <= objProviders.Count; counter++)
             {

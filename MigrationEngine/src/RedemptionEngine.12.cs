@@ -288,8 +288,8 @@ namespace MigrationEngine
                             providerTypesFound += resourceType.ToString() + ", ";
                             // This provider's own section is fetched again here, the same section
                             // as targetProvider_ProfSect.
-                            var globalProfSect1 = provider.ProfSect; // But some Providers don't have any ProfSects!
-                            globalProfSect1[1714028575] = server;
+                            var providerProfSect = provider.ProfSect; // But some Providers don't have any ProfSects!
+                            providerProfSect[1714028575] = server;
                             break;
 
                         case 36:

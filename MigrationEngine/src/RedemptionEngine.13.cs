@@ -165,7 +165,7 @@ namespace MigrationEngine
 
             int providerCount = newService.Providers.Count;
             ClientAppLogging.Log(string.Format("Define ({0} providers for Exchange Service for profile", providerCount), TraceEventType.Verbose);
-            var namesOfSkippedProviders = "";
+            var providerTypesFound = "";
             var skippingProviderNumberList = new List<int>();
 
             for (int index = 1; index <= providerCount; index++)
@@ -203,12 +203,12 @@ namespace MigrationEngine
                             // test-profile skip is reached only when neither applies.
                             if (providerDisplayName.ToUpper().StartsWith("PRIVATE FOLDERS"))
                             {
-                                namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                                providerTypesFound += newProvider.ResourceType + ", ";
                                 newProvider.ProfSect[805371935] = providerDisplayName + " - " + emailAddress;
                             }
                             else if ((resourceFlags & Common.Constants.RedemptionPropertyTags.STATUS_DEFAULT_STORE) > 0)
                             {
-                                namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                                providerTypesFound += newProvider.ResourceType + ", ";
                                 newProvider.ProfSect[805371935] = "Private Folders for " + emailAddress;
                             }
                             else if (profileName.Contains("_testSkipProviders_")) //debugging skip any 
@@ -218,23 +218,23 @@ namespace MigrationEngine
                             }
                             else if (providerDisplayName.ToUpper().StartsWith("PUBLIC FOLDERS"))
                             {
-                                namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                                providerTypesFound += newProvider.ResourceType + ", ";
                             }
                             else if ((resourceFlags & Common.Constants.RedemptionPropertyTags.STATUS_NO_DEFAULT_STORE) > 0)
                             {
-                                namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                                providerTypesFound += newProvider.ResourceType + ", ";
                             }
                             else
                             {
-                                namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                                providerTypesFound += newProvider.ResourceType + ", ";
                             }
 
                             break;
                         case 35:
-                            namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                            providerTypesFound += newProvider.ResourceType + ", ";
                             break;
                         case 36:
-                            namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                            providerTypesFound += newProvider.ResourceType + ", ";
                             // Only the type 36 provider receives the server value, and no other
                             // server or proxy setting is written in this method.
                             newProvider.ProfSect[1712062495] = server;
@@ -244,7 +244,7 @@ namespace MigrationEngine
                                 string.Format("MSEMS Store: '{0}' ResourceType:'{1}' ResourceFlags '{2}'",
                                     providerDisplayName, newProvider.ResourceType, resourceFlags), TraceEventType.Verbose);
 
-                            namesOfSkippedProviders += newProvider.ResourceType + ", ";
+                            providerTypesFound += newProvider.ResourceType + ", ";
                             // Sets provider profile section for GAL
                             newProvider.ProfSect[805371935] = emailAddress;
                             newProvider.ProfSect[1715535903] = emailAddress;
@@ -383,14 +383,14 @@ namespace MigrationEngine
 
                 // When the profiles cannot be listed, the method returns false with a reason and
                 // does not throw.
-                var lisaProfiles = GetProfManProfiles();
-                if (lisaProfiles == null)
+                var profiles = GetProfManProfiles();
+                if (profiles == null)
                 {
                     reason = "Failure to repair profile due to failure to get profiles";
                     return false;
                 }
 
-                var repairingProfile = FindProfileByName(lisaProfiles, repairingProfileName, out reason);
+                var repairingProfile = FindProfileByName(profiles, repairingProfileName, out reason);
 
                 // When the profile is not found, any reason set by FindProfileByName is replaced
                 // by this message.

@@ -204,7 +204,7 @@ namespace MigrationEngine
 
 			try
 			{
-				RDOSession s = null;
+				RDOSession sourceSession = null;
 				bool logon = false;
 
 				//if there is no profile, there is nothing to capture
@@ -214,15 +214,15 @@ namespace MigrationEngine
 				{
 					if (!noProfileForCapture)
 					{
-						s = RedemptionLoader.new_RDOSession();
+						sourceSession = RedemptionLoader.new_RDOSession();
 						// Logon is set before the logon attempt so the finally block logs off and
 						// releases the session even when the logon throws.
 						logon = true;
 						try
 						{
 							ClientAppLogging.Log("Logon to source session on profile '" + sourceProfileName + "' for pre-capture.", System.Diagnostics.TraceEventType.Verbose);
-							s.MAPITimeoutShort = false;
-							s.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+							sourceSession.MAPITimeoutShort = false;
+							sourceSession.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 						}
 						catch (Exception ex)
 						{
@@ -240,7 +240,7 @@ namespace MigrationEngine
 								try
 								{
 									ClientAppLogging.Log("Logon to source session on profile '" + sourceProfileName + "' for pre-capture after initial timeout.", System.Diagnostics.TraceEventType.Error, 2100342);
-									s.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+									sourceSession.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 								}
 								catch (Exception ex2)
 								{
@@ -257,7 +257,7 @@ namespace MigrationEngine
 								try
 								{
 									ClientAppLogging.Log("Signing in to source profile '" + sourceProfileName + "' for pre-capture after initial MAPI_E_CALL_FAILED.", System.Diagnostics.TraceEventType.Error, 2100342);
-									s.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+									sourceSession.Logon(sourceProfileName, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
 								}
 								catch (Exception ex2)
 								{
@@ -275,7 +275,7 @@ namespace MigrationEngine
 
 						if (includeAutocompleteItems)
 						{
-							if (CaptureAutocompleteItems(s, emailData))
+							if (CaptureAutocompleteItems(sourceSession, emailData))
 							{
 								// The timestamp is updated after each capture that succeeds, so it
 								// reflects the last one.
@@ -291,7 +291,7 @@ namespace MigrationEngine
 						{
 							// A failed signature capture does not set failed. It shows up only
 							// through SignatureErrorReason and never affects the return value.
-							if (CaptureSignatureSettingsFromMatchingStoreAccount(s, emailData, logon))
+							if (CaptureSignatureSettingsFromMatchingStoreAccount(sourceSession, emailData, logon))
 							{
 								ClientAppLogging.Log("Captured signature settings Default: '" + emailData.DefaultSignatureNew + "' Reply: '" + emailData.DefaultSignatureReply + "'", System.Diagnostics.TraceEventType.Verbose);
 								emailData.EmailDataCapturedAt = DateTime.UtcNow;
@@ -342,12 +342,12 @@ namespace MigrationEngine
 				}
 				finally
 				{
-					if (s != null && logon)
+					if (sourceSession != null && logon)
 					{
 
-						// The result is assigned back to s, so the local holds whatever
+						// The result is assigned back to sourceSession, so the local holds whatever
 						// SafeLogOffAndReleaseSession returns.
-						s = SafeLogOffAndReleaseSession(s, "CaptureEmailData");
+						sourceSession = SafeLogOffAndReleaseSession(sourceSession, "CaptureEmailData");
 
 					}
 				}

@@ -48,23 +48,23 @@ namespace MigrationEngine
                 RDOSession rdoSessionSource = null;
 
                 bool signedin = false;
-                bool destIsExchange = false;
+                bool sourceIsExchange = false;
 
                 // "N/A" is handled the same as a null or empty profile name. In that case no
                 // source session is created, and every source-side step below is skipped.
-                bool isSourceGlobalOrBlank = string.IsNullOrEmpty(sourceProfileName) || sourceProfileName == "N/A";
+                bool noSourceProfile = string.IsNullOrEmpty(sourceProfileName) || sourceProfileName == "N/A";
 
-                StringBuilder debugBulder = new StringBuilder();
+                StringBuilder debugBuilder = new StringBuilder();
                 // The list of existing profiles is always added to the report. A false return from
                 // the helper only raises its level from NoIssue to Warning, so the check carries
                 // on either way.
-                if (!AppendListOfExistingProfiles(debugBulder, false, null, null))
+                if (!AppendListOfExistingProfiles(debugBuilder, false, null, null))
                 {
-                    issueReport.AddIssue(debugBulder.ToString(), InterventionLevelEnum.Warning);
+                    issueReport.AddIssue(debugBuilder.ToString(), InterventionLevelEnum.Warning);
                 }
                 else
                 {
-                    issueReport.AddIssue(debugBulder.ToString(), InterventionLevelEnum.NoIssue);
+                    issueReport.AddIssue(debugBuilder.ToString(), InterventionLevelEnum.NoIssue);
                 }
 
                 try
@@ -93,7 +93,7 @@ namespace MigrationEngine
                     // Read once, before any session is opened, so the log line after the
                     // destination cache check reports the setting the profile will be given rather
                     // than its current state.
-                    bool beginCachModeOn = !clientMigrationData.MigrationSettings.ConfigurationSettings.CacheModeOff;
+                    bool beginCacheModeOn = !clientMigrationData.MigrationSettings.ConfigurationSettings.CacheModeOff;
 
                     // Create RDO session objects
                     rdoSessionDestination = RedemptionLoader.new_RDOSession();
@@ -105,7 +105,7 @@ namespace MigrationEngine
 
                     RDOStore sourceStore = null;
                     bool haveIMAPStoreWithDifferentName = false;
-                    if (isSourceGlobalOrBlank)
+                    if (noSourceProfile)
                     {
                         ClientAppLogging.Log("Source Profile is empty or N/A", TraceEventType.Warning);
                     }
@@ -217,20 +217,20 @@ namespace MigrationEngine
 
                         try
                         {
-                            // The store check below is the only place destIsExchange is assigned.
+                            // The store check below is the only place sourceIsExchange is assigned.
                             // Its value comes from the source profile: first from the default
                             // store, and failing that from the accounts.
                             RDOStore defaultStore = rdoSessionSource.Stores.DefaultStore;
                             if (defaultStore != null)
                             {
-                                destIsExchange = IsExchangeStore(defaultStore);
-                                ClientAppLogging.Log($"Pre-check: Source default store {(destIsExchange ? "is" : "is not")} Exchange store", TraceEventType.Warning);
+                                sourceIsExchange = IsExchangeStore(defaultStore);
+                                ClientAppLogging.Log($"Pre-check: Source default store {(sourceIsExchange ? "is" : "is not")} Exchange store", TraceEventType.Warning);
                                 SafeReleaseComObject(defaultStore);
                             }
                             else if (rdoSessionSource.Accounts != null)
                             {
-                                destIsExchange = HasExchangeAccount(rdoSessionSource);
-                                ClientAppLogging.Log($"Pre-check: Source {(destIsExchange ? "has" : "does not have")} exchange account", TraceEventType.Warning);
+                                sourceIsExchange = HasExchangeAccount(rdoSessionSource);
+                                ClientAppLogging.Log($"Pre-check: Source {(sourceIsExchange ? "has" : "does not have")} exchange account", TraceEventType.Warning);
                             }
                             else if (string.IsNullOrEmpty(storeToMigrate) || storeToMigrate == "N/A")
                             {
@@ -321,7 +321,7 @@ namespace MigrationEngine
                     // Set to true before the store loop, so the "no store found" warning below is
                     // never raised while this flag stays true.
                     haveIMAPStoreWithDifferentName = true;
-                    if (!isSourceGlobalOrBlank)
+                    if (!noSourceProfile)
                     {
                         string sourceProfileSName = SafeGetSessionProfileName(rdoSessionSource);
                         ClientAppLogging.Log($"Pre-checking default store for {sourceProfileSName}.");
@@ -492,7 +492,7 @@ namespace MigrationEngine
                         }
                         else
                         {
-                            ClientAppLogging.Log($"Profile '{destProfileName}' CacheMode is currently: {LoggingHelper.NullableValueString(cachedMD)}, but will be reconfigured to be: {(beginCachModeOn ? "On" : "Off")}");
+                            ClientAppLogging.Log($"Profile '{destProfileName}' CacheMode is currently: {LoggingHelper.NullableValueString(cachedMD)}, but will be reconfigured to be: {(beginCacheModeOn ? "On" : "Off")}");
                         }
                     }
 
@@ -502,7 +502,7 @@ namespace MigrationEngine
                         ClientAppLogging.Log("Pre-check found there is no store to migrate. It is probably an Exchange mailbox.", TraceEventType.Information);
                         // With no item store to migrate, the only check for an Exchange source is
                         // that its default store can be opened. That store is not released here.
-                        if (destIsExchange)
+                        if (sourceIsExchange)
                         {
                             try
                             {
@@ -532,12 +532,12 @@ namespace MigrationEngine
                             {
                                 double folderSize = CalculateFolderSize(sourceStore.IPMRootFolder);
                                 var FolderList = TopLevelFolders(sourceStore.IPMRootFolder);
-                                // The folder list in this message is the text of debugBulder, that
+                                // The folder list in this message is the text of debugBuilder, that
                                 // is, the profile list collected earlier, not the FolderList just
                                 // computed.
-                                string ipmSize = $"Migration store '{sourceStore.Name}' has {folderSize} bytes in IPMRootFolder with folders: {debugBulder.ToString()}";
+                                string ipmSize = $"Migration store '{sourceStore.Name}' has {folderSize} bytes in IPMRootFolder with folders: {debugBuilder.ToString()}";
                                 ClientAppLogging.Log(ipmSize, TraceEventType.Information);
-                                debugBulder.AppendLine(ipmSize);
+                                debugBuilder.AppendLine(ipmSize);
 
                                 // The extra scan of the whole store root runs only when the
                                 // destination profile name contains "_checkroot". Any failure in
@@ -546,9 +546,9 @@ namespace MigrationEngine
                                 {
                                     double folderSizeX = CalculateFolderSize(sourceStore.RootFolder);
                                     var FolderListX = TopLevelFolders(sourceStore.RootFolder);
-                                    string ipmSizeX = $"Migration store '{sourceStore.Name}' has {folderSizeX} bytes in RootFolder with folders: {debugBulder.ToString()}";
+                                    string ipmSizeX = $"Migration store '{sourceStore.Name}' has {folderSizeX} bytes in RootFolder with folders: {debugBuilder.ToString()}";
                                     ClientAppLogging.Log(ipmSizeX, TraceEventType.Information);
-                                    debugBulder.AppendLine(ipmSizeX);
+                                    debugBuilder.AppendLine(ipmSizeX);
                                 }
                             }
                             catch (Exception) { }
@@ -628,10 +628,10 @@ namespace MigrationEngine
                                     }
                                     else
                                     {
-                                        RDOFolder destRootFolder = null;
+                                        RDOFolder testFolder = null;
                                         try
                                         {
-                                            destRootFolder = rdoFolderDeleteItemsFolders.Add(testFolderStoreName);
+                                            testFolder = rdoFolderDeleteItemsFolders.Add(testFolderStoreName);
                                         }
                                         catch (Exception exc)
                                         {
@@ -641,7 +641,7 @@ namespace MigrationEngine
                                             stopPreCheck = true;
                                             reason = message;
                                         }
-                                        if (destRootFolder == null)
+                                        if (testFolder == null)
                                         {
                                             string message = $"Pre-check: New test folder: {testFolderStoreName} was not created on profile {destProfileName}.";
                                             ClientAppLogging.Log(message, TraceEventType.Error, 2100410);
@@ -653,7 +653,7 @@ namespace MigrationEngine
                                         {
                                             // The description marks the leftover test folder, so a
                                             // user can tell it may be deleted.
-                                            destRootFolder.Description = "Outlook Assistant test folder which was created for pre-testing migration. This folder may be deleted.";
+                                            testFolder.Description = "Outlook Assistant test folder which was created for pre-testing migration. This folder may be deleted.";
 
                                             try
                                             {
@@ -677,7 +677,7 @@ namespace MigrationEngine
                                                         {
                                                             List<string> ids = new List<string>();
                                                             ids.Add(msg.EntryID);
-                                                            items.CopyMultiple(ids.ToArray(), destRootFolder);
+                                                            items.CopyMultiple(ids.ToArray(), testFolder);
                                                             // The folder is released before the break, because
                                                             // the release at the bottom of the loop body is
                                                             // skipped when the loop ends early.
@@ -698,7 +698,7 @@ namespace MigrationEngine
                                             }
 
                                             // Done with the destinationFolder
-                                            SafeReleaseComObject(destRootFolder);
+                                            SafeReleaseComObject(testFolder);
                                         }
                                     }
                                 }
@@ -727,7 +727,7 @@ namespace MigrationEngine
                     // Check the allstores to make sure we are attaching the correct ones...
                     if (rdoSessionSource != null && rdoSessionSource.Stores.Count > 1)
                     {
-                        bool needUnCachedModeToAttachUniCachedDelegate = false;
+                        bool restoreCachedModeAfterAttach = false;
                         if (precheckPassed)
                         {
                             ClientAppLogging.Log($"Pre-check: Do not test attaching additional data files.");
@@ -777,7 +777,7 @@ namespace MigrationEngine
                                                                 // but only when it was known to be on. If the state
                                                                 // could not be read, it is switched off and left
                                                                 // off.
-                                                                needUnCachedModeToAttachUniCachedDelegate = cached.HasValue && cached.Value;
+                                                                restoreCachedModeAfterAttach = cached.HasValue && cached.Value;
                                                                 ClientAppLogging.Log("About to turn caching mode off for destination store during pre-check.", TraceEventType.Verbose);
                                                                 bool didSet = SafeSetIsCached(destExchStore, false);
                                                                 if (didSet)
@@ -938,7 +938,7 @@ namespace MigrationEngine
                         // Restores cached mode only when it was switched off above from a known
                         // cached state. No re-logon follows, so the change takes effect at the
                         // destination's next sign-in.
-                        if (needUnCachedModeToAttachUniCachedDelegate)
+                        if (restoreCachedModeAfterAttach)
                         {
                             ClientAppLogging.Log("About to turn caching mode back on for destination store during pre-check.", TraceEventType.Verbose);
                             bool didSet = SafeSetIsCached(destExchStore, true);

@@ -229,17 +229,17 @@ namespace MigrationEngine
                                             // The member cursor is advanced by GetNext inside the
                                             // try, and again in the catch, so a member that throws
                                             // is skipped rather than re-read on the next pass.
-                                            for (int imbrcounter = 1; imbrcounter <= getmembers.Count; imbrcounter++)
+                                            for (int memberIndex = 1; memberIndex <= getmembers.Count; memberIndex++)
                                             {
                                                 try
                                                 {
                                                     if (newmember == null)
                                                     {
-                                                        ClientAppLogging.Log(String.Format("Skipping missing member on dg entry #{0} dg: {1} item #{2}/{3}", i, dgsmtp, imbrcounter, getmembers.Count), TraceEventType.Warning);
+                                                        ClientAppLogging.Log(String.Format("Skipping missing member on dg entry #{0} dg: {1} item #{2}/{3}", i, dgsmtp, memberIndex, getmembers.Count), TraceEventType.Warning);
                                                     }
                                                     else if (string.IsNullOrEmpty(newmember.SMTPAddress))
                                                     {
-                                                        ClientAppLogging.Log(String.Format("Skipping empty address on dg entry #{0} dg: {1} item #{2}/{3} Name:{4} Address: {5}", i, dgsmtp, imbrcounter, getmembers.Count, newmember.Name, newmember.Address), TraceEventType.Warning);
+                                                        ClientAppLogging.Log(String.Format("Skipping empty address on dg entry #{0} dg: {1} item #{2}/{3} Name:{4} Address: {5}", i, dgsmtp, memberIndex, getmembers.Count, newmember.Name, newmember.Address), TraceEventType.Warning);
                                                     }
                                                     else
                                                     {
@@ -249,7 +249,7 @@ namespace MigrationEngine
                                                 }
                                                 catch (Exception exsubmember)
                                                 {
-                                                    ClientAppLogging.Log(String.Format("Skipping error on dg #{0} '{2}' item {3} with exception: {1}", i, exsubmember.ToString(), dgsmtp, imbrcounter), TraceEventType.Warning);
+                                                    ClientAppLogging.Log(String.Format("Skipping error on dg #{0} '{2}' item {3} with exception: {1}", i, exsubmember.ToString(), dgsmtp, memberIndex), TraceEventType.Warning);
                                                     try
                                                     {
                                                         newmember = getmembers.GetNext();
@@ -362,7 +362,7 @@ namespace MigrationEngine
         {
             UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", WebServiceConstants.Actions.ActionStatus.Failed);
 
-            bool partialDone = false;
+            bool anyFailed = false;
             try
             {
                 Redemption.RDOFolder sourceFolder = sourceStore.GetDefaultFolder(Redemption.rdoDefaultFolders.olFolderInbox);
@@ -395,7 +395,7 @@ namespace MigrationEngine
                         {
                             // One failed rule keeps the overall status at Failed while the
                             // remaining rules are still copied.
-                            partialDone = true;
+                            anyFailed = true;
                             UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", WebServiceConstants.Actions.ActionStatus.Failed);
                             ClientAppLogging.Log(String.Format("Failed to migrate hidden message {0} {1}", messageClass, ruleName), TraceEventType.Error, 2000444);
                         }
@@ -404,10 +404,10 @@ namespace MigrationEngine
             }
             catch (Exception exOuter)
             {
-                partialDone = true;
+                anyFailed = true;
                 ClientAppLogging.Log("Unable to copy rules", exOuter, TraceEventType.Error, 2000445);
             }
-            if (!partialDone)
+            if (!anyFailed)
             {
                 UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", WebServiceConstants.Actions.ActionStatus.Completed);
             }

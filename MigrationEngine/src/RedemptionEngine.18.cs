@@ -315,10 +315,10 @@ namespace MigrationEngine
                     {
                         UpdateProgress(String.Format(Resources.UpdateProgress_Checking_existing_autocomplete_items_for_legacy_exchange_addresses), 0.1, 6, 8);
 
-                        Boolean addressCacheChanged = AreThereLegacyDNEntriesInAutocomplete(targetNickNames, destinationSession);
+                        Boolean hasLegacyAutocompleteEntries = AreThereLegacyDNEntriesInAutocomplete(targetNickNames, destinationSession);
                         // Existing target entries are cleared only when legacy entries exist there
                         // and the address book check did not already report legacy entries.
-                        if (skipAutocomplete && addressCacheChanged)
+                        if (skipAutocomplete && hasLegacyAutocompleteEntries)
                         {
                             UpdateProgress(String.Format(Resources.UpdateProgress_Erasing_existing_autocomplete_items_because_of_legacy_exchange_addresses), 0.1, 6, 8);
 
@@ -475,34 +475,34 @@ namespace MigrationEngine
                                             // Adding by string lets the store resolve the address
                                             // itself; the entry it resolves to is checked next
                                             // because it may point to a legacy organisation.
-                                            RDONickName preexistingNickname = targetNickNames.Add(smtpEntry);
+                                            RDONickName addedNickname = targetNickNames.Add(smtpEntry);
                                             wroteItem = true;
                                             inserted = true;
-                                            RDOAddressEntry preexisingNicknameEntry = SafeGetAddressEntry(preexistingNickname);
+                                            RDOAddressEntry addedNicknameEntry = SafeGetAddressEntry(addedNickname);
 
-                                            if (preexisingNicknameEntry != null)
+                                            if (addedNicknameEntry != null)
                                             {
                                                 // Addresses with an organisation part are X.500
                                                 // style; only those get checked for the cloud
                                                 // marker, and this check is case-sensitive, unlike
                                                 // the one in CleanLegacyDNEntriesFromAutocomplete.
-                                                if (preexisingNicknameEntry.Address.Contains("o="))
+                                                if (addedNicknameEntry.Address.Contains("o="))
                                                 {
-                                                    if (preexisingNicknameEntry.Address.Contains("o=ExchangeLabs"))
+                                                    if (addedNicknameEntry.Address.Contains("o=ExchangeLabs"))
                                                     {
                                                         ClientAppLogging.Log(String.Format(
                                                             "Verified that added entry for '{0}' Name: '{1}' SMTP Address: '{2}' has ExchangeLabs AddressEntry: '{3}'"
                                                             ,
-                                                            preexisingNicknameEntry.Type, preexistingNickname.Name,
-                                                            preexistingNickname.SMTPAddress, preexisingNicknameEntry.Address), TraceEventType.Verbose);
+                                                            addedNicknameEntry.Type, addedNickname.Name,
+                                                            addedNickname.SMTPAddress, addedNicknameEntry.Address), TraceEventType.Verbose);
                                                     }
                                                     else
                                                     {
                                                         ClientAppLogging.Log(String.Format(
                                                             "Removing added entry for '{0}' Name: '{1}' SMTP Address: '{2}' because it may have resolved to a legacy AddressEntry: '{3}'"
                                                             ,
-                                                            preexisingNicknameEntry.Type, preexistingNickname.Name,
-                                                            preexistingNickname.SMTPAddress, preexisingNicknameEntry.Address),
+                                                            addedNicknameEntry.Type, addedNickname.Name,
+                                                            addedNickname.SMTPAddress, addedNicknameEntry.Address),
                                                             TraceEventType.Verbose);
                                                         // Assumes the entry just added is the last one in
                                                         // the collection, since it removes by the current
@@ -517,15 +517,15 @@ namespace MigrationEngine
                                                     ClientAppLogging.Log(String.Format(
                                                         "Verified that added entry for '{0}' Name: '{1}' SMTP Address: '{2}' has Non-X.500 AddressEntry: '{3}'"
                                                         ,
-                                                        preexisingNicknameEntry.Type, preexistingNickname.Name,
-                                                        preexistingNickname.SMTPAddress, preexisingNicknameEntry.Address), TraceEventType.Verbose);
+                                                        addedNicknameEntry.Type, addedNickname.Name,
+                                                        addedNickname.SMTPAddress, addedNicknameEntry.Address), TraceEventType.Verbose);
 
                                                 }
                                             }
                                             else
                                             {
                                                 ClientAppLogging.Log(String.Format("Added entry for '{0}' Name: '{1}' SMTP Address: '{2}' has no address entry",
-                                                    preexistingNickname.AddressType, preexistingNickname.Name, preexistingNickname.SMTPAddress), TraceEventType.Verbose);
+                                                    addedNickname.AddressType, addedNickname.Name, addedNickname.SMTPAddress), TraceEventType.Verbose);
 
                                             }
                                             if (wroteItem)

@@ -104,7 +104,7 @@ namespace MigrationEngine
                                     name = item.Name;
                                     if (name.Contains("<"))
                                     {
-                                        name = EliminateGTBracketPortionFromName(name);
+                                        name = RemoveAngleBracketPortionFromName(name);
                                     }
 
                                     if (name.Contains("@"))
@@ -263,7 +263,7 @@ namespace MigrationEngine
             return Result;
         }
 
-        private static string EliminateGTBracketPortionFromName(string name)
+        private static string RemoveAngleBracketPortionFromName(string name)
         {
             // The caller checks for "<" first. Without it, IndexOf returns -1 and Substring would
             // throw.
@@ -308,11 +308,11 @@ namespace MigrationEngine
             return String.Empty;
         }
 
-        private static bool isAddressPresentInCollection(AutocompleteItemCollection newAACCollection, string name, string smtpAddress)
+        private static bool isAddressPresentInCollection(AutocompleteItemCollection collection, string name, string smtpAddress)
         {
             // The scan is linear, so the duplicate check costs O(n) for each nickname and O(n²)
             // for the whole capture.
-            foreach (var item in newAACCollection)
+            foreach (var item in collection)
             {
                 if (item.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -484,7 +484,7 @@ namespace MigrationEngine
 
         private static int CountItemsOfMessageClass(RDOStore store, string messageClassName)
         {
-            int numberOfRules = 0;
+            int matchingItemCount = 0;
             try
             {
                 StringBuilder sb = new StringBuilder();
@@ -497,10 +497,10 @@ namespace MigrationEngine
                 {
                     if (item.MessageClass.Equals(messageClassName))
                     {
-                        numberOfRules++;
+                        matchingItemCount++;
                         // Only the first 50 matches are listed in the log, but the count includes
                         // all of them.
-                        if (numberOfRules < 51)
+                        if (matchingItemCount < 51)
                         {
                             if (messageClassName == "IPM.Rule.Message")
                             {
@@ -519,15 +519,15 @@ namespace MigrationEngine
                     SafeReleaseComObject(item);
                 }
                 SafeReleaseComObject(inbox);
-                if (numberOfRules > 0)
+                if (matchingItemCount > 0)
                 {
-                    sb.Insert(0, String.Format("{0} hiddenMessages of type {1} found in store {2}. ", numberOfRules, messageClassName, store.Name));
+                    sb.Insert(0, String.Format("{0} hiddenMessages of type {1} found in store {2}. ", matchingItemCount, messageClassName, store.Name));
                     ClientAppLogging.Log(sb.ToString(), TraceEventType.Verbose);
                     // Only a rule count sends an informational issue report. Other classes are
                     // just logged.
                     if (messageClassName == "IPM.Rule.Message")
                     {
-                        IssueReport sr = new IssueReport(String.Format("{0} rules found in store {1}. ", numberOfRules, store.Name));
+                        IssueReport sr = new IssueReport(String.Format("{0} rules found in store {1}. ", matchingItemCount, store.Name));
                         sr.AddIssue(sb.ToString(), InterventionLevelEnum.None);
                        ClientOperations.SendIssueReport(sr);
                     }
@@ -537,7 +537,7 @@ namespace MigrationEngine
             {
                 ClientAppLogging.Log(String.Format("Unable to count rules in store {0}. ", store.Name), ex, TraceEventType.Error, 2000447);
             }
-            return numberOfRules;
+            return matchingItemCount;
         }
 
         private static string GetRuleMessageName(RDOMail item)
@@ -578,7 +578,7 @@ namespace MigrationEngine
             // exception that leaves early still reports Failed.
             UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", WebServiceConstants.Actions.ActionStatus.Failed);
 
-            bool Result = false;
+            bool anyFailed = false;
             try
             {
                 RDOFolder sourceInbox = sourceStore.GetDefaultFolder(rdoDefaultFolders.olFolderInbox);
@@ -614,9 +614,8 @@ namespace MigrationEngine
                         }
                         catch (Exception ex)
                         {
-                            // In this method Result set to true marks a failure, so one failed
-                            // rule is enough to keep the Rules status from being set to Completed.
-                            Result = true;
+                            // One failed rule is enough to keep the Rules status from being set to Completed.
+                            anyFailed = true;
                             ClientAppLogging.Log(string.Format("Failed to migrate hidden message {0} {1}", itemType, name), ex, TraceEventType.Error, 2000448);
                         }
                     }
@@ -629,9 +628,9 @@ namespace MigrationEngine
             catch (Exception ex)
             {
                 ClientAppLogging.Log("Unable to copy rules", ex, TraceEventType.Error, 2000449);
-                Result = true;
+                anyFailed = true;
             }
-            if (!Result)
+            if (!anyFailed)
             {
                 UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", WebServiceConstants.Actions.ActionStatus.Completed);
             }

@@ -111,7 +111,7 @@ namespace MigrationEngine
 
                 //Configuration
                 destinationSetAsDefault = configuration.Scopes.Contains("Switch Profile");
-                bool useNewcache = !cs.CacheModeOff;
+                bool cacheModeOn = !cs.CacheModeOff;
 
                 //Beginning - Preserve the following statistics for the finally clause
                 stats.HistoricAppointmentDateThreshold = configuration.HistoricAppointmentDateThreshold;
@@ -318,7 +318,7 @@ namespace MigrationEngine
                     {
                         string exceptionMessage = "";
 
-                        bool success = true;
+                        bool serverIsConnectionPoint = true;
 
                         UpdateProgress(Properties.Resources.UpdateProgress_Verifying_Office_365_Configuration, 0.1, 1, 8);
                         if (!ClientOperations.ValidateCredentialsByAutodiscovery(cs, ref exceptionMessage, false, ""))
@@ -331,10 +331,10 @@ namespace MigrationEngine
                             }
                             else
                             {
-                                IssueReport id = new IssueReport("Autodiscover failed to validate prior to migration");
-                                id.AddIssue(exceptionMessage, InterventionLevelEnum.IssuePostRedemption);
-                                id.AddIssue("Continuing as if the current values are correct", InterventionLevelEnum.IssuePostRedemption);
-                                ClientOperations.SendIssueReport(id);
+                                IssueReport autodiscoverIssue = new IssueReport("Autodiscover failed to validate prior to migration");
+                                autodiscoverIssue.AddIssue(exceptionMessage, InterventionLevelEnum.IssuePostRedemption);
+                                autodiscoverIssue.AddIssue("Continuing as if the current values are correct", InterventionLevelEnum.IssuePostRedemption);
+                                ClientOperations.SendIssueReport(autodiscoverIssue);
                             }
 
                         }
@@ -386,7 +386,7 @@ namespace MigrationEngine
                                 UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Profile_not_found_Creating_new_profile_0, profileName), 0.1, 1, 8);
                                 destinationProfile = profManProfiles.Add(profileName);
                                 ConfigureProfile(destinationProfile,
-                                    profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, success, useNewcache, false);
+                                    profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, serverIsConnectionPoint, cacheModeOn, false);
 
                                 UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365,
                                     0.15, 1, 8);
@@ -426,7 +426,7 @@ namespace MigrationEngine
                                 UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Creating_replacement_profile_0_for_new_mailbox, profileName), 0.15, 1, 8);
                                 destinationProfile = profManProfiles.Add(profileName);
                                 ConfigureProfile(destinationProfile,
-                                    profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, success, useNewcache, false);
+                                    profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, serverIsConnectionPoint, cacheModeOn, false);
                                 UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365,
                                     0.17, 1, 8);
 
@@ -449,14 +449,14 @@ namespace MigrationEngine
                         "Switch Profile",
                         BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus.Failed);
 
-                        string priorProfile = "";
+                        string switchMessage = "";
 
                         string priorOutlookProfileName = ClientOperations.GetPreviousProfileName();
                         String priorDefaultProfileName = SafeGetDefaultProfileName(profManProfiles);
 
                         bool wasAlreadyDefault = false;
 
-                        outlookSetAsDefault = MakeProfileDefault(destinationProfile, profileName, ref priorProfile, ref wasAlreadyDefault);
+                        outlookSetAsDefault = MakeProfileDefault(destinationProfile, profileName, ref switchMessage, ref wasAlreadyDefault);
 
                         if (wasAlreadyDefault)
                         {
@@ -465,9 +465,9 @@ namespace MigrationEngine
                             UpdateStatusInDetailedResults(detailedMigrationResults,
                         "Switch Profile",
                         BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus.Completed);
-                            priorProfile = $"New profile was already the default {configuration.DestinationProfile}.";
-                            ClientOperations.SendIssueReport(new IssueReport(priorProfile));
-                            Logger.Log(priorProfile, TraceEventType.Warning, 0);
+                            switchMessage = $"New profile was already the default {configuration.DestinationProfile}.";
+                            ClientOperations.SendIssueReport(new IssueReport(switchMessage));
+                            Logger.Log(switchMessage, TraceEventType.Warning, 0);
                         }
                         else if (outlookSetAsDefault)
                         {
@@ -486,29 +486,29 @@ namespace MigrationEngine
                         "Switch Profile",
                         BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus.Completed);
 
-                            priorProfile = $"New profile is now the default {configuration.DestinationProfile}.";
+                            switchMessage = $"New profile is now the default {configuration.DestinationProfile}.";
 
-                            ClientOperations.SendIssueReport(new IssueReport(priorProfile));
-                            Logger.Log(priorProfile, TraceEventType.Warning, 0);
+                            ClientOperations.SendIssueReport(new IssueReport(switchMessage));
+                            Logger.Log(switchMessage, TraceEventType.Warning, 0);
                         }
                         else
                         {
                             // Both branches mark the scope failed and throw the same message. The
-                            // priorProfile text from MakeProfileDefault becomes the exception
+                            // switchMessage text from MakeProfileDefault becomes the exception
                             // message.
-                            if (priorProfile.Contains("COMException"))
+                            if (switchMessage.Contains("COMException"))
                             {
                                 UpdateStatusInDetailedResults(detailedMigrationResults,
                         "Switch Profile",
                         BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus.Failed);
 
-                                throw new Exception(priorProfile);
+                                throw new Exception(switchMessage);
                             }
                             UpdateStatusInDetailedResults(detailedMigrationResults,
                         "Switch Profile",
                         BravoTro.MigrationAssistant.Common.Constants.WebServiceConstants.Actions.ActionStatus.Failed);
 
-                            throw new Exception(priorProfile);
+                            throw new Exception(switchMessage);
                         }
                     }
 
@@ -536,7 +536,7 @@ namespace MigrationEngine
 
                     // This runs before Outlook is reopened, so the new profile opens with its
                     // final cache mode.
-                    SetCacheModeToFinalValue(configuration, username365, password365, useNewcache);
+                    SetCacheModeToFinalValue(configuration, username365, password365, cacheModeOn);
 
                     if (didSwitchProfile && BravoTro.MigrationAssistant.Helpers.OutlookProcess.isOutlookOpen())
                     {

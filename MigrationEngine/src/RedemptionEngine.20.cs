@@ -294,7 +294,7 @@ namespace MigrationEngine
         /// </summary>
         /// <param name="sourceStore"></param>
         /// <param name="destStore"></param>
-        private static void CopySearchs(RDOStore sourceStore, RDOExchangeMailboxStore destStore, DetailedResults detailedMigrationResults)
+        private static void CopySearches(RDOStore sourceStore, RDOExchangeMailboxStore destStore, DetailedResults detailedMigrationResults)
         {
             // This only logs. No searches are copied and no status is recorded for them.
             ClientAppLogging.Log($"Copy searches not implemented.", TraceEventType.Verbose);
@@ -320,12 +320,10 @@ namespace MigrationEngine
 
                     // The store kind decides which typed Redemption object the QuickSteps
                     // collection is read from.
-                    TxStoreKind destStoreKind = TxStoreKind.skUnknown;
-                    // Despite the variable names, the name and kind are taken from the source
-                    // store.
-                    var destName = SafeGetStoreNameAndKind(sourceStore, ref destStoreKind);
+                    TxStoreKind sourceStoreKind = TxStoreKind.skUnknown;
+                    var sourceStoreName = SafeGetStoreNameAndKind(sourceStore, ref sourceStoreKind);
 
-                    switch (destStoreKind)
+                    switch (sourceStoreKind)
                     {
                         case TxStoreKind.skPstAnsi:
                         case TxStoreKind.skPstUnicode:
@@ -426,7 +424,7 @@ namespace MigrationEngine
             if (sourceStore is RDOPstStore)
             {
                 //Copy the PST stuff Here.
-                CopySearchs(sourceStore, destStore, detailedMigrationResults);
+                CopySearches(sourceStore, destStore, detailedMigrationResults);
                 CopyCustomQuickSteps(sourceStore, destStore, detailedMigrationResults);
             }
         }
@@ -485,7 +483,7 @@ namespace MigrationEngine
                 {
                     // The start tick identifies this run. The loop keeps a copy of it and stops
                     // once the stored value changes.
-                    _bRunAutomationStartTime = DateTime.UtcNow.Ticks;
+                    _runAutomationStartTicks = DateTime.UtcNow.Ticks;
                     _bRunAutomation = true;
                     ClientAppLogging.Log($"Start Automation Loop thread.", TraceEventType.Information);
                     System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(WindowsAutomationLoop));
@@ -508,7 +506,7 @@ namespace MigrationEngine
                 {
                     // The tick is set to 0 so that the loop's saved tick no longer matches. This
                     // ends that thread even if a new loop is started before it notices.
-                    _bRunAutomationStartTime = 0; //Reset this whenever we manually stop the automation so that the next time it starts, the startTime is guaranteed to differ.
+                    _runAutomationStartTicks = 0; //Reset this whenever we manually stop the automation so that the next time it starts, the startTime is guaranteed to differ.
                     _bRunAutomation = false;
                     ClientAppLogging.Log($"Stopping Automation Loop thread.", TraceEventType.Information);
                 }
@@ -545,7 +543,7 @@ namespace MigrationEngine
             int maxTotalDialogsBeforeHanging = 10;
 
             //set the local variable to this one launch's start time. If this changes we should stop because we have been interrupted.
-            long startTick = _bRunAutomationStartTime;
+            long startTick = _runAutomationStartTicks;
 
             ClientAppLogging.Log("Starting automation loop...", TraceEventType.Verbose);
             int dialogCountTotal = 0;
@@ -555,7 +553,7 @@ namespace MigrationEngine
 
             // The loop ends when it is stopped, or when a stop and restart has replaced the start
             // tick.
-            while (_bRunAutomation && (startTick == _bRunAutomationStartTime))
+            while (_bRunAutomation && (startTick == _runAutomationStartTicks))
             {
                 dialogCountTotal++;
                 // This counts passes, which is roughly seconds. Dividing by 60 gives the minutes
@@ -593,17 +591,17 @@ namespace MigrationEngine
                         if (maxPasswordAutomationRetries > 0)
                         {
                             //Ignore result of calling the function here. Only perform another password sent on the second pass.
-                            bool dialogClearedIgnored = false, credentialsWereCancelledIgnored = false;
+                            bool dialogCleared = false, credentialsWereCancelled = false;
                             // This pass enters the password. The limit goes down for every dialog
                             // the helper reports as handled.
                             if (BravoTro.MigrationAssistant.Helpers.Automation.AutomationHelper.ClearPopupDialogs(
-                                configurationSettings.UserName365, configurationSettings.Password365, storeName, false, ref dialogClearedIgnored, ref credentialsWereCancelledIgnored, true))
+                                configurationSettings.UserName365, configurationSettings.Password365, storeName, false, ref dialogCleared, ref credentialsWereCancelled, true))
                             {
                                 maxTotalDialogsBeforeHanging--;
 
                                 // A password retry is used up only when a dialog was cleared and
                                 // the credentials were not cancelled.
-                                if (dialogClearedIgnored && !credentialsWereCancelledIgnored)
+                                if (dialogCleared && !credentialsWereCancelled)
                                 {
                                     if (retryLogged)
                                     {
@@ -772,8 +770,7 @@ namespace MigrationEngine
                 itemCount += items.Count;
 
                 var folders = rdoFolder.Folders;
-                var folderCount1 = folders.Count;
-                folderCount += folderCount1;
+                folderCount += folders.Count;
 
                 foreach (RDOFolder iFolder in folders)
                 {
@@ -842,16 +839,16 @@ namespace MigrationEngine
             {
                 // Redemption store collections are 1-based. A failure on one store is logged and
                 // the loop moves on to the next.
-                for (var storeCount = 1; storeCount <= stores.Count; storeCount++)
+                for (var storeIndex = 1; storeIndex <= stores.Count; storeIndex++)
                 {
                     try
                     {
-                        var store = stores.Item(storeCount);
+                        var store = stores.Item(storeIndex);
 
                         TxStoreKind sourceStoreKind = TxStoreKind.skUnknown;
                         var sourceName = SafeGetStoreNameAndKind(store, ref sourceStoreKind);
 
-                        ClientAppLogging.Log(string.Format("Store[{0}] {1} is of type :{2}", storeCount, sourceName, sourceStoreKind.ToString()), TraceEventType.Verbose);
+                        ClientAppLogging.Log(string.Format("Store[{0}] {1} is of type :{2}", storeIndex, sourceName, sourceStoreKind.ToString()), TraceEventType.Verbose);
 
                         // Stores whose name could not be read carry the ExceptionInStore marker
                         // and are skipped, but they are still released.
@@ -962,7 +959,7 @@ namespace MigrationEngine
                     }
                     catch (Exception excep)
                     {
-                        ClientAppLogging.Log(string.Format("Exception when attempting to calculate store size for store [{0}]", storeCount), excep, TraceEventType.Error, 2000480);
+                        ClientAppLogging.Log(string.Format("Exception when attempting to calculate store size for store [{0}]", storeIndex), excep, TraceEventType.Error, 2000480);
                     }
                 } //For loop
             } //More than one store. 
@@ -981,7 +978,7 @@ namespace MigrationEngine
         /// <summary>
         /// Used by winform clients to set progress bar text.
         /// </summary>
-        /// <param name="currentTaskNamber"></param>
+        /// <param name="currentTaskNumber"></param>
         /// <param name="totalNumberOfTasks"></param>
         /// <param name="currentTask"></param>
         /// <param name="currentPercent"></param>
@@ -989,7 +986,7 @@ namespace MigrationEngine
         /// <param name="apply2012Fix">Callers' flag; no listener reads it.</param>
         /// <param name="hasError">Callers' flag; no listener reads it.</param>
         /// <param name="force">Callers' flag; no listener reads it.</param>
-        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNamber = 1, int totalNumberOfTasks = 8, bool bringToFront = false, bool nolog = false,
+        private void UpdateProgress(string currentTask, double currentPercent = 0, int currentTaskNumber = 1, int totalNumberOfTasks = 8, bool bringToFront = false, bool nolog = false,
             bool needsAttention = false, bool apply2012Fix = false, bool hasError = false, bool force = false)
         {
             // Progress is raised only when there is a subscriber. Logging below happens either way
@@ -1000,7 +997,7 @@ namespace MigrationEngine
                 {
                     CurrentTask = currentTask,
                     PercentComplete = currentPercent,
-                    CurrentTaskNumber = currentTaskNamber,
+                    CurrentTaskNumber = currentTaskNumber,
                     TotalNumberOfTasks = totalNumberOfTasks,
                     BringToFront = bringToFront,
                     NoLog = nolog,

@@ -44,8 +44,7 @@ namespace MigrationEngine
         }
         #region Pseudo-preventative safecode
         private static bool RedirectionUrlValidationCallback(string redirectionUrl) {
-            bool result = true;
-            return result;
+            return true;
         }
         #endregion
         #endregion
@@ -197,8 +196,8 @@ namespace MigrationEngine
                         } else {
                             ClientAppLogging.Log("GetOutlookVersionViaRedemption session failed.", TraceEventType.Warning);
                         }
-                    } catch (Exception inner_exception) {
-                        ClientAppLogging.Log("GetOutlookVersionViaRedemption encountered an exception attempting to load RDOSession and Outlook version", inner_exception, TraceEventType.Error, 1000114);
+                    } catch (Exception retryException) {
+                        ClientAppLogging.Log("GetOutlookVersionViaRedemption encountered an exception attempting to load RDOSession and Outlook version", retryException, TraceEventType.Error, 1000114);
                     }
                 }
             }
@@ -218,8 +217,8 @@ namespace MigrationEngine
                         }
                     }
                 }
-            } catch (Exception q) {
-                ClientAppLogging.Log("Exception in IsStoreAssociatedWithPOPAccount", q, TraceEventType.Error, 1000114);
+            } catch (Exception exception) {
+                ClientAppLogging.Log("Exception in IsStoreAssociatedWithPOPAccount", exception, TraceEventType.Error, 1000114);
             }
             return false;
         }

@@ -21,7 +21,7 @@ namespace MigrationEngine
         // This flag is the indication whether or not there was an Automation Cancel in Server
         private static volatile bool _bAutomationCancelled = false;
         // This is the start time of the Run Automation
-        private static Int64 _bRunAutomationStartTime = 0;
+        private static Int64 _runAutomationStartTicks = 0;
         // This is the automation sync object.
         private static Object _objAutomationLock = new Object();
         #endregion
@@ -91,7 +91,7 @@ namespace MigrationEngine
                 {
                     // Redemption collections are 1-based, so the index runs from 1 through Count
                     // inclusive.
-                    for (int iSubFOlders = 1; iSubFOlders <= subfolders.Count; iSubFOlders++)
+                    for (int subfolderIndex = 1; subfolderIndex <= subfolders.Count; subfolderIndex++)
                     {
                         // A failure in one subfolder is logged and skipped so the rest of the tree
                         // is still counted; the result is then a lower bound.
@@ -100,20 +100,20 @@ namespace MigrationEngine
                             // Recursion always counts the subfolder's own subfolders too, because
                             // excludeFolders is not passed down; only the top-level call can skip
                             // children.
-                            double subsize = CalculateFolderSize(subfolders.Item(iSubFOlders));
+                            double subsize = CalculateFolderSize(subfolders.Item(subfolderIndex));
                             if (subsize >= 0)
                             {
                                 folderSize += subsize;
                             }
                             else
                             {
-                                LogHelper.Log("Got negative size of subfolder #" + iSubFOlders + " of folder '" + folderName + "', store '" + storeName + "' = '" + subsize.ToString("0") + "'",
+                                LogHelper.Log("Got negative size of subfolder #" + subfolderIndex + " of folder '" + folderName + "', store '" + storeName + "' = '" + subsize.ToString("0") + "'",
                                     TraceEventType.Verbose);
                             }
                         }
                         catch (Exception exSub)
                         {
-                            Log.Log("Ignore failure to calculate folder size for subfolder #" + iSubFOlders + " of folder '" + folderName + "', store '" + storeName + "' \r" + exSub.ToString() + ".",
+                            Log.Log("Ignore failure to calculate folder size for subfolder #" + subfolderIndex + " of folder '" + folderName + "', store '" + storeName + "' \r" + exSub.ToString() + ".",
                                 TraceEventType.Verbose);
                         }
                     }
@@ -168,25 +168,25 @@ namespace MigrationEngine
             {
                 if (subfolders != null)
                 {
-                    for (int iSubFOlders = 1; iSubFOlders <= subfolders.Count; iSubFOlders++)
+                    for (int subfolderIndex = 1; subfolderIndex <= subfolders.Count; subfolderIndex++)
                     {
                         try
                         {
-                            double subsize = CalculateFolderSize(subfolders.Item(iSubFOlders));
+                            double subsize = CalculateFolderSize(subfolders.Item(subfolderIndex));
                             if (subsize >= 0)
                             {
                                 folderSize += subsize;
                             }
                             else
                             {
-                                LogHelper.Log("Got negative size of subfolder subfolder #" + iSubFOlders + " of folder '" + folder.Name + "', store '" 
+                                LogHelper.Log("Got negative size of subfolder subfolder #" + subfolderIndex + " of folder '" + folder.Name + "', store '" 
                                     + folder.Store.Name + "' = '" + subsize.ToString("0") + "'",
                                     TraceEventType.Verbose);
                             }
                         }
                         catch (Exception exSub)
                         {
-                            Log.Log("Ignore failure to calculate folder size for subfolder #" + iSubFOlders + " of folder '" + folder.Name + "', store '" 
+                            Log.Log("Ignore failure to calculate folder size for subfolder #" + subfolderIndex + " of folder '" + folder.Name + "', store '" 
                                 + folder.Store.Name + "' \r" + exSub.ToString() + ".",
                                 TraceEventType.Verbose);
                         }
@@ -213,7 +213,7 @@ namespace MigrationEngine
             profileName = string.Empty;
             bool bRetVal = false;
 
-            Redemption.RDOSession slSession = Redemption.RedemptionLoader.new_RDOSession();
+            Redemption.RDOSession outlookSession = Redemption.RedemptionLoader.new_RDOSession();
             // Attaching to the running Outlook is tried only when Outlook is open and its version
             // does not start with "16"; in any other case the fresh session has no MAPI object and
             // the method returns false.
@@ -230,7 +230,7 @@ namespace MigrationEngine
 
                     // Passing the MAPI object over lets Redemption read the profile name of
                     // Outlook's own session without logging on again.
-                    slSession.MAPIOBJECT = outApp.Session.MAPIOBJECT;
+                    outlookSession.MAPIOBJECT = outApp.Session.MAPIOBJECT;
                 }
                 catch (Exception ex)
                 {
@@ -239,9 +239,9 @@ namespace MigrationEngine
                 }
             }
 
-            if (slSession.MAPIOBJECT != null)
+            if (outlookSession.MAPIOBJECT != null)
             {
-                profileName = slSession.ProfileName;
+                profileName = outlookSession.ProfileName;
                 bRetVal = true;
                 Log.Log("Existing Outlook session is open in profile '" + profileName + "' for GetActiveProfileFromOutlookSession", TraceEventType.Verbose);
             }
@@ -338,12 +338,12 @@ namespace MigrationEngine
             // example 5 March 2024 becomes '2024-03-05'. Only mail received after that value
             // matches.
             string QueryString = String.Format("[ReceivedTime] > '{0:yyyy'-'MM'-'dd}' AND {1}", asFarBackAsDate, subjectQuery);
-            Redemption.RDOItems temp = inbox.Items.Restrict(QueryString);
-            temp.Sort("ReceivedTime");
+            Redemption.RDOItems matchingItems = inbox.Items.Restrict(QueryString);
+            matchingItems.Sort("ReceivedTime");
             // The result depends only on the match count; the loop below just logs each matching
             // mail in order of received time.
-            retVal = temp != null && temp.Count > 0;
-            foreach (var item in temp)
+            retVal = matchingItems != null && matchingItems.Count > 0;
+            foreach (var item in matchingItems)
             {
                 Redemption.RDOMail mailItem = item as Redemption.RDOMail;
                 if (mailItem != null)

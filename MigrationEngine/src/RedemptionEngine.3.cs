@@ -32,7 +32,7 @@ namespace MigrationEngine
             try
             {
                 bool closeSessionOnCompletion;
-                RDOSession session = GetOffice365ProfileSessionAndExchangeStore(configuration, false, userName, password, out closeSessionOnCompletion);
+                RDOSession session = GetOffice365ProfileSession(configuration, false, userName, password, out closeSessionOnCompletion);
 
                 if (session != null)
                 {
@@ -111,13 +111,13 @@ namespace MigrationEngine
         /// shared mailboxes and PSTs, and copies autocomplete last. Errors are logged rather than
         /// thrown, and each scope records Completed, Failed or Ignored.
         /// </summary>
-        void MigrateNonDataScopesPriorToReopeningOutlook(ConfigurationSettings configurationSettings, Configuration configuration, bool tryToUseExistingOutlookSessionForSourceSession, bool tryToUseExistingOutlookSessionForDestinationSession, string sourceProfileName, string storeToMigrate, string userName, string password, DetailedResults detailedMigrationResults, bool doNotAttachAdditionalStores, ClientMigrationStatistics statistics, IssueReport issueReport3, System.Text.StringBuilder sb, EmailData emailData)
+        void MigrateNonDataScopesPriorToReopeningOutlook(ConfigurationSettings configurationSettings, Configuration configuration, bool tryToUseExistingOutlookSessionForSourceSession, bool tryToUseExistingOutlookSessionForDestinationSession, string sourceProfileName, string storeToMigrate, string userName, string password, DetailedResults detailedMigrationResults, bool doNotAttachAdditionalStores, ClientMigrationStatistics statistics, IssueReport issueReport, System.Text.StringBuilder sb, EmailData emailData)
         {
-            bool sourceIsOutlook2013AndSourceSessionCanShutDown = false;
-            RDOSession sourceProfileSession = GetSourceProfileSession(sourceProfileName, statistics, ref sourceIsOutlook2013AndSourceSessionCanShutDown, sb);
+            bool sourceIsExchange = false;
+            RDOSession sourceProfileSession = GetSourceProfileSession(sourceProfileName, statistics, ref sourceIsExchange, sb);
 
             bool closeDestinationSessionOnCompletion;
-            RDOSession destinationProfileSession = GetOffice365ProfileSessionAndExchangeStore(configuration, tryToUseExistingOutlookSessionForDestinationSession, userName, password, out closeDestinationSessionOnCompletion);
+            RDOSession destinationProfileSession = GetOffice365ProfileSession(configuration, tryToUseExistingOutlookSessionForDestinationSession, userName, password, out closeDestinationSessionOnCompletion);
 
             try
             {
@@ -144,8 +144,8 @@ namespace MigrationEngine
                 // skipped and their results are left as they were.
                 if (configuration.Scopes.Contains("Calendar Options") || configuration.Scopes.Contains("Categories") || configuration.Scopes.Contains("Junk-Mail Options") || configuration.Scopes.Contains("Out Of Office Settings") || configuration.Scopes.Contains("Quick Steps") || configuration.Scopes.Contains("Rules") || configuration.Scopes.Contains("Searches"))
                 {
-                    bool somethingNeedsStore = false;
-                    bool storeSessionCanShutDown = false;
+                    bool hasExchangeStore = false;
+                    bool hasIMAP4Store = false;
 
                     #region determine the source store
 
@@ -157,7 +157,7 @@ namespace MigrationEngine
                         {
                             ClientAppLogging.Log($"Look for store to migrate '{storeToMigrate}' on profile '{sourceProfileName}' for non-data.", TraceEventType.Verbose);
                             UpdateProgress(Resources.UpdateProgress_Checking_for_source_data_store, 0, 2, 8, false, false);
-                            MigrateFromStore = GetSourceStoreForMigration(storeToMigrate, sourceProfileSession, false, false, ref somethingNeedsStore, ref storeSessionCanShutDown);
+                            MigrateFromStore = GetSourceStoreForMigration(storeToMigrate, sourceProfileSession, false, false, ref hasExchangeStore, ref hasIMAP4Store);
                         }
                         else
                         {
@@ -175,21 +175,21 @@ namespace MigrationEngine
                         MigrationUpdate migrationUpdate = new MigrationUpdate("Intermediate Migration Update - null source", BravoTro.MigrationAssistant.WebServiceObjects.migrationUpdateMarkEnum.normal, statistics.MR);
                         ClientOperations.SendMigrationUpdate(migrationUpdate);
 
-                        RDOStore MigrateToOutlookStore = null;
+                        RDOStore sourceDefaultStore = null;
 
                         if (sourceProfileSession != null)
                         {
-                            MigrateToOutlookStore = SafeGetDefaultStore(sourceProfileSession.Stores);
+                            sourceDefaultStore = SafeGetDefaultStore(sourceProfileSession.Stores);
                         }
 
                         // When the default store cannot be read, Categories and Quick Steps are
                         // marked Ignored, but Searches gets no status at all.
                         if (AreCategoriesInScope(configuration))
                         {
-                            if (MigrateToOutlookStore != null)
+                            if (sourceDefaultStore != null)
                             {
                                 UpdateProgress(Resources.UpdateProgress_Copying_Categories, 0, 3, 8, false, false);
-                                CopyCategories(MigrateToOutlookStore, DestinationExchangeStore, statistics, detailedMigrationResults);
+                                CopyCategories(sourceDefaultStore, DestinationExchangeStore, statistics, detailedMigrationResults);
                             }
                             else
                             {
@@ -197,18 +197,18 @@ namespace MigrationEngine
                             }
                         }
 
-                        if (configuration.Scopes.Contains("Searches") && MigrateToOutlookStore != null)
+                        if (configuration.Scopes.Contains("Searches") && sourceDefaultStore != null)
                         {
                             UpdateProgress(Resources.UpdateProgress_Copying_Searches, .2, 3, 8, false, false);
-                            CopySearchs(MigrateToOutlookStore, DestinationExchangeStore, detailedMigrationResults);
+                            CopySearches(sourceDefaultStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
                         if (configuration.Scopes.Contains("Quick Steps"))
                         {
-                            if (MigrateToOutlookStore != null)
+                            if (sourceDefaultStore != null)
                             {
                                 UpdateProgress(Resources.UpdateProgress_Copying_QuickSteps, .4, 3, 8, false, false);
-                                CopyCustomQuickSteps(MigrateToOutlookStore, DestinationExchangeStore, detailedMigrationResults);
+                                CopyCustomQuickSteps(sourceDefaultStore, DestinationExchangeStore, detailedMigrationResults);
                             }
                             else
                             {
@@ -216,25 +216,25 @@ namespace MigrationEngine
                             }
                         }
 
-                        // Exchange-only options are copied only when the source session can be
-                        // shut down; otherwise they are marked Ignored.
-                        if (sourceIsOutlook2013AndSourceSessionCanShutDown)
+                        // Exchange-only options are copied only when the source is Exchange;
+                        // otherwise they are marked Ignored.
+                        if (sourceIsExchange)
                         {
-                            RDOExchangeMailboxStore MigrateToExchangeStore = null;
+                            RDOExchangeMailboxStore sourceDefaultExchangeStore = null;
 
                             // Calendar options need an Exchange default store and are marked
                             // Failed without one, while junk-mail and out-of-office are still
                             // called with a null source.
-                            if (MigrateToOutlookStore != null && MigrateToOutlookStore is RDOExchangeMailboxStore)
+                            if (sourceDefaultStore != null && sourceDefaultStore is RDOExchangeMailboxStore)
                             {
-                                MigrateToExchangeStore = (RDOExchangeMailboxStore)MigrateToOutlookStore;
+                                sourceDefaultExchangeStore = (RDOExchangeMailboxStore)sourceDefaultStore;
                             }
 
                             if (configuration.Scopes.Contains("Calendar Options"))
                             {
-                                if (MigrateToExchangeStore != null)
+                                if (sourceDefaultExchangeStore != null)
                                 {
-                                    CopyExchangeCalendarOptions(MigrateToExchangeStore, DestinationExchangeStore, detailedMigrationResults);
+                                    CopyExchangeCalendarOptions(sourceDefaultExchangeStore, DestinationExchangeStore, detailedMigrationResults);
                                 }
                                 else
                                 {
@@ -245,13 +245,13 @@ namespace MigrationEngine
                             if (configuration.Scopes.Contains("Junk-Mail Options"))
                             {
                                 UpdateProgress(Resources.UpdateProgress_Copying_Junk_Email_Options, .6, 3, 8, false, false);
-                                CopyExchangeJunkMailOptions(MigrateToExchangeStore, DestinationExchangeStore, detailedMigrationResults);
+                                CopyExchangeJunkMailOptions(sourceDefaultExchangeStore, DestinationExchangeStore, detailedMigrationResults);
                             }
 
                             if (configuration.Scopes.Contains("Out Of Office Settings"))
                             {
                                 UpdateProgress(Resources.UpdateProgress_Copying_Out_of_Office_settings, .8, 3, 8, false, false);
-                                CopyOutOfOfficeAssistantSettings(MigrateToExchangeStore, DestinationExchangeStore, statistics, detailedMigrationResults);
+                                CopyOutOfOfficeAssistantSettings(sourceDefaultExchangeStore, DestinationExchangeStore, statistics, detailedMigrationResults);
                             }
 
                             // Rules are always marked Ignored here, in every branch; nothing
@@ -302,7 +302,7 @@ namespace MigrationEngine
                         if (configuration.Scopes.Contains("Searches"))
                         {
                             UpdateProgress(Resources.UpdateProgress_Copying_Searches, .4, 3, 8, false, false);
-                            CopySearchs(MigrateFromStore, DestinationExchangeStore, detailedMigrationResults);
+                            CopySearches(MigrateFromStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
                         if (configuration.Scopes.Contains("Quick Steps"))
@@ -311,14 +311,12 @@ namespace MigrationEngine
                             CopyCustomQuickSteps(MigrateFromStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
-                        bool copySourceToDestinationUsingRuleExport = AreRulesInScope(configuration);
-
-                        if (copySourceToDestinationUsingRuleExport)
+                        if (AreRulesInScope(configuration))
                         {
                             UpdateStatusInDetailedResults(detailedMigrationResults, "Rules", ActionStatus.Ignored);
                         }
 
-                        if (sourceIsOutlook2013AndSourceSessionCanShutDown)
+                        if (sourceIsExchange)
                         {
                             // A chosen store that is not an Exchange mailbox silently skips the
                             // Exchange options and records no status for them.
@@ -566,7 +564,7 @@ namespace MigrationEngine
                                     ClientAppLogging.Log($"Exception when attempting to attach store \"{currentStoreName}\"", ex, TraceEventType.Error, 2000396);
                                     string message = String.Format("Exception when attempting to attach store \"{0}\" during migration. Inform Partner/POC.", currentStoreName);
                                     ClientAppLogging.Log(message, ex, TraceEventType.Error, 2100396);
-                                    issueReport3.AddIssue(message, InterventionLevelEnum.PartnerLevel);
+                                    issueReport.AddIssue(message, InterventionLevelEnum.PartnerLevel);
                                     // Any per-store exception, including one from a delegate
                                     // store, marks PST Files as failed and adds an issue for the
                                     // partner.

@@ -20,14 +20,14 @@ namespace MigrationEngine
 {
     public partial class RedemptionEngine : IMigrationEngine, IProgressReporter
     {
-        private void MigratePostOutlookReopened(ConfigurationSettings configurationSettings, global::Domain.Model.Configuration configuration, bool tryToUseExistingOutlookSessionForSourceSession, bool tryToUseExistingOutlookSessionForDestinationSession, string sourceProfileName, string storeToMigrate, string userName, string password, DetailedResults detailedMigrationResults, bool doNotAttachAdditionalStores, ClientMigrationStatistics statistics, IssueReport issueReport3, StringBuilder sb, EmailData emailData) {
+        private void MigratePostOutlookReopened(ConfigurationSettings configurationSettings, global::Domain.Model.Configuration configuration, bool tryToUseExistingOutlookSessionForSourceSession, bool tryToUseExistingOutlookSessionForDestinationSession, string sourceProfileName, string storeToMigrate, string userName, string password, DetailedResults detailedMigrationResults, bool doNotAttachAdditionalStores, ClientMigrationStatistics statistics, IssueReport issueReport, StringBuilder sb, EmailData emailData) {
             bool sourceIsExchange = false;
             RDOSession existingProfileSession = GetSourceProfileSession(sourceProfileName, statistics, ref sourceIsExchange, sb);
 
-            bool bCreatedMAPIClient2;
-            var relatedStoreSession = GetOffice365ProfileSessionAndExchangeStore(configuration, tryToUseExistingOutlookSessionForDestinationSession, userName, password, out bCreatedMAPIClient2);
+            bool closeDestinationSessionOnCompletion;
+            var destinationProfileSession = GetOffice365ProfileSession(configuration, tryToUseExistingOutlookSessionForDestinationSession, userName, password, out closeDestinationSessionOnCompletion);
 
-            var relatedStore = GetExchangeMailboxStoreFromSession(relatedStoreSession);
+            var destinationExchangeStore = GetExchangeMailboxStoreFromSession(destinationProfileSession);
 
             if (configuration.Scopes.Contains("Signature Settings"))
             {
@@ -65,18 +65,18 @@ namespace MigrationEngine
                         // 365 store, then by scanning the session's accounts by user name, then
                         // through the Inbox's store. Each later attempt runs only if the earlier
                         // ones gave null.
-                        RDOAccount destAccount = GetDestinationAccount(userName, relatedStore);
+                        RDOAccount destAccount = GetDestinationAccount(userName, destinationExchangeStore);
 
                         if (null == destAccount) {
                             ClientAppLogging.Log("Attempt to get DestinationAccount by scanning accounts", TraceEventType.Verbose);
-                            destAccount = GetDestinationAccount(userName, relatedStoreSession);
+                            destAccount = GetDestinationAccount(userName, destinationProfileSession);
                             if (null == destAccount) {
                                 // Attempt to get via default root folder via the store
                                 try {
                                     // Any failure in this last attempt is logged and leaves
                                     // destAccount null, which is then handled as a signature
                                     // failure rather than thrown.
-                                    destAccount = relatedStoreSession.GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Store.StoreAccount;
+                                    destAccount = destinationProfileSession.GetDefaultFolder(rdoDefaultFolders.olFolderInbox).Store.StoreAccount;
                                     if (null != destAccount) {
                                         ClientAppLogging.Log("Got DestinationAccount via default folder store", TraceEventType.Verbose);
                                     }
@@ -99,7 +99,7 @@ namespace MigrationEngine
                             UpdateProgress(Resources.UpdateProgress_Copying_Default_Signature_Selections, 0, 7, 8);
                             // Status becomes Completed only when the copy reports true; otherwise
                             // it stays Failed.
-                            if(CopySignatureSettingsFromEmailData(relatedStore, emailData.DefaultSignatureNew, emailData.DefaultSignatureReply, statistics, detailedMigrationResults, destAccount)) {
+                            if(CopySignatureSettingsFromEmailData(destinationExchangeStore, emailData.DefaultSignatureNew, emailData.DefaultSignatureReply, statistics, detailedMigrationResults, destAccount)) {
                                 UpdateStatusInDetailedResults(detailedMigrationResults, "Signature Settings", WebServiceConstants.Actions.ActionStatus.Completed);
                             }
                         }
@@ -111,7 +111,7 @@ namespace MigrationEngine
             // handling above is independent of it.
             if (IsAnyDataInScope(configuration)) {
                 try {
-                    ClientAppLogging.Log($"Migrating data to store named: \"{ relatedStore.Name}\"", System.Diagnostics.TraceEventType.Information);
+                    ClientAppLogging.Log($"Migrating data to store named: \"{ destinationExchangeStore.Name}\"", System.Diagnostics.TraceEventType.Information);
                 }
                 catch (Exception e) {
                     ClientAppLogging.Log("Error accessing DestinationExchangeStore.Name.", e, System.Diagnostics.TraceEventType.Error, 2000386);
@@ -226,7 +226,7 @@ namespace MigrationEngine
                         // If the source store has no file path, the folder of the destination
                         // profile's default Inbox OST is used instead.
                         if (string.IsNullOrEmpty(originalStorePath)) {
-                            originalStorePath = GetOSTPathForDefaultInbox(relatedStoreSession);
+                            originalStorePath = GetOSTPathForDefaultInbox(destinationProfileSession);
                         }
 
                         var directoryPath = GetDirectoryPath(originalStorePath);
@@ -242,7 +242,7 @@ namespace MigrationEngine
                             var archivePSTName        = $"_Archived {storeToMigrate} - {sourceProfileName}.pst";
                             archivePSTName = Util.ReplaceInvalidFilenameChars(archivePSTName);
                             archivePSTFilePath = Path.Combine(directoryPath, archivePSTName);
-                            archivePST = (RDOStore)CreateNewPST(relatedStoreSession, archivePSTFilePath, 1, archivePSTDisplayName);
+                            archivePST = (RDOStore)CreateNewPST(destinationProfileSession, archivePSTFilePath, 1, archivePSTDisplayName);
                         }
                         else {
                             ClientAppLogging.Log("Failed to create archive PST for storing items not moved to the cloud", TraceEventType.Error, 2000375);
@@ -275,7 +275,7 @@ namespace MigrationEngine
                             // Migrate all the data from the different folders into the selected store
                             UpdateProgress(Resources.UpdateProgress_Migrate_Data_File, 0.8, 8, 8);
                             try {
-                                var destStoreToMigrateTo = relatedStore as RDOStore;
+                                var destStoreToMigrateTo = destinationExchangeStore as RDOStore;
 
                                 // Overall data status follows statistics.StoreMigrationCompleted,
                                 // not just the absence of exceptions.
@@ -313,9 +313,9 @@ namespace MigrationEngine
 
             // The destination session is logged off only when this step created its MAPI client; a
             // reused Outlook session is left open.
-            if (null != relatedStoreSession && bCreatedMAPIClient2 )
+            if (null != destinationProfileSession && closeDestinationSessionOnCompletion )
             {
-                relatedStoreSession = SafeLogOffAndReleaseSession(relatedStoreSession, "MigrateDataScopes");
+                destinationProfileSession = SafeLogOffAndReleaseSession(destinationProfileSession, "MigrateDataScopes");
             }
         }
         

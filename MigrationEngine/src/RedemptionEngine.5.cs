@@ -36,7 +36,7 @@ namespace MigrationEngine
         /// <returns>
         /// The resulting RDO session.
         /// </returns>
-        private RDOSession GetOffice365ProfileSessionAndExchangeStore(
+        private RDOSession GetOffice365ProfileSession(
             Configuration configuration,
             bool tryToUseExistingOutlookSessionForDestinationSession,
             string userName,
@@ -60,8 +60,8 @@ namespace MigrationEngine
                 try
                 {
                     Logging.ClientAppLogging.Log("Attempt to use existing Outlook session for new profile", TraceEventType.Verbose, 0);
-                    var appFormOlDotApp = Type.GetTypeFromCLSID((new Guid("0006F03A-0000-0000-C000-000000000046")));
-                    dynamic olApp = Activator.CreateInstance(appFormOlDotApp);
+                    var outlookApplicationType = Type.GetTypeFromCLSID((new Guid("0006F03A-0000-0000-C000-000000000046")));
+                    dynamic olApp = Activator.CreateInstance(outlookApplicationType);
 
                     // Attaching the running client's MAPI object makes this session share that
                     // client's logon. The profile is checked next, because the client may be

@@ -187,8 +187,8 @@ namespace MigrationEngine
                     }
                     else
                     {
-                        var prev = (string)destAccount[PR_ACCOUNT_NAME];
-                        ClientAppLogging.Log(string.Format("Reply signature {0} on account {1} did not save as expected {2}.", replySignature, prev, rf), TraceEventType.Verbose);
+                        var accountName = (string)destAccount[PR_ACCOUNT_NAME];
+                        ClientAppLogging.Log(string.Format("Reply signature {0} on account {1} did not save as expected {2}.", replySignature, accountName, rf), TraceEventType.Verbose);
                     }
                 }
                 else

@@ -32,7 +32,7 @@ namespace MigrationEngine
             List<RDOFolder> sortedFolders = new List<RDOFolder>(defaultOrder.Count);
             // Kept index-aligned with defaultOrder, so a position found here selects the folder at
             // the same position there.
-            List<string> sortedRootFolderNames = new List<string>(defaultOrder.Count);
+            List<string> folderScopes = new List<string>(defaultOrder.Count);
 
             foreach (RDOFolder folder in defaultOrder)
             {
@@ -40,63 +40,63 @@ namespace MigrationEngine
                 // Only the out container class is used here, and it drives the whole ordering; the
                 // match against the names below is exact and case-sensitive.
                 FolderInAllowedScope(configuration, folder, out containerClass);
-                sortedRootFolderNames.Add(containerClass);
+                folderScopes.Add(containerClass);
             }
             int index;
-            while ((index = sortedRootFolderNames.IndexOf("Contacts")) >= 0)
+            while ((index = folderScopes.IndexOf("Contacts")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
                 // Blanking the matched slot lets the next IndexOf find the following folder of the
                 // same class, so folders within one class keep their original relative order, and
                 // the slot is skipped by every later pass.
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Calendar")) >= 0)
+            while ((index = folderScopes.IndexOf("Calendar")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Notes")) >= 0)
+            while ((index = folderScopes.IndexOf("Notes")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Tasks")) >= 0)
+            while ((index = folderScopes.IndexOf("Tasks")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Journal Items")) >= 0)
+            while ((index = folderScopes.IndexOf("Journal Items")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Mail")) >= 0)
+            while ((index = folderScopes.IndexOf("Mail")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Sent Items")) >= 0)
+            while ((index = folderScopes.IndexOf("Sent Items")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
-            while ((index = sortedRootFolderNames.IndexOf("Deleted Items")) >= 0)
+            while ((index = folderScopes.IndexOf("Deleted Items")) >= 0)
             {
                 sortedFolders.Add(defaultOrder[index]);
-                sortedRootFolderNames[index] = string.Empty;
+                folderScopes[index] = string.Empty;
             }
 
             //For any Others, add anything left over
-            for (int i = 0; i < sortedRootFolderNames.Count; i++)
+            for (int i = 0; i < folderScopes.Count; i++)
             {
                 // A folder whose container class came back null or empty is never added, so the
                 // result can be shorter than defaultOrder; "Sent Items" and "Deleted Items" are
                 // also never picked up here, having already been blanked above.
-                if (!string.IsNullOrEmpty(sortedRootFolderNames[i]))
+                if (!string.IsNullOrEmpty(folderScopes[i]))
                 {
                     sortedFolders.Add(defaultOrder[i]);
-                    sortedRootFolderNames[i] = string.Empty;
+                    folderScopes[i] = string.Empty;
                 }
             }
 

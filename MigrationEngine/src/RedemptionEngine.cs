@@ -153,19 +153,19 @@ namespace MigrationEngine
         {
             // Kinds not named in the switch keep the enum name as their label.
             string typeName = storeKind.ToString();
-            bool mapiConectionsMustMatch = false;
+            bool mapiConnectionsMustMatch = false;
             switch (storeKind)
             {
                 case TxStoreKind.skBCM:
                     typeName = "BCM Store";
                     // For BCM and PST stores the label may be replaced by the kind of account that
                     // delivers into the store, such as "POP" or "HTTP".
-                    mapiConectionsMustMatch = true;
+                    mapiConnectionsMustMatch = true;
                     break;
                 case TxStoreKind.skPstAnsi:
                 case TxStoreKind.skPstUnicode:
                     typeName = "PST Store";
-                    mapiConectionsMustMatch = true;
+                    mapiConnectionsMustMatch = true;
                     break;
                 case TxStoreKind.skPublicFolders:
                     typeName = "Public Folders";
@@ -190,7 +190,7 @@ namespace MigrationEngine
                     break;
             }
             // With a null session the label stays at the store kind.
-            if ((session != null) && mapiConectionsMustMatch)
+            if ((session != null) && mapiConnectionsMustMatch)
             {
                 HasMatchingConnections(session, store, ref typeName);
             }
@@ -461,8 +461,7 @@ namespace MigrationEngine
 
             try
             {
-                RDOAccount acct = account;
-                rdoAccountType accountType = acct.AccountType;
+                rdoAccountType accountType = account.AccountType;
                 switch (accountType)
                 {
                     case rdoAccountType.atExchange:
@@ -472,7 +471,7 @@ namespace MigrationEngine
                 }
                 if (accountType == rdoAccountType.atEAS)
                 {
-                    Logging.ClientAppLogging.Log(string.Format("Account {0} is EAS", acct.Name), System.Diagnostics.TraceEventType.Verbose, 0);
+                    Logging.ClientAppLogging.Log(string.Format("Account {0} is EAS", account.Name), System.Diagnostics.TraceEventType.Verbose, 0);
                 }
             }
             catch (System.Exception)
