@@ -320,7 +320,7 @@ namespace MigrationEngine
             reason = "";
 
             UpdateProgress(Properties.Resources.UpdateProgress_Creating_new_connection_to_Office_365_The_program_will_enter_your_Office_365_credentials_so_you_dont_have_to,
-                0.5, 1, 8);
+                0.5, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
             ClientAppLogging.Log(String.Format("Profile creation data. User: {0} Server: {1} Proxy: {2} EmailAddress: {3} CacheMode: {4}",
                 userName, server, proxy, emailAddress, cacheModeOff ? "Off" : "On"),
@@ -348,7 +348,7 @@ namespace MigrationEngine
                 if (orphanProfile != null)
                 {
                     UpdateProgress(String.Format(Properties.Resources.UpdateProgress_Removing_unvalidated_existing_profile_0, orphanProfile.Name),
-                        0.4, 1, 8);
+                        0.4, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
 
                     DeleteExistingProfile(orphanProfile);
@@ -417,7 +417,7 @@ namespace MigrationEngine
                 // Create new profile
                 if (newProfile == null)
                 {
-                    UpdateProgress(String.Format(Properties.Resources.UpdateProgress_Creating_new_profile_0, newProfileName), 0.4, 1, 8);
+                    UpdateProgress(String.Format(Properties.Resources.UpdateProgress_Creating_new_profile_0, newProfileName), 0.4, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                     int profileFlags = 0;
 
@@ -519,7 +519,7 @@ namespace MigrationEngine
                         throw e;
                     }
 
-                    UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365, 0.99, 1, 8);
+                    UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365, 0.99, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                 }
 

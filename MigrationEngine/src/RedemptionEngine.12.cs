@@ -118,7 +118,7 @@ namespace MigrationEngine
             }
             else
             {
-                UpdateProgress(string.Format("Preparing to configure profile for Office 365 named \"{0}\"", profileName), 0.4, 1, 8, apply2012Fix: false);
+                UpdateProgress(string.Format("Preparing to configure profile for Office 365 named \"{0}\"", profileName), 0.4, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS, apply2012Fix: false);
             }
 
             #region Profile level customizations
@@ -386,7 +386,7 @@ namespace MigrationEngine
             // As at the start, progress is not reported in repair mode.
             if (!repairMode)
             {
-                UpdateProgress(Resources.UpdateProgress_Configuring_newly_created_profile_The_program_will_enter_your_Office_365_credentials_so_you_dont_have_to, 0.65, 1, 8, apply2012Fix: false);
+                UpdateProgress(Resources.UpdateProgress_Configuring_newly_created_profile_The_program_will_enter_your_Office_365_credentials_so_you_dont_have_to, 0.65, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS, apply2012Fix: false);
             }
 
             bool configured = false;

@@ -71,7 +71,7 @@ namespace MigrationEngine
             else
             {
                 UpdateProgress(string.Format("Preparing to configure profile for Office 365 named \"{0}\"", profileName),
-                0.4, 1, 8);
+                0.4, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
             }
             ProfMan.Service newService = null;
             ClientAppLogging.Log(string.Format("New Profile has {0} services at creation", targetProfile.Services.Count), TraceEventType.Verbose);
@@ -116,7 +116,7 @@ namespace MigrationEngine
             try
             {
                 // update or create EMSMDB Section properties
-                var emsmdbSectionProp = targetProfile.GlobalProfSect[1024786690];
+                var emsmdbSectionProp = targetProfile.GlobalProfSect[(int)AdditionalMAPIEnums.PR_EMSMDB_SECTION_UID];
                 if (emsmdbSectionProp != null)
                 {
                     // The section GUID is turned into text for OpenProfileSection. If the text
@@ -128,7 +128,7 @@ namespace MigrationEngine
                     if (!string.IsNullOrEmpty(emsmdbSectionId))
                     {
                         var emsmdbSection = targetProfile.OpenProfileSection(emsmdbSectionId);
-                        emsmdbSection[1715535903] = emailAddress;
+                        emsmdbSection[(int)AdditionalMAPIEnums.PR_PROFILE_USER_SMTP_EMAIL_ADDRESS] = emailAddress;
                         emsmdbSection[805371935] = userName;
                     }
                 }
@@ -144,7 +144,7 @@ namespace MigrationEngine
             // any provider is touched.
             targetProfile.GlobalProfSect[805371935] = userName;
             targetProfile.GlobalProfSect[1711341571] = 2436L;
-            targetProfile.GlobalProfSect[1715535903] = emailAddress;
+            targetProfile.GlobalProfSect[(int)AdditionalMAPIEnums.PR_PROFILE_USER_SMTP_EMAIL_ADDRESS] = emailAddress;
 
             // The bag is created through its COM ProgID, so ProfMan must be registered on the
             // machine. If it is not, the ProgID lookup returns null and CreateInstance throws.
@@ -247,7 +247,7 @@ namespace MigrationEngine
                             providerTypesFound += newProvider.ResourceType + ", ";
                             // Sets provider profile section for GAL
                             newProvider.ProfSect[805371935] = emailAddress;
-                            newProvider.ProfSect[1715535903] = emailAddress;
+                            newProvider.ProfSect[(int)AdditionalMAPIEnums.PR_PROFILE_USER_SMTP_EMAIL_ADDRESS] = emailAddress;
                             // The type 0 provider is given the private OST cache setting whether
                             // or not cacheModeOn is set.
                             newProvider.ProfSect[1711341571] = Common.Constants.RedemptionPropertyTags.CONFIG_OST_CACHE_PRIVATE;
@@ -275,7 +275,7 @@ namespace MigrationEngine
             {
                 UpdateProgress(
                     "Configuring newly created profile. The program will enter your Office 365 credentials, so you don't have to.",
-                    0.65, 1, 8);
+                    0.65, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
             }
             try
             {

@@ -320,7 +320,7 @@ namespace MigrationEngine
                     {
                         try
                         {
-                            string provider0Email = (provider.ProfSect[1715535903] as string).Replace("SMTP:", "");
+                            string provider0Email = (provider.ProfSect[(int)AdditionalMAPIEnums.PR_PROFILE_USER_SMTP_EMAIL_ADDRESS] as string).Replace("SMTP:", "");
                             if (string.Compare(provider0Email, settings.EmailAddress365, true) != 0)
                             {
                                 reason = String.Format("Existing profile '{0}' provider0 has server value: '{1}' . Expected: '{2}'", currentProfile.Name, provider0Email, settings.EmailAddress365);

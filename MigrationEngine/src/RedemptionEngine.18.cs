@@ -220,7 +220,7 @@ namespace MigrationEngine
             bool skipAutocomplete = true;
             if (checkAddressBookForLegacyEntries)
             {
-                UpdateProgress(String.Format(Resources.UpdateProgress_Checking_addressbook_for_legacy_exchange_addresses), 0.1, 6, 8);
+                UpdateProgress(String.Format(Resources.UpdateProgress_Checking_addressbook_for_legacy_exchange_addresses), 0.1, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                 if (AreThereLegacyExchangeEntriesInAddressBook(destinationSession))
                 {
@@ -313,14 +313,14 @@ namespace MigrationEngine
 
                     if (checkDestinationForLegacyEntries)
                     {
-                        UpdateProgress(String.Format(Resources.UpdateProgress_Checking_existing_autocomplete_items_for_legacy_exchange_addresses), 0.1, 6, 8);
+                        UpdateProgress(String.Format(Resources.UpdateProgress_Checking_existing_autocomplete_items_for_legacy_exchange_addresses), 0.1, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                         Boolean hasLegacyAutocompleteEntries = AreThereLegacyDNEntriesInAutocomplete(targetNickNames, destinationSession);
                         // Existing target entries are cleared only when legacy entries exist there
                         // and the address book check did not already report legacy entries.
                         if (skipAutocomplete && hasLegacyAutocompleteEntries)
                         {
-                            UpdateProgress(String.Format(Resources.UpdateProgress_Erasing_existing_autocomplete_items_because_of_legacy_exchange_addresses), 0.1, 6, 8);
+                            UpdateProgress(String.Format(Resources.UpdateProgress_Erasing_existing_autocomplete_items_because_of_legacy_exchange_addresses), 0.1, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                             ClearAutocompleteItems(targetNickNames, destinationSession.ProfileName);
                         }
@@ -341,7 +341,7 @@ namespace MigrationEngine
                     statistics.NumberOfAutocompleteItemsInSource = sourceItemsCount;
                     statistics.NumberOfAutocompleteItemsCopied = 0;
 
-                    UpdateProgress(String.Format(Resources.UpdateProgress_Begin_Adding_0_Autocomplete_Items_from_source, sourceItemsCount), 0.2, 6, 8);
+                    UpdateProgress(String.Format(Resources.UpdateProgress_Begin_Adding_0_Autocomplete_Items_from_source, sourceItemsCount), 0.2, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                     int subtotalBeforeSave = 0;
                     int nicknamesWritten = 0;
                     bool inserted = false;
@@ -583,7 +583,7 @@ namespace MigrationEngine
                                 ClientAppLogging.Log(String.Format("Subtotal nicknames = {0}", nicknamesWritten), TraceEventType.Verbose);
                                 subtotalBeforeSave = 0;
                             }
-                            UpdateProgress(String.Format("Added {0} of {1} Autocomplete Addresses", nicknamesWritten, sourceItemsCount, smtpEntry), 0.4, 6, 8);
+                            UpdateProgress(String.Format("Added {0} of {1} Autocomplete Addresses", nicknamesWritten, sourceItemsCount, smtpEntry), 0.4, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         }
                         catch (Exception ex)
                         {
@@ -642,14 +642,14 @@ namespace MigrationEngine
                         // existed before the copy, not on how many were written in this run.
                         if (targetNickNames.Count > 0)
                         {
-                            UpdateProgress(String.Format("Completed adding {0} Autocomplete Addresses", nicknamesWritten), 0.6, 6, 8);
+                            UpdateProgress(String.Format("Completed adding {0} Autocomplete Addresses", nicknamesWritten), 0.6, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                             ClientAppLogging.Log(String.Format("Saving {0} nicknames. ({1} nicknames captured from source).", targetNickNames.Count, sourceItems.Count), TraceEventType.Verbose);
                             targetNickNames.Save();
                             success = true;
                             UpdateStatusInDetailedResults(detailedMigrationResults, "AutoComplete Data", WebServiceConstants.Actions.ActionStatus.Completed);
                             try
                             {
-                                UpdateProgress(String.Format(Resources.UpdateProgress_Saved_0_Autocomplete_Items, targetNickNames.Count), 0.7, 6, 8);
+                                UpdateProgress(String.Format(Resources.UpdateProgress_Saved_0_Autocomplete_Items, targetNickNames.Count), 0.7, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                                 int saveCount = GetNickNamesForProfile(destinationSession).Count;
                                 ClientAppLogging.Log(String.Format("There are now {0} nicknames in the target account", saveCount), TraceEventType.Verbose);
                             }

@@ -70,7 +70,7 @@ namespace MigrationEngine
             try
             {
                 IssueReport defaultIssues = new IssueReport("Review Migration Issue(s)");
-                UpdateProgress("Loading configuration", 0.0, 1, 8);
+                UpdateProgress("Loading configuration", 0.0, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 ClientMigrationData data = ClientOperations.RefreshClientMigrationDataInMemory;
 
                 // Only the first store in StoreSettings is migrated. Any further entries are
@@ -105,7 +105,7 @@ namespace MigrationEngine
 
                 if (configuration == null)
                 {
-                    Logger.Log("Configuration could not be constructed as defined during migration.", TraceEventType.Error, 2000301);
+                    Logger.Log("Configuration could not be constructed as defined during migration.", TraceEventType.Error, (int)BravoTroErrorCodes.ConfigurationCreationFailure);
                     throw new Exception("Migration can not be completed due to an invalid configuration parameter.");
                 }
 
@@ -320,7 +320,7 @@ namespace MigrationEngine
 
                         bool serverIsConnectionPoint = true;
 
-                        UpdateProgress(Properties.Resources.UpdateProgress_Verifying_Office_365_Configuration, 0.1, 1, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Verifying_Office_365_Configuration, 0.1, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         if (!ClientOperations.ValidateCredentialsByAutodiscovery(cs, ref exceptionMessage, false, ""))
                         {
                             Logger.Log("Failed to ValidateCredentialsByAutodiscovery during pre-migration due to: " + exceptionMessage, TraceEventType.Warning, 0);
@@ -369,7 +369,7 @@ namespace MigrationEngine
                             // seconds instead of creating a duplicate profile.
                             if (exceptionMessage.Contains("Exception"))
                             {
-                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Having_trouble_finding_new_profile_0_Retrying, profileName), 0.1, 1, 8);
+                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Having_trouble_finding_new_profile_0_Retrying, profileName), 0.1, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                                 System.Threading.Thread.Sleep(8000);
                                 destinationProfile = FindProfileByName(profManProfiles, profileName, out exceptionMessage);
@@ -379,17 +379,17 @@ namespace MigrationEngine
                                     throw new Exception(exceptionMessage);
                                 }
 
-                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Profile_found_on_retry_0, profileName), 0.15, 1, 8);
+                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Profile_found_on_retry_0, profileName), 0.15, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                             }
                             else
                             {
-                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Profile_not_found_Creating_new_profile_0, profileName), 0.1, 1, 8);
+                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Profile_not_found_Creating_new_profile_0, profileName), 0.1, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                                 destinationProfile = profManProfiles.Add(profileName);
                                 ConfigureProfile(destinationProfile,
                                     profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, serverIsConnectionPoint, cacheModeOn, false);
 
                                 UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365,
-                                    0.15, 1, 8);
+                                    0.15, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                                 var issue = new IssueReport("Profile was not found at Migration and had to be (re)created");
                                 issue.AddIssue($"Profile '{profileName}' was created with Server: '{cs.ServerURL}' Proxy: '{cs.ProxyServer}' and User name: '{username365}'");
                                 ClientOperations.SendIssueReport(issue);
@@ -423,12 +423,12 @@ namespace MigrationEngine
                                 }
                                 else profileName += "_r_sk";
 
-                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Creating_replacement_profile_0_for_new_mailbox, profileName), 0.15, 1, 8);
+                                UpdateProgress(string.Format(MigrationEngine.Properties.Resources.UpdateProgress_Creating_replacement_profile_0_for_new_mailbox, profileName), 0.15, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                                 destinationProfile = profManProfiles.Add(profileName);
                                 ConfigureProfile(destinationProfile,
                                     profileName, username365, cs.EmailAddress365, cs.ServerURL, cs.ProxyServer, serverIsConnectionPoint, cacheModeOn, false);
                                 UpdateProgress(Properties.Resources.UpdateProgress_Completed_profile_and_connection_setup_for_Office_365_O365,
-                                    0.17, 1, 8);
+                                    0.17, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                                 var issue = new IssueReport("Replacement profile created at migration time");
                                 issue.AddIssue($"Change Destination Profile Name to: {cs.ProfileName}");
@@ -439,7 +439,7 @@ namespace MigrationEngine
 
                         //Clicking the button in the browser should have closed outlook already.  
                         UpdateProgress(Properties.Resources.UpdateProgress_About_to_switch_Outlook_default_to_new_Office_365_Profile,
-                            0.3, 1, 8);
+                            0.3, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         System.Threading.Thread.Sleep(2000);
 
                         // The scope is marked Failed before the switch is attempted, so any
@@ -541,7 +541,7 @@ namespace MigrationEngine
                     if (didSwitchProfile && BravoTro.MigrationAssistant.Helpers.OutlookProcess.isOutlookOpen())
                     {
                         UpdateMilestones("Close old mailbox ... ", false, true);
-                        UpdateProgress(Properties.Resources.UpdateProgress_Closing_Outlook_now, 0.0, 6, 8, needsAttention: true);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Closing_Outlook_now, 0.0, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                         //have to check to see if the outlook is already closed before trying to close outlook
                         if (BravoTro.MigrationAssistant.Helpers.OutlookProcess.CloseOutlook(cs.KillOutlookIfItDoesNotClose, 60, 3))
                         {
@@ -569,7 +569,7 @@ namespace MigrationEngine
                     if (data.MigrationSettings.ConfigurationSettings.CheckAddressBookForLegacyAddressesDuringOutlookClosed
                         && !BravoTro.MigrationAssistant.Helpers.OutlookProcess.isOutlookOpen())
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Checking_Offline_Address_Book_for_Legacy_Addresses, 0.25, 6, 8, needsAttention: true);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Checking_Offline_Address_Book_for_Legacy_Addresses, 0.25, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                         ClearOABIfItContainsLegacyAddresses(username365, password365, destinationProfileName);
                     }
 
@@ -579,7 +579,7 @@ namespace MigrationEngine
 
                     if (!BravoTro.MigrationAssistant.Helpers.OutlookProcess.isOutlookOpen())
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Opening_Outlook_with_new_default_profile, 0.5, 6, 8, needsAttention: true);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Opening_Outlook_with_new_default_profile, 0.5, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
 
                         Logger.Log("Opening Outlook - minimized", TraceEventType.Verbose, 0);
                         // Outlook is opened with an explicit /profile argument. Without it, the
@@ -587,7 +587,7 @@ namespace MigrationEngine
                         // have happened.
                         if (!BravoTro.MigrationAssistant.Helpers.OutlookProcess.openOutlook(openOutlookMinimized, $"/profile \"{cs.ProfileName}\""))
                         {
-                            UpdateProgress(Properties.Resources.UpdateProgress_Continuing_without_Outlook, 0.64, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Continuing_without_Outlook, 0.64, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                             //Continue without outlook being open, as it doesn't need to be open the whole time.
                         }
                         else
@@ -599,10 +599,10 @@ namespace MigrationEngine
                                 // The count starts at 10, so the last argument (count < 60) is
                                 // always true here. In the exception path the count starts at 60,
                                 // so it is false only on the first tick.
-                                UpdateProgress(string.Format("{0} seconds while Outlook connects", count), 0.64, 6, 8, true, (count < 60));
+                                UpdateProgress(string.Format("{0} seconds while Outlook connects", count), 0.64, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, true, (count < 60));
                                 System.Threading.Thread.Sleep(1000);
                             }
-                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened, 0.65, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened, 0.65, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                         }
                     }
 
@@ -615,12 +615,12 @@ namespace MigrationEngine
                         if (IsProfileOpenInOutlook(cs.ProfileName, ref currentMode))
                         {
                             wasOutlookOpenedPostProfileSwitch = true;
-                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened_in_new_profile, 0.66, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened_in_new_profile, 0.66, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                             Logger.Log($"Verified that Outlook is open in new profile '{data.MigrationSettings.ConfigurationSettings.ProfileName}'. Mode is {currentMode.ToString()}", TraceEventType.Verbose, 0);
                         }
                         else if (GetActiveProfileFromOutlookSession(out activeProfile))
                         {
-                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened_in_wrong_profile, 0.66, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened_in_wrong_profile, 0.66, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                             Logger.Log($"Determined that Outlook is open in wrong profile '{activeProfile}'", TraceEventType.Verbose, 0);
 
                             // Outlook is closed when it is open in the wrong profile, but only
@@ -629,7 +629,7 @@ namespace MigrationEngine
                             if (configuration.Scopes.Contains("Switch Profile")
                                 && BravoTro.MigrationAssistant.Helpers.OutlookProcess.CloseOutlook(cs.KillOutlookIfItDoesNotClose, 60, 3))
                             {
-                                UpdateProgress(Properties.Resources.UpdateProgress_Continuing_migration_without_Outlook_open, 0.66, 6, 8, needsAttention: true);
+                                UpdateProgress(Properties.Resources.UpdateProgress_Continuing_migration_without_Outlook_open, 0.66, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                             }
                         }
                     }
@@ -689,14 +689,14 @@ namespace MigrationEngine
                     // only in the progress message.
                     if (continuingScopesAfterOutlookReopening)
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Migration_Completed, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Migration_Completed, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Outlook_has_now_been_configured_to_work_with_Office_365__Welcome_to_the_cloud, true, destinationSetAsDefault);
 
                         TriggerMigrationComplete(true, detailedMigrationResults, destinationSetAsDefault, stats);
                     }
                     else
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Migration_Completed_With_Errors, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Migration_Completed_With_Errors, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Outlook_has_now_been_configured_to_work_with_Office_365__Welcome_to_the_cloud, true, destinationSetAsDefault);
                         TriggerMigrationComplete(true, detailedMigrationResults, destinationSetAsDefault, stats);
                     }
@@ -732,11 +732,11 @@ namespace MigrationEngine
                     if (configuration.Scopes.Contains("Switch Profile") && !wasOutlookOpenedPostProfileSwitch
                         && !BravoTro.MigrationAssistant.Helpers.OutlookProcess.isOutlookOpen())
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Opening_Outlook_with_new_default_profile, 0.5, 6, 8, needsAttention: true);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Opening_Outlook_with_new_default_profile, 0.5, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                         Logger.Log("Opening Outlook - minimized", TraceEventType.Verbose, 0);
                         if (!BravoTro.MigrationAssistant.Helpers.OutlookProcess.openOutlook(openOutlookMinimized, $"/profile \"{cs.ProfileName}\""))
                         {
-                            UpdateProgress(Properties.Resources.UpdateProgress_Continuing_without_Outlook, 0.64, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Continuing_without_Outlook, 0.64, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                             //Continue without outlook being open, as it doesn't need to be open the whole time.
                         }
                         else
@@ -745,10 +745,10 @@ namespace MigrationEngine
                             System.Threading.Thread.Sleep(1000);
                             for (int count = 60; count > 0; count--)
                             {
-                                UpdateProgress(string.Format("{0} seconds while Outlook connects", count), 0.64, 6, 8, true, (count < 60));
+                                UpdateProgress(string.Format("{0} seconds while Outlook connects", count), 0.64, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, true, (count < 60));
                                 System.Threading.Thread.Sleep(1000);
                             }
-                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened, 0.65, 6, 8, needsAttention: true);
+                            UpdateProgress(Properties.Resources.UpdateProgress_Outlook_reopened, 0.65, 6, TOTAL_NUMBER_OF_MIGRATION_TASKS, needsAttention: true);
                         }
                     }
 
@@ -757,7 +757,7 @@ namespace MigrationEngine
                     // Before or without a switch, it is reported as errors.
                     if (didSwitchProfile && outlookSetAsDefault)
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Outlook_has_been_reconfigured_to_work_with_Office_365__Welcome_to_the_cloud, true, destinationSetAsDefault);
                         errorMessage = string.Format("Exception while attempting to migrate to new profile. Profile switched to {0} and customer told that the migration was complete, but some scopes may not have been attempted due to an exception. {1}", configuration.DestinationProfile, ex.ToString());
 
@@ -775,7 +775,7 @@ namespace MigrationEngine
                     }
                     else if (configuration == null || configuration.Scopes == null)
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Your_migration_encountered_errors_in_loading_the_migration_configuration_data_, false, destinationSetAsDefault);
 
                         UpdateStatusInDetailedResults(detailedMigrationResults,
@@ -792,7 +792,7 @@ namespace MigrationEngine
                     }
                     else if (!didSwitchProfile)
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Outlook_has_been_reconfigured_to_work_with_Office_365__Welcome_to_the_cloud, true, destinationSetAsDefault);
                         errorMessage = string.Format("Exception while attempting to migrate to new profile. This inhibited the completion of the selected scopes for migration to {0}. {1}", configuration.DestinationProfile, ex.ToString());
 
@@ -810,7 +810,7 @@ namespace MigrationEngine
                     }
                     else
                     {
-                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, 8);
+                        UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         UpdateMilestones(Properties.Resources.UpdateProgress_Your_migration_encountered_errors_, false, destinationSetAsDefault);
                         errorMessage = string.Format("Exception while attempting to migrate to new profile. This inhibited the completion of the migration to {0}. {1}", configuration.DestinationProfile, ex.ToString());
 
@@ -842,7 +842,7 @@ namespace MigrationEngine
             }
             catch (Exception ex)
             {
-                UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, 8);
+                UpdateProgress(Properties.Resources.UpdateProgress_Complete, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 UpdateMilestones(Properties.Resources.UpdateProgress_Your_migration_encountered_errors_, false, destinationSetAsDefault);
                 string errorMessage = string.Format("Exception while attempting to migrate to new profile. This inhibited the completion of the migration to {0}. {1}", configuration?.DestinationProfile, ex.ToString());
 

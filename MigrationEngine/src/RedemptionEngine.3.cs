@@ -156,7 +156,7 @@ namespace MigrationEngine
                         if (!String.IsNullOrEmpty(storeToMigrate) && storeToMigrate != "N/A")
                         {
                             ClientAppLogging.Log($"Look for store to migrate '{storeToMigrate}' on profile '{sourceProfileName}' for non-data.", TraceEventType.Verbose);
-                            UpdateProgress(Resources.UpdateProgress_Checking_for_source_data_store, 0, 2, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Checking_for_source_data_store, 0, 2, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             MigrateFromStore = GetSourceStoreForMigration(storeToMigrate, sourceProfileSession, false, false, ref hasExchangeStore, ref hasIMAP4Store);
                         }
                         else
@@ -188,7 +188,7 @@ namespace MigrationEngine
                         {
                             if (sourceDefaultStore != null)
                             {
-                                UpdateProgress(Resources.UpdateProgress_Copying_Categories, 0, 3, 8, false, false);
+                                UpdateProgress(Resources.UpdateProgress_Copying_Categories, 0, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 CopyCategories(sourceDefaultStore, DestinationExchangeStore, statistics, detailedMigrationResults);
                             }
                             else
@@ -199,7 +199,7 @@ namespace MigrationEngine
 
                         if (configuration.Scopes.Contains("Searches") && sourceDefaultStore != null)
                         {
-                            UpdateProgress(Resources.UpdateProgress_Copying_Searches, .2, 3, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Copying_Searches, .2, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             CopySearches(sourceDefaultStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
@@ -207,7 +207,7 @@ namespace MigrationEngine
                         {
                             if (sourceDefaultStore != null)
                             {
-                                UpdateProgress(Resources.UpdateProgress_Copying_QuickSteps, .4, 3, 8, false, false);
+                                UpdateProgress(Resources.UpdateProgress_Copying_QuickSteps, .4, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 CopyCustomQuickSteps(sourceDefaultStore, DestinationExchangeStore, detailedMigrationResults);
                             }
                             else
@@ -244,13 +244,13 @@ namespace MigrationEngine
 
                             if (configuration.Scopes.Contains("Junk-Mail Options"))
                             {
-                                UpdateProgress(Resources.UpdateProgress_Copying_Junk_Email_Options, .6, 3, 8, false, false);
+                                UpdateProgress(Resources.UpdateProgress_Copying_Junk_Email_Options, .6, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 CopyExchangeJunkMailOptions(sourceDefaultExchangeStore, DestinationExchangeStore, detailedMigrationResults);
                             }
 
                             if (configuration.Scopes.Contains("Out Of Office Settings"))
                             {
-                                UpdateProgress(Resources.UpdateProgress_Copying_Out_of_Office_settings, .8, 3, 8, false, false);
+                                UpdateProgress(Resources.UpdateProgress_Copying_Out_of_Office_settings, .8, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 CopyOutOfOfficeAssistantSettings(sourceDefaultExchangeStore, DestinationExchangeStore, statistics, detailedMigrationResults);
                             }
 
@@ -295,19 +295,19 @@ namespace MigrationEngine
 
                         if (AreCategoriesInScope(configuration))
                         {
-                            UpdateProgress(Resources.UpdateProgress_Copying_Categories, .2, 3, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Copying_Categories, .2, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             CopyCategories(MigrateFromStore, DestinationExchangeStore, statistics, detailedMigrationResults);
                         }
 
                         if (configuration.Scopes.Contains("Searches"))
                         {
-                            UpdateProgress(Resources.UpdateProgress_Copying_Searches, .4, 3, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Copying_Searches, .4, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             CopySearches(MigrateFromStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
                         if (configuration.Scopes.Contains("Quick Steps"))
                         {
-                            UpdateProgress(Resources.UpdateProgress_Copying_QuickSteps, .5, 3, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Copying_QuickSteps, .5, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             CopyCustomQuickSteps(MigrateFromStore, DestinationExchangeStore, detailedMigrationResults);
                         }
 
@@ -326,19 +326,19 @@ namespace MigrationEngine
                             {
                                 if (configuration.Scopes.Contains("Calendar Options"))
                                 {
-                                    UpdateProgress(Resources.UpdateProgress_Copying_Exchange_Calendar_Options, .7, 3, 8, false, false);
+                                    UpdateProgress(Resources.UpdateProgress_Copying_Exchange_Calendar_Options, .7, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                     CopyExchangeCalendarOptions(migrateFrom, DestinationExchangeStore, detailedMigrationResults);
                                 }
 
                                 if (configuration.Scopes.Contains("Junk-Mail Options"))
                                 {
-                                    UpdateProgress(Resources.UpdateProgress_Copying_Exchange_Junk_Email_Options, .8, 3, 8, false, false);
+                                    UpdateProgress(Resources.UpdateProgress_Copying_Exchange_Junk_Email_Options, .8, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                     CopyExchangeJunkMailOptions(migrateFrom, DestinationExchangeStore, detailedMigrationResults);
                                 }
 
                                 if (configuration.Scopes.Contains("Out Of Office Settings"))
                                 {
-                                    UpdateProgress(Resources.UpdateProgress_Copying_Out_of_Office_settings, .9, 3, 8, false, false);
+                                    UpdateProgress(Resources.UpdateProgress_Copying_Out_of_Office_settings, .9, 3, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                     CopyOutOfOfficeAssistantSettings(migrateFrom, DestinationExchangeStore, statistics, detailedMigrationResults);
                                 }
                             }
@@ -374,7 +374,7 @@ namespace MigrationEngine
                 }
                 else
                 {
-                    UpdateProgress(Resources.UpdateProgress_Checking_for_additional_data_files_to_attach, 0, 4, 8, false, false);
+                    UpdateProgress(Resources.UpdateProgress_Checking_for_additional_data_files_to_attach, 0, 4, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                     // Both in-scope items are pre-set to Failed and only raised to Completed after
                     // the loop, so an exception that escapes the loop leaves them Failed.
                     UpdateStatusInDetailedResults(detailedMigrationResults, "PST Files", pstFilesInScope ? ActionStatus.Failed : ActionStatus.Ignored);
@@ -433,7 +433,7 @@ namespace MigrationEngine
                                                 // Progress for this store is its zero-based position
                                                 // over the total, e.g. the 3rd of 4 stores reports
                                                 // (3 - 1) / 4 = 0.5 within step 4 of 8.
-                                                UpdateProgress(Resources.UpdateProgress_Attaching_Shared_Data_File, (((double)indexableStoreIterator) - 1) / profileStores.Count, 4, 8, false, false);
+                                                UpdateProgress(Resources.UpdateProgress_Attaching_Shared_Data_File, (((double)indexableStoreIterator) - 1) / profileStores.Count, 4, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                                 string sharedMailboxName = currentStoreName;
 
@@ -542,7 +542,7 @@ namespace MigrationEngine
 
                                                     string updateText = string.Format(Resources.UpdateProgress_Attaching_PST_File_to_new_profile_0_at_1, currentStoreName, pstPath);
 
-                                                    UpdateProgress(updateText, (((double)indexableStoreIterator) - 1) / profileStores.Count, 5, 8, false, false);
+                                                    UpdateProgress(updateText, (((double)indexableStoreIterator) - 1) / profileStores.Count, 5, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                                     // The PST is attached at its existing path under the
                                                     // same display name, so both profiles point at one

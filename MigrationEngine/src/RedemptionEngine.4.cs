@@ -96,7 +96,7 @@ namespace MigrationEngine
                             ClientAppLogging.Log($"Can't copy signature settings with null DestAccount", System.Diagnostics.TraceEventType.Warning);
                         }
                         else {
-                            UpdateProgress(Resources.UpdateProgress_Copying_Default_Signature_Selections, 0, 7, 8);
+                            UpdateProgress(Resources.UpdateProgress_Copying_Default_Signature_Selections, 0, 7, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                             // Status becomes Completed only when the copy reports true; otherwise
                             // it stays Failed.
                             if(CopySignatureSettingsFromEmailData(destinationExchangeStore, emailData.DefaultSignatureNew, emailData.DefaultSignatureReply, statistics, detailedMigrationResults, destAccount)) {
@@ -128,7 +128,7 @@ namespace MigrationEngine
                         ClientAppLogging.Log($"No store to migrate '{storeToMigrate}' on profile '{sourceProfileName}' for non-data.", TraceEventType.Verbose);
                     } else {
                         ClientAppLogging.Log($"Look for store to migrate '{storeToMigrate}' on profile '{sourceProfileName}'.", TraceEventType.Verbose);
-                        UpdateProgress(Resources.UpdateProgress_Checking_for_source_data_store, 0, 8, 8);
+                        UpdateProgress(Resources.UpdateProgress_Checking_for_source_data_store, 0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                         // Both exclude flags are true, so an Exchange or IMAP store is never
                         // returned as the source even when its name matches; the lookup only
                         // records that such stores exist.
@@ -220,7 +220,7 @@ namespace MigrationEngine
                     if (configuration.HistoricAppointmentDateThreshold != null ||
                         configuration.HistoricMailDateThreshold != null ||
                         configuration.MigratedMailSizeCutoff_KB != null) {
-                        UpdateProgress(Resources.UpdateProgress_Creating_new_PST_for_messages_not_moved_to_Office_365_cloud_mailbox, 0.4, 8, 8);
+                        UpdateProgress(Resources.UpdateProgress_Creating_new_PST_for_messages_not_moved_to_Office_365_cloud_mailbox, 0.4, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                         string originalStorePath = GetStoreFilePath(migrateFromStore);
                         // If the source store has no file path, the folder of the destination
@@ -259,7 +259,7 @@ namespace MigrationEngine
                         AddResultForDataItemsInScope(configuration, detailedMigrationResults, WebServiceConstants.Actions.ActionStatus.Failed);
                         
                         if(null != existingProfileSession) {
-                            UpdateProgress(Resources.UpdateProgress_Finding_Special_Folders, 0.6, 8, 8);
+                            UpdateProgress(Resources.UpdateProgress_Finding_Special_Folders, 0.6, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                             try {
                                 FindSpecialFolders(existingProfileSession);
                             }
@@ -270,10 +270,10 @@ namespace MigrationEngine
                                 throw new Exception("Error finding special folders.", e);
                             }
 
-                            UpdateProgress(Resources.UpdateProgress_Completed_Finding_Special_Folders, 0.7, 8, 8);
+                            UpdateProgress(Resources.UpdateProgress_Completed_Finding_Special_Folders, 0.7, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                             // Migrate all the data from the different folders into the selected store
-                            UpdateProgress(Resources.UpdateProgress_Migrate_Data_File, 0.8, 8, 8);
+                            UpdateProgress(Resources.UpdateProgress_Migrate_Data_File, 0.8, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                             try {
                                 var destStoreToMigrateTo = destinationExchangeStore as RDOStore;
 
@@ -307,7 +307,7 @@ namespace MigrationEngine
                     }
 
                     // All Done !!
-                    UpdateProgress(Resources.UpdateProgress_Completed_migration_of_the_main_data_file_successfully, 0.99, 9, 8);
+                    UpdateProgress(Resources.UpdateProgress_Completed_migration_of_the_main_data_file_successfully, 0.99, 9, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 }
             }
 
@@ -463,7 +463,7 @@ namespace MigrationEngine
             {
                 var msg = $"Logon to source profile '{sourceProfileName}'." ;
                 sb.AppendLine(msg);
-                UpdateProgress($"Accessing profile '{sourceProfileName}'", 0, 1, 8);
+                UpdateProgress($"Accessing profile '{sourceProfileName}'", 0, 1, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                 ClientAppLogging.Log(msg, TraceEventType.Verbose);
                 sourceProfileSession.MAPITimeoutShort = false;

@@ -117,7 +117,7 @@ namespace MigrationEngine
 
                     Logging.ClientAppLogging.Log(
                         "Logon to destination profile named '" + configuration.DestinationProfile + "'.", TraceEventType.Verbose, 0);
-                    UpdateProgress("Accessing new mailbox", 0,  1, 8, false, false);
+                    UpdateProgress("Accessing new mailbox", 0,  1, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
 
                     // Long MAPI timeouts are switched off before Logon, because a destination

@@ -154,7 +154,7 @@ namespace MigrationEngine
             }
 
             // Here for Migration without destination profile 
-            UpdateProgress(Properties.Resources.UpdateProgress_Migration_Without_Outlook_Completed, 1.0, 8, 8, hasError: false, force: false);
+            UpdateProgress(Properties.Resources.UpdateProgress_Migration_Without_Outlook_Completed, 1.0, 8, TOTAL_NUMBER_OF_MIGRATION_TASKS, hasError: false, force: false);
             UpdateMilestones(Properties.Resources.UpdateProgress_Migration_with_no_Outlook_and_no_existing_profile_is_complete, true, false);
             // Every action in scope is recorded as Ignored, so the results still list each action
             // for this run.
@@ -202,7 +202,7 @@ namespace MigrationEngine
             try
             {
                 // Scan-Source: "Scanning source mailbox"
-                UpdateProgress(Properties.Resources.UpdateProgress_Scanning_Source_Folders, 0.0, taskNumber, 8);
+                UpdateProgress(Properties.Resources.UpdateProgress_Scanning_Source_Folders, 0.0, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 // A failed scan leaves sourceMailboxBytes at 0, which below keeps the configured
                 // size cutoff in force. The migration continues either way.
                 sourceMailboxBytes = ScanSourceMailbox(configuration, migrateFrom.IPMRootFolder, statistics);
@@ -216,7 +216,7 @@ namespace MigrationEngine
             try
             {
                 // Scan-Dest-Pre: "Scanning destination mailbox"
-                UpdateProgress(Properties.Resources.UpdateProgress_Scanning_Destination_Folders, 0.05, taskNumber, 8);
+                UpdateProgress(Properties.Resources.UpdateProgress_Scanning_Destination_Folders, 0.05, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
                 ScanDestinationMailbox(configuration, migrateTo.IPMRootFolder, statistics, false);
             }
             catch (Exception ex)
@@ -237,7 +237,7 @@ namespace MigrationEngine
             sbMigrationTrace.AppendLine("Migration Trace");
 
             // Migrate-Copy: preparing to copy folders
-            UpdateProgress(Properties.Resources.UpdateProgress_Preparing_to_copy_folders, 0.1, taskNumber, 8);
+            UpdateProgress(Properties.Resources.UpdateProgress_Preparing_to_copy_folders, 0.1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
             // The per-run counters start at zero so that the scans and the copy below add only
             // this run's figures. The destination pre count was already added by the scan above,
@@ -295,7 +295,7 @@ namespace MigrationEngine
 			        0);
 
                 // Update migration progress.
-                UpdateProgress(Properties.Resources.UpdateProgress_Completed_copying_folders, 1.0, taskNumber, 8);
+                UpdateProgress(Properties.Resources.UpdateProgress_Completed_copying_folders, 1.0, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
                 // If there was a clean run, denote that this store is complete
                 // We only want to record one entry per store.

@@ -103,7 +103,7 @@ namespace MigrationEngine
                     (destFoldersName.Equals("sent items", StringComparison.InvariantCultureIgnoreCase)) || (destFoldersName.Equals(Resources.FolderName_SentItems, StringComparison.InvariantCultureIgnoreCase)) || (sourceFolderType == "Sent Items")
                     )))
                 {
-                    UpdateProgress(String.Format(Resources.UpdateProgress_0_1, verbForUIProgress, sourceFolderName), completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                    UpdateProgress(String.Format(Resources.UpdateProgress_0_1, verbForUIProgress, sourceFolderName), completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                     // The lookup uses the name with the suffix stripped, so a source folder
                     // carrying the suffix still matches an existing destination folder.
                     RDOFolder destFolder = FindFolder(destFolders, destFoldersName);
@@ -160,7 +160,7 @@ namespace MigrationEngine
                                 rdoDefaultFolders foldertype = SafeGetDefaultFolderEnum(sourceFolder);
                                 try
                                 {
-                                    UpdateProgress(String.Format(Resources.UpdateProgress_Creating_folder_0_in_1, destFoldersName, sourceTopFolder.Name), completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                    UpdateProgress(String.Format(Resources.UpdateProgress_Creating_folder_0_in_1, destFoldersName, sourceTopFolder.Name), completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                     if (level <= 1)
                                     {
                                         destFolder = destTopFolder.Folders.Add(destFoldersName, foldertype);
@@ -255,7 +255,7 @@ namespace MigrationEngine
                                 int itemTreeCount = CountFolderItems(statistics, sourceFolder, sourceFolderType, ref folderTreeCount);
                                 ClientAppLogging.Log(String.Format("Creating {0} in {1} and copying the contents of {2} items.", destFoldersName, destTopFolder.Name, itemTreeCount), TraceEventType.Verbose);
                                 UpdateProgress(String.Format(Resources.UpdateProgress_0_whole_folder_1_from_2_3_items, verbForUIProgress, destFoldersName, sourceTopFolder.Name, itemTreeCount),
-                                    completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                    completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 // A whole-folder copy skips the duplicate check and the archive
                                 // split, and recursion is not done here because the subtree comes
                                 // along with the copy.
@@ -268,7 +268,7 @@ namespace MigrationEngine
                                 statistics.MR.NEW_NumItemsSuccess += nCopied;
 
                                 UpdateProgress(String.Format(Resources.UpdateProgress_0_1_items_from_2, verbForUIProgress, nCopied, destFoldersName),
-                                    completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                    completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 sbCumulativeTrace.AppendLine(string.Format("{0} and subfolders copied: {1}", destFoldersName, nCopied));
                                 // The item-by-item path below does not run for a folder copied
                                 // whole.
@@ -288,7 +288,7 @@ namespace MigrationEngine
                         else
                         {
                             ClientAppLogging.Log(String.Format("Finding items to sync in {0}", sourceFolderName), TraceEventType.Verbose);
-                            UpdateProgress(Resources.UpdateProgress_Indexing_ + sourceFolderName, completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                            UpdateProgress(Resources.UpdateProgress_Indexing_ + sourceFolderName, completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             // Only To and Body are read from destination items, which matches the
                             // fields the mail duplicate check compares.
                             destFolder.Items.MAPITable.Columns = "To, Body";
@@ -427,7 +427,7 @@ namespace MigrationEngine
                             {
                                 List<string> newItemEntryIds = new List<string>();
                                 UpdateProgress(String.Format(Resources.UpdateProgress_0_1_items_tofrom_sourceFolder_2_potentially, verbForUIProgress, sourceItems.Count, destFoldersName),
-                                       completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                       completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                 switch (sourceFolderType)
                                 {
@@ -772,7 +772,7 @@ namespace MigrationEngine
                                         var chunk = newItemEntryIds.Take(chunkSize);
                                         int nbrInChunk = chunk.Count();
                                         UpdateProgress(String.Format(Resources.UpdateProgress_0_next_1_of_2_items_from_3_starting_at_4, verbForUIProgress, nbrInChunk, total,
-                                            destFoldersName, copied), completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                            destFoldersName, copied), completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                         sourceFolder.Items.CopyMultiple(chunk.ToArray(), destFolder);
                                         copied += nbrInChunk;
@@ -836,7 +836,7 @@ namespace MigrationEngine
                                     }
 
                                     UpdateProgress(String.Format(Resources.UpdateProgress_Completed_0_1_items_from_2, verbForUIProgress, copied, destFoldersName),
-                                        completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                        completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                 }
                                 else
                                 {
@@ -902,7 +902,7 @@ namespace MigrationEngine
                                         ClientAppLogging.Log(String.Format("Archiving {0} items in {1} to {2}/{3}.", archiveEntryIds.Count, sourceFolderName, archiveTopFolder.Name, archSubFolder.Name), TraceEventType.Verbose);
                                         sbCumulativeTrace.AppendLine(string.Format("{0}: Archived {1} items", sourceFolderName, archiveEntryIds.Count));
                                         UpdateProgress(String.Format(Resources.UpdateProgress_Archiving_0_older_from_1, archiveEntryIds.Count, sourceFolderName),
-                                            completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                            completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                                         sourceFolder.Items.CopyMultiple(archiveEntryIds.ToArray(), archSubFolder);
                                     }
                                 }
@@ -963,7 +963,7 @@ namespace MigrationEngine
                                 if (continueToNextLevel)
                                 {
                                     UpdateProgress(String.Format(Resources.UpdateProgress_0_1_folders_tofrom_2, verbForUIProgress, sourceFolder.Folders.Count, sourceFolderName),
-                                        completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                        completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                     try
                                     {
@@ -1030,7 +1030,7 @@ namespace MigrationEngine
                                     if (archiveTopFolder != null)
                                     {
                                         UpdateProgress(String.Format(Resources.UpdateProgress_Archiving_0_folders_tofrom_1, sourceFolder.Folders.Count, archiveTopFolder.Name),
-                                            completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                            completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
 
                                         //Recursively archive subfolders
                                         {
@@ -1168,7 +1168,7 @@ namespace MigrationEngine
                             ClientAppLogging.Log(String.Format("Archiving all {0} items in {1} to {2}/{3}.", entryIds.Count, sourceFolderName, destTopFolder.Name, archiveTopFolder.Name), TraceEventType.Verbose);
                             sbCumulativeTrace.AppendLine(string.Format("{0}: Archived all {1} items", sourceFolderName, entryIds.Count));
                             UpdateProgress(String.Format(Resources.UpdateProgress_Archiving_all_0_items_from_1, entryIds.Count, sourceFolderName),
-                                completionRangeStart + folderNum * childOutOf1, taskNumber, 8, false, false);
+                                completionRangeStart + folderNum * childOutOf1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS, false, false);
                             sourceItems.CopyMultiple(entryIds.ToArray(), destSubFolder);
                         }
                         else ClientAppLogging.Log(String.Format("No items in {0} to archive.", sourceFolderName), TraceEventType.Verbose);
