@@ -199,6 +199,10 @@ namespace MigrationEngine
             ClientMigrationStatistics statistics)
         {
             double sourceMailboxBytes = 0;
+            // The scans below add to these counters, so they start at zero here.
+            statistics.MR.NEW_NumSourceItems = 0;
+            statistics.MR.NEW_NumSourceFolders = 0;
+            statistics.MR.NEW_NumDestinationItemsPre = 0;
             try
             {
                 // Scan-Source: "Scanning source mailbox"
@@ -239,12 +243,8 @@ namespace MigrationEngine
             // Migrate-Copy: preparing to copy folders
             UpdateProgress(Properties.Resources.UpdateProgress_Preparing_to_copy_folders, 0.1, taskNumber, TOTAL_NUMBER_OF_MIGRATION_TASKS);
 
-            // The per-run counters start at zero so that the scans and the copy below add only
-            // this run's figures. The destination pre count was already added by the scan above,
-            // so it is cleared here and only the post scan's total remains.
-            statistics.MR.NEW_NumSourceItems = 0;
-            statistics.MR.NEW_NumSourceFolders = 0;
-            statistics.MR.NEW_NumDestinationItemsPre = 0;
+            // The per-run counters start at zero so that the copy and the post scan below add
+            // only this run's figures; the counts of the scans above were cleared before them.
             statistics.MR.NEW_NumDestinationItemsPost = 0;
             statistics.MR.NEW_NumItemsSuccess = 0;
             statistics.MR.NEW_NumItemsMigrated = 0;

@@ -139,6 +139,7 @@ namespace MigrationAssistant.Tests.MigrationEngine
                 Assert.Equal(new[] { 2, 1, 1, 1, 1, 6 }, new[] { statistics.NumberOfMessagesCreated, statistics.NumberOfAppointmentsCreated,
                     statistics.NumberOfContactsCreated, statistics.NumberOfTasksCreated, statistics.NumberOfNotesCreated, statistics.MR.NEW_NumItemsSuccess });
                 Assert.Equal(new[] { 1, 2 }, new[] { statistics.NumberOfPSTStoresAttached, statistics.NumberOfAutocompleteItemsCopied });
+                Assert.Equal(new[] { 6, 9 }, new[] { statistics.MR.NEW_NumSourceItems, statistics.NumberOfFoldersInSource });
             }
         }
 
