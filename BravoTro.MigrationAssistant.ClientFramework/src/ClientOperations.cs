@@ -383,7 +383,7 @@ namespace BravoTro.MigrationAssistant.ClientFramework
         /// </summary>
         public static bool RegisterDLL(string dllPath, bool unregister = false)
         {
-            Process proc = new Process();
+            using Process proc = new Process();
             string cmd = "regsvr32";
 
             string args;
