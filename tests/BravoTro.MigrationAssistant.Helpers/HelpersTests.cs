@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using BravoTro.MigrationAssistant.Common.Constants;
@@ -146,10 +147,21 @@ namespace MigrationAssistant.Tests.Helpers
             StorageHelper.CreateUpdateDataFile(data, folder, "data.xml", true);
             Assert.DoesNotContain("profile", File.ReadAllText(path));
             Assert.Equal(data, StorageHelper.GetStoreDataFromFile<List<string>>(path, true));
+            // Data that can't be serialized leaves the stored data as it was.
+            StorageHelper.CreateUpdateDataFile(new { Name = "profile" }, folder, "data.xml", true);
+            Assert.Equal(data, StorageHelper.GetStoreDataFromFile<List<string>>(path, true));
 
             StorageHelper.CreateUpdateDataFile(data, folder, "data.xml", false);
             Assert.Null(StorageHelper.GetStoreDataFromFile<List<string>>(path, true));
             Directory.Delete(folder, true);
+
+            // A failed decryption or encryption as another user (on Mono, run as root, a user id
+            // stands for its token) leaves this thread running as itself.
+            string self = WindowsIdentity.GetCurrent().Name;
+            Assert.ThrowsAny<Exception>(() => StorageHelper.DecryptWithImpersonation("not encrypted", (IntPtr)65534));
+            Assert.Equal(self, WindowsIdentity.GetCurrent().Name);
+            try { StorageHelper.EncryptWithImpersonation("profile", (IntPtr)65534); } catch (Exception) { }
+            Assert.Equal(self, WindowsIdentity.GetCurrent().Name);
         }
     }
 

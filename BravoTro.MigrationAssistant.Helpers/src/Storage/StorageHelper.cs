@@ -70,22 +70,22 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
         }
 
         /// <summary>
-        /// FileMode.Create truncates the file before anything is serialized. If info turns out
-        /// empty or all zeros, or serialization throws, the file is left at zero length rather than
-        /// keeping its old contents.
+        /// The file is emptied only when new contents are written. If info turns out empty or all
+        /// zeros, or serialization throws, the file keeps its old contents.
         /// </summary>
         public static void CreateUpdateDataFile(object data, string FilePath, string FileName, bool encryptData, bool systemFolder = false)
         {
             Directory.CreateDirectory(FilePath);
             string fullFilename = Path.Combine(FilePath, FileName);
 
+            bool lockTimedOut = false;
             try
             {
-                // Waits up to 2 minutes for the lock. The result of WaitOne is not checked, so the
-                // write goes ahead after a timeout as well.
-                MutexLock.WaitOne(new TimeSpan(0, 2, 0));
+                // Waits up to 2 minutes for the lock. The write goes ahead after a timeout as well;
+                // the lock, which this thread then does not hold, is not released.
+                lockTimedOut = !MutexLock.WaitOne(new TimeSpan(0, 2, 0));
 
-                using (FileStream fs = new FileStream(fullFilename, FileMode.Create))
+                using (FileStream fs = new FileStream(fullFilename, FileMode.OpenOrCreate))
                 using (StreamWriter sw = new StreamWriter(fs, new System.Text.UTF8Encoding(false)))
                 {
                     string info = WCFRESTHelper.Serialize(data);
@@ -113,6 +113,7 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
                     }
                     else
                     {
+                        fs.SetLength(0);
                         sw.Write(info);
                     }
                 }
@@ -123,7 +124,8 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
             }
             finally
             {
-                MutexLock.ReleaseMutex();
+                if (!lockTimedOut)
+                    MutexLock.ReleaseMutex();
             }
         }
 
@@ -141,9 +143,10 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
         {
             string fullFilename = Path.Combine(FilePath, FileName);
 
+            bool lockTimedOut = false;
             try
             {
-                MutexLock.WaitOne(new TimeSpan(0, 2, 0));
+                lockTimedOut = !MutexLock.WaitOne(new TimeSpan(0, 2, 0));
 
                 if (System.IO.File.Exists(fullFilename))
                 {
@@ -156,7 +159,8 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
             }
             finally
             {
-                MutexLock.ReleaseMutex();
+                if (!lockTimedOut)
+                    MutexLock.ReleaseMutex();
             }
         }
         public static bool FileExists(string path)
@@ -246,15 +250,17 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
             if (!File.Exists(path))
                 return data;
 
+            bool lockTimedOut = false;
             try
             {
-                MutexLock.WaitOne(new TimeSpan(0, 2, 0));
+                lockTimedOut = !MutexLock.WaitOne(new TimeSpan(0, 2, 0));
 
                 info = System.IO.File.ReadAllText(path);
             }
             finally
             {
-                MutexLock.ReleaseMutex();
+                if (!lockTimedOut)
+                    MutexLock.ReleaseMutex();
             }
 
             if (string.IsNullOrEmpty(info))
@@ -291,14 +297,22 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
 
         /// <summary>
         /// DPAPI CurrentUser scope uses the profile of the impersonated user, so a service can
-        /// protect data that the user's own process can later read. If Encrypt throws, Undo is not
-        /// reached.
+        /// protect data that the user's own process can later read. The impersonation is undone
+        /// also when Encrypt throws.
         /// </summary>
         public static string EncryptWithImpersonation(String plainText, IntPtr userToken)
         {
-            WindowsImpersonationContext impersonationContext = new WindowsIdentity(userToken).Impersonate();
-            string response = Encrypt(plainText, DataProtectionScope.CurrentUser);
-            impersonationContext.Undo();
+            using WindowsIdentity identity = new WindowsIdentity(userToken);
+            WindowsImpersonationContext impersonationContext = identity.Impersonate();
+            string response;
+            try
+            {
+                response = Encrypt(plainText, DataProtectionScope.CurrentUser);
+            }
+            finally
+            {
+                impersonationContext.Undo();
+            }
             return response;
         }
 
@@ -334,7 +348,8 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
         /// </summary>
         public static string DecryptWithImpersonation(String encryptedText, IntPtr userToken)
         {
-            WindowsImpersonationContext impersonationContext = new WindowsIdentity(userToken).Impersonate();
+            using WindowsIdentity identity = new WindowsIdentity(userToken);
+            WindowsImpersonationContext impersonationContext = identity.Impersonate();
             string response;
             try
             {
@@ -345,7 +360,10 @@ namespace BravoTro.MigrationAssistant.Helpers.Storage
                 LoggingHelper.Log(String.Format("Try decryting with DataProtectionScope.LocalMachine"), TraceEventType.Verbose);
                 response = Decrypt(encryptedText, DataProtectionScope.LocalMachine);
             }
-            impersonationContext.Undo();
+            finally
+            {
+                impersonationContext.Undo();
+            }
             return response;
         }
 
